@@ -644,3 +644,8 @@ namespace TunnelClient
 
     }
 }
+
+// The flow classes live in namespace TunnelClient; this keeps the `using Flow;` above resolvable.
+namespace TunnelClient.Flow
+{
+}

@@ -49,6 +49,16 @@ namespace TunnelClient
             return VPN_RESULT.VPN_OK;
         }
 
+        public override VPN_RESULT ShutDown(FLOW_SHUTDOWN param)
+        {
+            return VPN_RESULT.VPN_OK;
+        }
+
+        public override VPN_RESULT ShutReadWrite(FLOW_SHUTDOWN param)
+        {
+            return VPN_RESULT.VPN_OK;
+        }
+
         public override void CloseFlow()
         {
             base.CloseFlow();

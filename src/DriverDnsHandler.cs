@@ -12,7 +12,6 @@ namespace TunnelClient
     using DNS.Protocol;
     using VPNCommon;
     using VPNUtils;
-    using static TunnelClient.TunnelDnsCacheEntry;
 
     /// <summary>
     /// DNS Handler to handle DNS Query from App, send those DNS query to remote
@@ -66,19 +65,19 @@ namespace TunnelClient
         /// <param name="dnsPort">dns port</param>
         /// <param name="dnsIPv6Port">ipv6 dns port</param>
         /// <param name="useNrptManager">use nrpt manager</param>
-        public override void Init(Entity.TunnelClient tunnelClient, ref int dnsPort, ref int dnsIPv6Port, bool useNrptManager)
+        public override void Init(TunnelClient tunnelClient, ref int dnsPort, ref int dnsIPv6Port, bool useNrptManager)
         {
             base.Init(tunnelClient, ref dnsPort, ref dnsIPv6Port, useNrptManager);
 
             // Port 0 lets the OS choose a free loopback port. The chosen port is returned through
             // dnsPort.
             IPEndPoint localEndPoint1 = new IPEndPoint(IPAddress.Loopback, 0);
-            this.DnsListener.Init(localEndPoint: localEndPoint1, callback: null, isNative: false);
+            this.DnsListener.Init(localEndPoint1, null, false);
             dnsPort = this.DnsListener.GetPort();
             Log.DebugLog("DNS Listener Server started at Local Endpoint {0}:{1}", localEndPoint1.ToString(), dnsPort);
 
             IPEndPoint localEndPoint2 = new IPEndPoint(IPAddress.Loopback, 0);
-            this.localDnsInboundListener.Init(localEndPoint2, null, isNative: false);
+            this.localDnsInboundListener.Init(localEndPoint2, null, false);
             Log.DebugLog("DNS Inbound Listner Server started at Local Endpoint {0}:{1}", 
                 localEndPoint2.ToString(), this.localDnsInboundListener.GetPort());
 
@@ -90,7 +89,7 @@ namespace TunnelClient
             Log.DebugLog("IPv6 DNS Listener Server started at Local Endpoint {0}:{1}", localEndPointV6.ToString(), dnsIPv6Port);
 
             IPEndPoint localIPv6EndPoint2 = new IPEndPoint(IPAddress.IPv6Loopback, 0);
-            this.localIPv6DnsInboundListener.Init(localIPv6EndPoint2, null, isNative: false);
+            this.localIPv6DnsInboundListener.Init(localIPv6EndPoint2, null, false);
             Log.DebugLog("IPv6 DNS Inbound Listner Server started at Local Endpoint {0}:{1}",
                 localEndPointV6.ToString(), this.localIPv6DnsInboundListener.GetPort());
             this.InitDNSQueryTimer();

@@ -44,7 +44,28 @@ namespace TunnelClient {
         SOCKS5_COMM_CONNECTION_REFUSED = 5,
         SOCKS5_COMM_TTL_EXPIRED = 6,
         SOCKS5_COMM_COMMAND_NOT_SUPPORTED = 7,
-        SOCKS5_COMM_ADDRESS_TYPE_NOT_SUPPORTED = 8
+        SOCKS5_COMM_ADDRESS_TYPE_NOT_SUPPORTED = 8,
+        SOCKS5_CMD_SPECIFIC_SUCCESS = SOCKS5_COMM_SUCCEEDED,
+        SOCKS5_CMD_SPECIFIC_SOCKS_FAILURE = SOCKS5_COMM_SERVER_FAILURE,
+        SOCKS5_CMD_SPECIFIC_NETWORK_UNREACHABLE = SOCKS5_COMM_NETWORK_UNREACHABLE,
+        SOCKS5_CMD_SPECIFIC_HOST_UNREACHABLE = SOCKS5_COMM_HOST_UNREACHABLE,
+        SOCKS5_CMD_SPECIFIC_CONNECTION_REFUSED = SOCKS5_COMM_CONNECTION_REFUSED,
+        SOCKS5_CMD_SPECIFIC_TTL_EXPIRED = SOCKS5_COMM_TTL_EXPIRED,
+        SOCKS5_CMD_SPECIFIC_COMMAND_NOT_SUPPORTED = SOCKS5_COMM_COMMAND_NOT_SUPPORTED,
+        /// <summary>
+        /// The gateway resolves domain destinations itself and reports a name it cannot resolve as
+        /// host unreachable.
+        /// </summary>
+        SOCKS5_CMD_SPECIFIC_SERVER_DNS_FAILURE = SOCKS5_COMM_HOST_UNREACHABLE
+    }
+
+    /// <summary>
+    /// Flow control words the client sends to the gateway on a flow, each as a 4-byte int payload.
+    /// </summary>
+    public enum Socks5_Vpn_VERSION_HEAD_LEN {
+        CLIENT_SOCKS5_BYPASS_TUNNEL_PAUSE = 1,
+        CLIENT_SOCKS5_UNBYPASS_TUNNEL_RESUME = 2,
+        CLIENT_SOCKS5_FlOW_CLOSED = 3
     }
 
     /// <summary>

@@ -80,6 +80,7 @@ namespace TunnelClient
 
         public TunnelClient()
         {
+            instance = this;
             // A failed native check is only logged, and construction continues.
             if (!NativeGo.Check())
             {

@@ -238,6 +238,11 @@ namespace TunnelClient
             return VPNCommon.VPN_RESULT.VPN_OK;
         }
 
+        public override VPNCommon.VPN_RESULT ShutDown(VPNCommon.FLOW_SHUTDOWN param)
+        {
+            return VPNCommon.VPN_RESULT.VPN_OK;
+        }
+
         /// <summary>
         /// With a nonzero address and port, a connectionless header carries the destination.
         /// Otherwise the plain connected-flow form is used. Each call consumes one sequence number.

@@ -15,7 +15,7 @@ namespace TunnelClient.DRANERIOClient
 
     using Newtonsoft.Json;
 
-    using TunnelClient.Storage.DBHelper;
+    using global::TunnelClient.Storage.DBHelper;
 
     using VPNCommon;
 

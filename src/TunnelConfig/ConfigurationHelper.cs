@@ -2,7 +2,7 @@ namespace TunnelClient.TunnelConfig
 {
     using System;
     using Newtonsoft.Json;
-    using TunnelClient.Storage.DBHelper;
+    using global::TunnelClient.Storage.DBHelper;
     using VPNCommon;
 
     /// <summary>
@@ -41,10 +41,10 @@ namespace TunnelClient.TunnelConfig
 
                 // The device UDID comes from the stored entry, not from the JSON payload, and is
                 // passed on into the built profile.
-                var root = JsonConvert.DeserializeObject<TunnelClient.Entity.TunnelPaylodRoot>(tunnelConfig.TunnelConfigJson);
+                var root = JsonConvert.DeserializeObject<global::TunnelClient.Entity.TunnelPaylodRoot>(tunnelConfig.TunnelConfigJson);
 
                 // We have to pass this udid to xmlClientconfiguration since it contains device id field
-                var srcProfileConfiguration = TunnelClient.Entity.JsonToXMLProfileAdapter.GetProfileXMLFromTunnelPayload(root, tunnelConfig.DeviceUdid);
+                var srcProfileConfiguration = global::TunnelClient.Entity.JsonToXMLProfileAdapter.GetProfileXMLFromTunnelPayload(root, tunnelConfig.DeviceUdid);
 
                 Logger.DebugLog("LoadConfigurationFromLiteDb completed.");
                 return srcProfileConfiguration;

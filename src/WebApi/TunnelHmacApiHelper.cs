@@ -11,7 +11,7 @@ namespace TunnelClient.WebApi
     using System.Web;
     using Newtonsoft.Json.Linq;
     using VPNCommon;
-    using Windows.Web.Http;
+    using HttpMethod = System.Net.Http.HttpMethod;
     using HttpStatusCode = System.Net.HttpStatusCode;
 
     /// <summary>

@@ -1,0 +1,53 @@
+namespace TunnelClient.Entity
+{
+    /// <summary>
+    /// A tunnel payload as LiteDbHelper keeps it, one per profile. Id is "Device:" or "UserProfile:"
+    /// followed by the profile uuid.
+    /// </summary>
+    public class TunnelConfigEntity
+    {
+        public string Id { get; set; }
+        public string TunnelConfigJson { get; set; }
+        public string DeviceUdid { get; set; }
+        public string ConfigUuid { get; set; }
+        public string OgUuid { get; set; }
+        public bool UserProfile { get; set; }
+        public string ConfigMode { get; set; }
+        public string ConfigName { get; set; }
+        public string GatewayHost { get; set; }
+        public string ProfileUuid { get; set; }
+        public bool UserProfileEnabled { get; set; }
+    }
+
+    /// <summary>
+    /// A tunnel profile's sync url, by profile uuid.
+    /// </summary>
+    public class ProfileEndpointEntity
+    {
+        public string Id { get; set; }
+        public string FriendlyName { get; set; }
+        public string SyncUrl { get; set; }
+        public bool IsDefault { get; set; }
+    }
+
+    /// <summary>
+    /// The client certificate enrolled for a profile, by profile uuid.
+    /// </summary>
+    public class CertificateProfileMappingEntity
+    {
+        public string Id { get; set; }
+        public string Thumbprint { get; set; }
+        public string DeviceUdid { get; set; }
+    }
+
+    /// <summary>
+    /// A single named value (HMAC, JWT, ETag, active profile, sync time, messaging host and port) and
+    /// the device it was written for.
+    /// </summary>
+    public class DeviceValueEntity
+    {
+        public string Id { get; set; }
+        public string Value { get; set; }
+        public string DeviceUdid { get; set; }
+    }
+}
