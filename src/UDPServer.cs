@@ -52,11 +52,18 @@ namespace TunnelClient
                 mFnRecCb = callback;
                 mAddr = addr;
                 mUdpClient = new UdpClient(mAddr);
-                // This control code is applied before switching to non-blocking mode. A failure
-                // here is logged, and the socket is left without a receive thread.
-                mUdpClient.Client.IOControl((IOControlCode)(-1744830452),
-                                                     new byte[] { 0, 0, 0, 0 },
-                                                     null);
+                // This control code is applied before switching to non-blocking mode. Where the
+                // platform does not know it, the failure is logged and the socket works without it.
+                try
+                {
+                    mUdpClient.Client.IOControl((IOControlCode)(-1744830452),
+                                                         new byte[] { 0, 0, 0, 0 },
+                                                         null);
+                }
+                catch (SocketException e)
+                {
+                    Log.LogException(e, "UdpServer::Init IOControl");
+                }
                 mUdpClient.Client.Blocking = false;
                 // The receive thread starts only when a callback is given. Without one the
                 // instance is send-only.
