@@ -45,6 +45,8 @@ namespace TunnelClient
             {
                 shutdown = true;
                 KillTunnelUI();
+                // The thread sleeps up to 160 s between passes, so Abort ends it there.
+                enrollmentHandlerThread?.Abort();
             }
             catch (Exception e)
             {

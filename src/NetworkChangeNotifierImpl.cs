@@ -484,7 +484,16 @@ namespace TunnelClient
             {
                 // Addresses whose suffix comes from the link-layer address are ignored when they
                 // are added, so their appearance alone does not fire an event.
-                if (ipaddress.SuffixOrigin != SuffixOrigin.LinkLayerAddress)
+                bool linkLayerSuffix = false;
+                try
+                {
+                    linkLayerSuffix = ipaddress.SuffixOrigin == SuffixOrigin.LinkLayerAddress;
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono on Linux does not know the suffix origin; the address then counts.
+                }
+                if (!linkLayerSuffix)
                 {
                     if (!ipProperties1.UnicastAddresses.Any(ip => ip.Address.Equals(ipaddress.Address)))
                     {

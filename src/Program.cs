@@ -29,7 +29,15 @@ namespace TunnelClient
 
             ConfigurationManager = new ConfigurationManager();
             TunnelClient = new TunnelClient();
-            // The handlers registered in their constructors, so the profile reaches them all.
+            TunnelConfigProvider = new TunnelConfigProviderImpl(TunnelClient, ConfigurationManager, configuration.DranerioServiceEnabled());
+            ConfigurationManager.SetTunnelConfigProvider(TunnelConfigProvider);
+            TunnelClient.SetTriggerSyncCallback(TunnelConfigProvider.StartConfigFetch);
+            NetworkChangeNotifier = new NetworkChangeNotifierImpl(TunnelClient);
+            TunnelClient.ForceNetworkChange = NetworkChangeNotifier.ForceNetworkChangeEvent;
+            DranerioClientHandler = new DranerioClientHandler(ConfigurationManager, new HttpClientHandler());
+            EnrollmentProvider = new EnrollmentProvider();
+            // The client's parts and the notifier registered as handlers in their constructors, so
+            // the profile reaches them all.
             if (configuration.UseLiteDb())
             {
                 ConfigurationManager.OnLiteDbUpdate();
@@ -38,14 +46,6 @@ namespace TunnelClient
             {
                 ConfigurationManager.UpdateConfigurationFromRegistryOnRegistryChanged(true);
             }
-
-            TunnelConfigProvider = new TunnelConfigProviderImpl(TunnelClient, ConfigurationManager, configuration.DranerioServiceEnabled());
-            ConfigurationManager.SetTunnelConfigProvider(TunnelConfigProvider);
-            TunnelClient.SetTriggerSyncCallback(TunnelConfigProvider.StartConfigFetch);
-            NetworkChangeNotifier = new NetworkChangeNotifierImpl(TunnelClient);
-            TunnelClient.ForceNetworkChange = NetworkChangeNotifier.ForceNetworkChangeEvent;
-            DranerioClientHandler = new DranerioClientHandler(ConfigurationManager, new HttpClientHandler());
-            EnrollmentProvider = new EnrollmentProvider();
 
             TunnelConfigProvider.Init();
             // The notifier stops the client on a network change; its callback starts it again.

@@ -43,7 +43,7 @@ namespace TunnelClient
         /// <summary>
         /// Splits on "::" and joins the groups on each side. Fewer than eight groups is accepted
         /// only when "::" occurs exactly once. Each group must be hex, at most four characters, and
-        /// at most 0xFFFF.
+        /// at most 0xFFFF; the empty group a leading or trailing "::" leaves, as in "::1", passes.
         /// </summary>
         public static bool ValidateIPv6AddressString(string ipAddress)
         {
@@ -94,7 +94,7 @@ namespace TunnelClient
             {
                 long num = 0;
                 ipNum.Trim();
-                if (ipNum.Length > 4 || !long.TryParse(ipNum, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out num) || num > maxPort)
+                if (ipNum.Length > 4 || (ipNum.Length > 0 && !long.TryParse(ipNum, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out num)) || num > maxPort)
                 {
                     break;
                 }

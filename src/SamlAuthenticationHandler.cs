@@ -107,7 +107,7 @@ namespace TunnelClient
                 {
                     case JWT_COMMAND.MULTI_AUTH_JWT_TOKEN_DELETE:
                         Log.DebugLog("SamlAuthenticationHandler::Received invalidate JWT Token from server, deleting..");
-                        ret = ParamStore.SaveJWTToken(string.Empty, config["device_id"]);
+                        ret = ParamStore.SaveJWTToken(string.Empty, ParamStore.GetDeviceUdId());
                         // Both stores are written, but only the first store's result is returned.
                         isSave = LiteDbParamStore.SaveJWTToken(string.Empty, config["device_id"]);
                         Log.DebugLog("SamlAuthenticationHandler::Delete JWTToken returns {0}", ret);
@@ -135,7 +135,7 @@ namespace TunnelClient
                         }
                         string jwttoken = System.Text.Encoding.UTF8.GetString(incomingPacket, nOffset,
                         jwtTokenLen);
-                        ret = ParamStore.SaveJWTToken(jwttoken, config["device_id"]);
+                        ret = ParamStore.SaveJWTToken(jwttoken, ParamStore.GetDeviceUdId());
                         isSave = LiteDbParamStore.SaveJWTToken(jwttoken, config["device_id"]);                        
                         Log.DebugLog("SamlAuthenticationHandler::Save JWTToken returns {0}", ret);
                         Log.DebugLog("SamlAuthenticationHandler::Save JWTToken returns {0}", isSave);

@@ -1118,7 +1118,7 @@ namespace TunnelClient
                 {
                     foreach (var app in old_rule.ListOfAppInfo)
                     {
-                        if (!new_rule.ListOfAppInfo.Any(x => x.Uid == app.Uid || string.Compare(x.FriendlyName, app.FriendlyName) != 0))
+                        if (!new_rule.ListOfAppInfo.Any(x => x.Uid == app.Uid && string.Compare(x.FriendlyName, app.FriendlyName) == 0))
                         {
                             Log.DebugLog("List of WhiteListed app changed for rule#{0}", old_rule.SequenceNumber);
                             traffic_rules_changed = true;

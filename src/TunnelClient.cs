@@ -511,7 +511,9 @@ namespace TunnelClient
             Log.DebugLog("OnSSLAuthenticationFailure");
             DisconnectClient();
             UpdateDisconnectReason(VPN_DISCONNECTED_REASON.USER_AUTHENTICATION_FAILED);
-            runClientStarted = false;
+            // The native session reports on a pool thread, possibly before StartRunClient has
+            // marked the dial as started; taking its lock makes this reset come after that.
+            lock (startRunclient) runClientStarted = false;
         }
 
         private bool PurgeKlistBind()
@@ -1122,8 +1124,9 @@ namespace TunnelClient
                     }
                 }
 
-                //Saml endpint bypass
-                if (!string.IsNullOrEmpty(domain) && dnsHandler.SamlDomains.Contains(domain))
+                //Saml endpint bypass; "*.parent" entries stand for any host below parent (as in DNSHandler.IsSamlDomains)
+                if (!string.IsNullOrEmpty(domain) && dnsHandler.SamlDomains.ToArray().Any(saml => domain.Equals(saml, StringComparison.OrdinalIgnoreCase) ||
+                    (saml.StartsWith("*.") && domain.EndsWith(saml.Substring(1), StringComparison.OrdinalIgnoreCase))))
                 {
                     Log.DebugLog("Saml endpoint connection bypass");
                     action = VPN_ACTION.BYPASS;
@@ -1475,7 +1478,7 @@ namespace TunnelClient
                                 case 'B':
                                     Log.DebugLog("Received MULTI_AUTH_FAILURE_BLOCKED");
                                     TunnelBlocked = true;
-                                    lastTryConnectTime = DateTime.Now;
+                                    LastTryConnectTime = DateTime.Now;
                                     // This is the back-off for a blocked tunnel. The interval
                                     // doubles until it passes 40 seconds, then drops back to 5.
                                     // Starting from 10, the sequence is 20, 40, 80, 5, 10, 20 and

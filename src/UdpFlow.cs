@@ -54,14 +54,14 @@ namespace TunnelClient
 
         /// <summary>
         /// Unlike the TCP key, this includes the remote endpoint, so one local port can map to
-        /// several UDP flows.
+        /// several UDP flows. Lowercased like the keys the flow maps hold.
         /// </summary>
         public override string FlowKey
         {
             get
             {
                 return string.Format("{0}:{1}:{2}:{3}:{4}", this.LocalAddress, this.LocalPort, this.RemoteAddress,
-                    this.RemotePort, Protocol);
+                    this.RemotePort, Protocol).ToLower();
             }
         }
 

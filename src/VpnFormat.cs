@@ -96,12 +96,13 @@ namespace TunnelClient
 
         /// <summary>
         /// SOCKS5 CONNECT request: version, command, reserved, address type, address, then a
-        /// big-endian port. The buffer size, 7 plus the string length, fits the domain form: 4
-        /// fixed bytes, 1 length byte, the name, and 2 port bytes.
+        /// big-endian port. The domain form takes 7 bytes plus the name: 4 fixed bytes, 1 length
+        /// byte, the name, and 2 port bytes; an IPv6 literal takes its 16 address bytes. The
+        /// message is cut to the bytes written.
         /// </summary>
         public static byte[] CreateSocks5Connect(string domain_name, int port)
         {
-            var socks5Connectmessage = new byte[7 + domain_name.Length];
+            var socks5Connectmessage = new byte[7 + Math.Max(domain_name.Length, 16)];
             int pos = 0;
 
             socks5Connectmessage[pos++] = Convert.ToByte((byte)Socks5.SOCKS5_VERSION);
@@ -135,6 +136,7 @@ namespace TunnelClient
                 socks5Connectmessage[pos++] = Convert.ToByte(((port >> 8) & 0xff));
                 socks5Connectmessage[pos++] = Convert.ToByte((port) & 0xff);
             }
+            Array.Resize(ref socks5Connectmessage, pos);
             return socks5Connectmessage;
         }
 
@@ -143,7 +145,7 @@ namespace TunnelClient
         /// </summary>
         public static byte[] CreateSocks5UDPAssociate(string domain_name, int port)
         {
-            var udpassociateMsg = new byte[7 + domain_name.Length];
+            var udpassociateMsg = new byte[7 + Math.Max(domain_name.Length, 16)];
             int pos = 0;
 
             udpassociateMsg[pos++] = Convert.ToByte((byte)Socks5.SOCKS5_VERSION);
@@ -174,6 +176,7 @@ namespace TunnelClient
                 udpassociateMsg[pos++] = Convert.ToByte(((port >> 8) & 0xff));
                 udpassociateMsg[pos++] = Convert.ToByte((port) & 0xff);
             }
+            Array.Resize(ref udpassociateMsg, pos);
             return udpassociateMsg;
         }
 
@@ -341,9 +344,10 @@ namespace TunnelClient
 
         public static byte[] GetSocks5Data(byte[] packet)
         {
-            // Skips 12 bytes: the header, the flow id and the fragment index.
+            // Skips 12 bytes: the header, the flow id and the fragment index. A shorter packet
+            // has no data.
             var pos = (sizeof(int) * 3);
-            if (pos <= 0)
+            if (packet.Length < pos)
             {
                 return null;
             }

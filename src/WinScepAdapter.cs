@@ -139,14 +139,17 @@ namespace TunnelClient
                     if (string.Compare(name, cert.Subject, StringComparison.OrdinalIgnoreCase) == 0) // Load client cert
                     {
                         certificateStore = new X509Store(StoreName.My, certStoreLocation);
-                        certificateStore.Open(OpenFlags.MaxAllowed);
+                        certificateStore.Open(OpenFlags.ReadWrite);
                         certificateStore.Add(cert);
+                        // Under Mono, X509Store.Add keeps no private key; Mono's own store keeps it with the certificate.
+                        (certStoreLocation == StoreLocation.LocalMachine ? Mono.Security.X509.X509StoreManager.LocalMachine : Mono.Security.X509.X509StoreManager.CurrentUser)
+                            .Personal.Import(new Mono.Security.X509.X509Certificate(cert.RawData) { RSA = (System.Security.Cryptography.RSA)cert.PrivateKey });
                         client_certificate = cert;
                     }
                     else // Load root cert
                     {
                         certificateStore = new X509Store(StoreName.Root, certStoreLocation);
-                        certificateStore.Open(OpenFlags.MaxAllowed);
+                        certificateStore.Open(OpenFlags.ReadWrite);
                         certificateStore.Add(cert);
                     }
                 }

@@ -20,7 +20,7 @@ namespace TunnelClient.Entity
     }
 
     /// <summary>
-    /// A tunnel profile's sync url, by profile uuid.
+    /// A tunnel profile's sync url. Id is "Profile:" followed by the profile uuid.
     /// </summary>
     public class ProfileEndpointEntity
     {
@@ -31,7 +31,7 @@ namespace TunnelClient.Entity
     }
 
     /// <summary>
-    /// The client certificate enrolled for a profile, by profile uuid.
+    /// The client certificate enrolled for a profile. Id is "Profile:" followed by the profile uuid.
     /// </summary>
     public class CertificateProfileMappingEntity
     {

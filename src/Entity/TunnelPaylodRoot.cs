@@ -98,14 +98,14 @@ namespace TunnelClient.Entity
     }
 
     /// <summary>
-    /// type "SCEP" enrolls through scep_certificate_url, any other through get_certificate_url.
+    /// type "SCEP" enrolls through scep_certificate_url (AuthenticationDetails reads the other
+    /// urls of this part).
     /// </summary>
     public class AuthenticationEntity
     {
         public string type { get; set; }
         public string one_time_token_url { get; set; }
         public string scep_certificate_url { get; set; }
-        public string get_certificate_url { get; set; }
     }
 
     /// <summary>

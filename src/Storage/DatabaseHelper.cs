@@ -19,7 +19,7 @@ namespace TunnelClient.Storage
     /// </summary>
     public class DatabaseHelper : IStorage
     {
-        private const string TunnelKey = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
+        private const string TunnelKey = Util.C_TUNNEL_REG_KEY;
         private const string StorageKey = TunnelKey + "\\Storage";
 
         private static readonly Log4Net Log = Log4Net.GetLogger();
@@ -227,28 +227,14 @@ namespace TunnelClient.Storage
 
         private static string ReadValue(string path, string name)
         {
-            try
-            {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
-                {
-                    return key?.GetValue(name)?.ToString();
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.LogException(ex, "DatabaseHelper read " + name);
-                return null;
-            }
+            return Util.FetchConfigurationFromRegistry(path, name, null, typeof(string), false)?.ToString();
         }
 
         private static bool WriteValue(string path, string name, string value)
         {
             try
             {
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(path))
-                {
-                    key.SetValue(name, value, RegistryValueKind.String);
-                }
+                Util.ChangeRegistry(path, name, value, true);
                 return true;
             }
             catch (Exception ex)

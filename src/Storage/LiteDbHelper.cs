@@ -56,7 +56,7 @@ namespace TunnelClient.Storage.DBHelper
         public bool SaveProfileEndpointDetails(string profileUuid, string friendlyName, string syncUrl, bool isDefault)
         {
             return Run("SaveProfileEndpointDetails", db => db.GetCollection<ProfileEndpointEntity>(ProfileEndpointCollection).Upsert(
-                new ProfileEndpointEntity { Id = profileUuid ?? string.Empty, FriendlyName = friendlyName, SyncUrl = syncUrl, IsDefault = isDefault }));
+                new ProfileEndpointEntity { Id = ProfileId(profileUuid), FriendlyName = friendlyName, SyncUrl = syncUrl, IsDefault = isDefault }));
         }
 
         public string GetEtag(bool userProfile)
@@ -75,14 +75,14 @@ namespace TunnelClient.Storage.DBHelper
         public string GetCertificateUserProfileMapping(string profileUuid)
         {
             CertificateProfileMappingEntity mapping = null;
-            Run("GetCertificateUserProfileMapping", db => mapping = db.GetCollection<CertificateProfileMappingEntity>(CertificateMappingCollection).FindById(profileUuid ?? string.Empty));
+            Run("GetCertificateUserProfileMapping", db => mapping = db.GetCollection<CertificateProfileMappingEntity>(CertificateMappingCollection).FindById(ProfileId(profileUuid)));
             return mapping?.Thumbprint;
         }
 
         public bool SaveCertificateUserProfileMapping(string thumbprint, string profileUuid, string deviceUdid)
         {
             return Run("SaveCertificateUserProfileMapping", db => db.GetCollection<CertificateProfileMappingEntity>(CertificateMappingCollection).Upsert(
-                new CertificateProfileMappingEntity { Id = profileUuid ?? string.Empty, Thumbprint = thumbprint, DeviceUdid = deviceUdid }));
+                new CertificateProfileMappingEntity { Id = ProfileId(profileUuid), Thumbprint = thumbprint, DeviceUdid = deviceUdid }));
         }
 
         /// <summary>
@@ -162,6 +162,14 @@ namespace TunnelClient.Storage.DBHelper
         }
 
         #region Private Methods
+
+        /// <summary>
+        /// Ids carry a prefix, so that a profile without uuid still has a non-empty id.
+        /// </summary>
+        private static string ProfileId(string profileUuid)
+        {
+            return "Profile:" + profileUuid;
+        }
 
         private static string TunnelConfigId(bool userProfile, string profileUuid)
         {

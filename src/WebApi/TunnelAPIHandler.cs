@@ -124,6 +124,8 @@ namespace TunnelClient.WebApi
 
                             if (result && response.Equals("NotModified", StringComparison.OrdinalIgnoreCase))
                             {
+                                // Unchanged: the stored device payload still tells whether the user profile is on.
+                                isUserProfileEnabled = liteStorage.GetActiveTunnelConfigEntityByUserProfile(false)?.UserProfileEnabled == true;
                                 bresult = true;
                             }
                             else
@@ -1184,9 +1186,10 @@ namespace TunnelClient.WebApi
             try
             {
                 IStorage storage = DatabaseHelper.Instance;
-
-                var deviceUdId = storage.GetDeviceUdId();
-                var hmac = storage.GetHmac();
+                // Same credentials as the metadata call of this enrollment (GetScepCertMetaData).
+                bool useLiteDb = Configuration.GetInstance().UseLiteDb();
+                var deviceUdId = useLiteDb ? Configuration.GetInstance().GetDeviceUdid() : storage.GetDeviceUdId();
+                var hmac = useLiteDb ? liteStorage.GetHmac() : storage.GetHmac();
 
                 if (string.IsNullOrEmpty(hmac))
                 {

@@ -390,6 +390,10 @@ namespace TunnelClient.WebApi
                             Log.DebugLog("HTTP call returned with 304 Not Found.");
                             errorMessage = "NotModified".ToString();
                             break;
+                        // 429 also arrives here, not on the success path above; callers back off on it.
+                        case (HttpStatusCode)429:
+                            errorMessage = "TooManyRequests";
+                            break;
                         default:
                             Log.LogException(webException);
                             errorMessage = "HttpError".ToString();

@@ -6,13 +6,16 @@
  * port that the adapter passes in (setting driver_control_port), and answers the sender:
  *
  *   io <tcp|udp> <src ip> <src port> <dst ip> <dst port> <pid> [path]
- *       A new connection. Asks the flow-index callback for a free index, calls the IO callback
+ *       A new connection. Takes the lowest index the flow-index callback reports free (a slot
+ *       table: an index is used again once the client has let go of it), calls the IO callback
  *       and answers "<redirect|block|bypass> <port> <index>": the port the app must use instead
  *       of the destination (redirect TCP: the v4 or v6 redirect port; redirect UDP: the v4 or v6
  *       UDP proxy port; blocked TCP: the block port), otherwise 0. v6 means an IPv6 destination
  *       or the source "::".
  *   dns <tcp|udp> <src ip> <src port> <dst ip> <dst port> <pid> <query in hex> [path]
- *       A held DNS packet. Takes an index as above, calls the DNS callback and answers
+ *       A held DNS packet. Takes the next index, counting on from the last one, that the
+ *       flow-index callback reports free (so a late action on an earlier packet never meets a new
+ *       one), calls the DNS callback and answers
  *       "<bypass|block|redirect|none> <index>": the action the client sets for that index
  *       through SetPacketAction, or none when it sets none within 5 seconds. With a DNS port of
  *       -1 for the destination's family (the client resolves through NRPT) the packet is not
@@ -102,7 +105,17 @@ int InformLocalAddressPort(int redirect_tcp, int redirect_v6_tcp, int block_tcp,
     return 1;
 }
 
-/* An index the client reports free, or 0 when 1000 tries find none. */
+/* The lowest index the client reports free, or 0 when the first 1000 are taken. */
+static int free_connection_index(void)
+{
+    for (int index = 1; index <= 1000; index++) {
+        if (on_flow_index(index))
+            return index;
+    }
+    return 0;
+}
+
+/* The next index the client reports free, or 0 when 1000 tries find none. */
 static int free_index(void)
 {
     for (int tries = 0; tries < 1000; tries++) {
@@ -137,7 +150,7 @@ static void command_io(char *args, char *reply, size_t size)
         snprintf(reply, size, "bypass 0 0");
         return;
     }
-    int index = free_index();
+    int index = free_connection_index();
     if (!index) {
         snprintf(reply, size, "error no free index");
         return;

@@ -97,16 +97,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def log_message(self, fmt, *args):
         sys.stderr.write("uem: %s\n" % (fmt % args))
 
-    def body(self):
-        if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
-            data = b""
-            while True:
-                size = int(self.rfile.readline().split(b";")[0], 16)
-                chunk = self.rfile.read(size + 2)[:size]
-                if not size:
-                    return data
-                data += chunk
-        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+    def log_request(self, code="-", size="-"):
+        self.log_message("%s -> %s aw-device-uid=%s Authorization=%s If-None-Match=%r", self.requestline, code,
+                         self.headers.get("aw-device-uid"), self.headers.get("Authorization"), self.headers.get("If-None-Match"))
 
     def answer(self, status, payload=None, ctype="application/json", headers=()):
         data = payload if isinstance(payload, bytes) else (b"" if payload is None else json.dumps(payload, indent=1).encode())
@@ -130,10 +123,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         c = self.server.console
         url = urlsplit(self.path)
         path, query = url.path.lower().rstrip("/"), parse_qsl(url.query)
-        body = self.body()
-        sys.stderr.write("uem: %s %s aw-device-uid=%s Authorization=%s If-None-Match=%r\n" % (
-            verb, self.path, self.headers.get("aw-device-uid"), self.headers.get("Authorization"),
-            self.headers.get("If-None-Match")))
+        body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         routes = {
             ("GET", "/devicesgateway/devices/tunnel/discovery"): lambda: self.file_answer("discovery.json"),
             ("GET", "/devicesgateway/tunnel-devices/configuration"): lambda: self.payload(dict(query)),

@@ -1,0 +1,161 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Microsoft.Win32;
+using TunnelClient.Storage;
+using TunnelClient.Storage.DBHelper;
+using VPNCommon;
+using Xunit;
+
+namespace TunnelClient.Tests
+{
+    /// <summary>
+    /// Issue 9 jobs 1, 2 and 4: the configuration sync in STC and MDM mode and the messaging long
+    /// poll, through the program's parts as Program joins them, against the UEM stand-in.
+    /// </summary>
+    public class ConfigSyncTests
+    {
+        const string Udid = "H17UDID0001";
+
+        static bool WaitFor(Func<bool> condition, int ms = 10000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (sw.ElapsedMilliseconds > ms) return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        static bool InRoot(string certFile)
+        {
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadOnly);
+            try { return store.Certificates.Find(X509FindType.FindByThumbprint, new X509Certificate2(certFile).Thumbprint, false).Count > 0; }
+            finally { store.Close(); }
+        }
+
+        [Fact]
+        public void StcSyncInstallsThePayloadAndTheProfileTakesEffect()
+        {
+            var config = Configuration.GetInstance();
+            string mode = config["config_mode"], gateway = config["tunnel_server_address"];
+            var program = new Program();
+            using (var uem = new UemFixture())
+            {
+                try
+                {
+                    config["config_mode"] = "stc";
+                    config["tunnel_server_address"] = "gateway.unset";
+                    uem.EnrollStc(Udid, "h17-secret");
+                    program.Start();
+                    var client = program.TunnelClient;
+                    Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+
+                    program.ConfigurationManager.StartConfigFetch();
+                    Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                    Assert.Equal(VPN_ACTION.BLOCK, client.GetActionForDomain("blocked.example.com"));
+                    Assert.Equal("localhost", config["tunnel_server_address"]);
+                    Assert.Contains("beacon check-in from " + Udid, uem.Log);
+                    Assert.True(uem.Count("GET /DevicesGateway/devices/tunnel/discovery") == 1, uem.Log);
+                    using (var key = Registry.LocalMachine.OpenSubKey(UemFixture.TunnelKey))
+                        Assert.NotNull(key.GetValue("DeviceTrafficRules"));
+                    Assert.NotEmpty(DatabaseHelper.Instance.GetServerCertificateEntity(Udid, string.Empty));
+                    Assert.True(InRoot(Path.Combine(uem.CertDir, "ca.crt")));
+                    Assert.Equal(Tuple.Create("localhost", uem.Port.ToString()), LiteDbHelper.Instance.GetDranerioInfo());
+                }
+                finally
+                {
+                    program.Stop();
+                    config["config_mode"] = mode;
+                    config["tunnel_server_address"] = gateway;
+                    LiteDbHelper.Instance.CleanupDBData();
+                }
+            }
+        }
+
+        [Fact]
+        public void LiteDbSyncFetchesTheDeviceAndUserProfilesAndThenGets304()
+        {
+            var config = Configuration.GetInstance();
+            string mode = config["config_mode"], gateway = config["tunnel_server_address"];
+            // The console's data with a user profile of its own (payload-<profile uuid>.json).
+            string data = Path.Combine(Path.GetTempPath(), "h17-uem-data");
+            Directory.CreateDirectory(data);
+            foreach (var file in Directory.GetFiles(Path.Combine(UemFixture.RepoRoot, "stubs", "uem"), "*.json"))
+                File.Copy(file, Path.Combine(data, Path.GetFileName(file)), true);
+            File.WriteAllText(Path.Combine(data, "payload-user-1.json"), File.ReadAllText(Path.Combine(data, "payload.json")).Replace("*.corp.example.com", "*.user.example.com"));
+            var program = new Program();
+            using (var uem = new UemFixture("--data", data))
+            {
+                try
+                {
+                    config["config_mode"] = "litedb";
+                    config["tunnel_server_address"] = "gateway.unset";
+                    uem.EnrollHub(Udid, "h17-secret", uem.SyncUrl("device-1"), uem.SyncUrl("user-1", "User"));
+                    program.Start();
+                    var client = program.TunnelClient;
+                    Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+
+                    program.ConfigurationManager.StartConfigFetch();
+                    Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                    Assert.Equal("localhost", config["tunnel_server_address"]);
+                    Assert.True(WaitFor(() => LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true) != null));
+                    string userJson = LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson;
+                    Assert.Contains("*.user.example.com", userJson);
+                    Assert.Equal(1, uem.Count("profile_uuid=user-1 HTTP/1.1 -> 200"));
+
+                    // The next sync sends the ETags back; the 304s leave everything as it is.
+                    program.ConfigurationManager.StartConfigFetch();
+                    Assert.True(WaitFor(() => uem.Count("-> 304") == 2), uem.Log);
+                    Assert.Equal(userJson, LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson);
+                    Assert.Equal(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+                }
+                finally
+                {
+                    program.Stop();
+                    config["config_mode"] = mode;
+                    config["tunnel_server_address"] = gateway;
+                    LiteDbHelper.Instance.CleanupDBData();
+                }
+            }
+        }
+
+        [Fact]
+        public void MessagingPollPollsAgainOnEmptyAnswersAndSyncsOnTheSyncCommand()
+        {
+            var config = Configuration.GetInstance();
+            string mode = config["config_mode"];
+            var program = new Program();
+            using (var uem = new UemFixture("--poll-wait", "0.5"))
+            {
+                try
+                {
+                    config["config_mode"] = "stc";
+                    uem.EnrollStc(Udid, "h17-secret");
+                    // The messaging host of an earlier sync, as TunnelAPIHandler keeps it.
+                    LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", uem.Port.ToString());
+                    program.Start();
+
+                    Assert.True(WaitFor(() => uem.Count("messaging poll from " + Udid + "WS1TUNNEL -> empty") >= 2), uem.Log);
+                    Assert.Equal(0, uem.Count("beacon check-in"));
+                    Assert.True(uem.Send("sync"));
+                    Assert.True(WaitFor(() => uem.Count("-> SYNCTUNNEL") == 1), uem.Log);
+                    Assert.True(WaitFor(() => program.TunnelClient.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                    Assert.Equal(1, uem.Count("beacon check-in from " + Udid));
+                    int polls = uem.Count("messaging poll");
+                    Assert.True(WaitFor(() => uem.Count("messaging poll") > polls), uem.Log);
+                }
+                finally
+                {
+                    program.Stop();
+                    config["config_mode"] = mode;
+                    LiteDbHelper.Instance.CleanupDBData();
+                }
+            }
+        }
+    }
+}

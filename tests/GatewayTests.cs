@@ -1,0 +1,204 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using DNS.Protocol;
+using DNS.Protocol.ResourceRecords;
+using VPNCommon;
+using Xunit;
+
+namespace TunnelClient.Tests
+{
+    /// <summary>
+    /// Issue 8 jobs 1-4 against the gateway stand-in; apps are announced through the driver
+    /// stand-in's control port as the callout driver would report them.
+    /// </summary>
+    public class GatewayTests
+    {
+        private static readonly int Pid = Process.GetCurrentProcess().Id;
+
+        [Fact]
+        public void ConnectAppliesPushAndRefusesWrongPin()
+        {
+            using (var gw = new GatewayFixture(new[] { "max_packet_size 60000" }, null))
+            {
+                Assert.Equal("windows", gw.WaitEvent("CONFIG ").Split(',')[7]);
+                Assert.Equal(60000, gw.Client.MaxPacketSize);
+
+                gw.Pin("wrong-pin.crt");
+                gw.Restart();
+                Assert.True(GatewayFixture.WaitFor(() => gw.Client.VpnDisconnectedReason == VPN_DISCONNECTED_REASON.USER_AUTHENTICATION_FAILED), gw.GatewayLog);
+                Assert.Equal(VPN_STATE.DISCONNECTED, gw.Client.VpnState);
+                gw.WaitEvent("CLOSED");
+            }
+        }
+
+        [Fact]
+        public void TcpFlowEchoesThroughGatewayAndCloseEndsItOnBothSides()
+        {
+            var echo = new TcpListener(IPAddress.Loopback, 0);
+            echo.Start();
+            try
+            {
+                using (var gw = new GatewayFixture())
+                {
+                    int echoPort = ((IPEndPoint)echo.LocalEndpoint).Port;
+                    IFlowManager flows = ((DNSHandler)gw.Client.DnsHandler).FlowManager;
+                    // More than one fragment upstream and one frame downstream.
+                    string text = string.Concat(Enumerable.Range(0, 8000).Select(i => i.ToString("D8")));
+                    foreach (bool appCloses in new[] { true, false })
+                    {
+                        using (TcpClient app = Announce(gw, echoPort, out int index))
+                        using (TcpClient server = Accept(echo))
+                        {
+                            Assert.Equal(text, Encoding.ASCII.GetString(Echo(app, server, Encoding.ASCII.GetBytes(text))));
+                            Assert.NotNull(flows.FindFlow(index, false));
+                            // The side that closes first: its end reaches the other through the tunnel.
+                            (appCloses ? app : server).Close();
+                            Assert.Equal(0, (appCloses ? server : app).GetStream().Read(new byte[16], 0, 16));
+                            app.Close();
+                            Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(index, false) == null));
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                echo.Stop();
+            }
+        }
+
+        [Fact]
+        public void UdpDatagramReachesDestinationAndAnswerComesBackWithWsoHeader()
+        {
+            using (var gw = new GatewayFixture())
+            using (UdpClient destination = Udp(), app = Udp())
+            {
+                SendUdp(gw, app, Port(destination), "ping");
+                IPEndPoint gatewaySide = null;
+                Assert.Equal("ping", Encoding.ASCII.GetString(destination.Receive(ref gatewaySide)));
+                destination.Send(Encoding.ASCII.GetBytes("pong"), 4, gatewaySide);
+
+                // The answer goes from the UDP proxy to the inbound listener, where the driver takes it.
+                var handler = (AppConnectionHandler)gw.Client.AppConnectionHandler;
+                object listener = typeof(AppConnectionHandler).GetField("localUdpInboundListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler);
+                var inbound = (UdpClient)typeof(UDPServer).GetField("mUdpClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener);
+                Assert.True(inbound.Client.Poll(10000000, SelectMode.SelectRead), gw.GatewayLog);
+                IPEndPoint proxy = null;
+                byte[] framed = inbound.Receive(ref proxy);
+                Assert.Equal(handler.LocalTunnelUdpPort, proxy.Port);
+                Assert.Equal(WsoHeader(Port(destination), Port(app)), framed.Take(20).ToArray());
+                Assert.Equal("pong", Encoding.ASCII.GetString(framed, 20, framed.Length - 20));
+            }
+        }
+
+        [Fact]
+        public void UdpFlowOpensAgainAfterAgeOut()
+        {
+            using (var gw = new GatewayFixture(null, null, customConfiguration: "<CustomConfiguration><UdpFlowAgeoutTime>5</UdpFlowAgeoutTime></CustomConfiguration>"))
+            using (UdpClient destination = Udp(), app = Udp())
+            {
+                IFlowManager flows = ((DNSHandler)gw.Client.DnsHandler).FlowManager;
+                // The same app endpoint and destination: once the first flow aged out, a new one.
+                foreach (string text in new[] { "first", "second" })
+                {
+                    int index = SendUdp(gw, app, Port(destination), text);
+                    IPEndPoint from = null;
+                    Assert.Equal(text, Encoding.ASCII.GetString(destination.Receive(ref from)));
+                    Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(index, false) == null, 15000));
+                }
+            }
+        }
+
+        [Fact]
+        public void TunnelDnsQueryIsAnsweredByResponderBehindGateway()
+        {
+            using (UdpClient responder = Udp(), app = Udp())
+            {
+                string rules = GatewayFixture.TunnelLoopbackRules.Replace(">127.0.0.1<", ">127.0.0.1,*.corp.test<");
+                using (var gw = new GatewayFixture(new[] { "dns_server_address_1 127.0.0.1" }, new[] { "127.0.0.1:53=127.0.0.1:" + Port(responder) }, rules))
+                {
+                    var query = new Request { RecursionDesired = true };
+                    query.Questions.Add(new Question(Domain.FromString("intranet.corp.test"), RecordType.A));
+                    // NRPT sends the tunneled names to the client's DNS listener on the loopback.
+                    app.Send(query.ToArray(), query.Size, new IPEndPoint(IPAddress.Loopback, 53));
+
+                    IPEndPoint gatewaySide = null;
+                    var asked = Request.FromArray(responder.Receive(ref gatewaySide));
+                    Assert.Equal("intranet.corp.test", asked.Questions[0].Name.ToString());
+                    var reply = Response.FromRequest(asked);
+                    reply.AnswerRecords.Add(new IPAddressResourceRecord(asked.Questions[0].Name, IPAddress.Parse("127.0.0.9"), TimeSpan.FromMinutes(1)));
+                    responder.Send(reply.ToArray(), reply.Size, gatewaySide);
+
+                    IPEndPoint from = null;
+                    Response answer = Response.FromArray(app.Receive(ref from));
+                    Assert.Equal(query.Id, answer.Id);
+                    Assert.Equal(IPAddress.Parse("127.0.0.9"), ((IPAddressResourceRecord)answer.AnswerRecords.Single()).IPAddress);
+                }
+            }
+        }
+
+        /// <summary>Plays an app: announces the connection to the driver and connects where it answers.</summary>
+        private static TcpClient Announce(GatewayFixture gw, int port, out int index)
+        {
+            var app = new TcpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            string[] answer = gw.DriverCommand($"io tcp 127.0.0.1 {((IPEndPoint)app.Client.LocalEndPoint).Port} 127.0.0.1 {port} {Pid} /usr/bin/app").Split(' ');
+            Assert.Equal("redirect", answer[0]);
+            index = int.Parse(answer[2]);
+            app.Connect(IPAddress.Loopback, int.Parse(answer[1]));
+            app.GetStream().ReadTimeout = 10000;
+            return app;
+        }
+
+        private static TcpClient Accept(TcpListener listener)
+        {
+            Assert.True(listener.Server.Poll(10000000, SelectMode.SelectRead));
+            TcpClient server = listener.AcceptTcpClient();
+            server.GetStream().ReadTimeout = 10000;
+            return server;
+        }
+
+        /// <summary>The app sends data, the server echoes what it got, the app reads it back.</summary>
+        private static byte[] Echo(TcpClient app, TcpClient server, byte[] data)
+        {
+            app.GetStream().Write(data, 0, data.Length);
+            server.GetStream().Write(ReadAll(server, data.Length), 0, data.Length);
+            return ReadAll(app, data.Length);
+        }
+
+        private static byte[] ReadAll(TcpClient client, int length)
+        {
+            byte[] data = new byte[length];
+            for (int got = 0, n; got < length; got += n)
+            {
+                n = client.GetStream().Read(data, got, length - got);
+                Assert.NotEqual(0, n);
+            }
+            return data;
+        }
+
+        /// <summary>Plays an app's datagram: announced to the driver, sent to the UDP proxy behind the WSO header.</summary>
+        private static int SendUdp(GatewayFixture gw, UdpClient app, int destPort, string text)
+        {
+            string[] answer = gw.DriverCommand($"io udp 127.0.0.1 {Port(app)} 127.0.0.1 {destPort} {Pid} /usr/bin/app").Split(' ');
+            Assert.Equal("redirect", answer[0]);
+            byte[] datagram = WsoHeader(destPort, Port(app)).Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+            app.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, int.Parse(answer[1])));
+            return int.Parse(answer[2]);
+        }
+
+        /// <summary>WsoUdpHeader between 127.0.0.1 ends: dst, dst port, src, pid, src port; ports as [hi, lo, 0, 0].</summary>
+        private static byte[] WsoHeader(int dstPort, int srcPort)
+        {
+            return new byte[] { 127, 0, 0, 1, (byte)(dstPort >> 8), (byte)dstPort, 0, 0, 127, 0, 0, 1 }
+                .Concat(BitConverter.GetBytes(Pid)).Concat(new byte[] { (byte)(srcPort >> 8), (byte)srcPort, 0, 0 }).ToArray();
+        }
+
+        private static UdpClient Udp() => new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 10000 } };
+
+        private static int Port(UdpClient udp) => ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+    }
+}
