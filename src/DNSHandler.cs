@@ -10,7 +10,6 @@ using System.Threading;
 using System.Timers;
 using DNS.Protocol;
 using DNS.Protocol.ResourceRecords;
-using TunnelClient.Storage;
 using VPNCommon;
 
 namespace TunnelClient
@@ -88,8 +87,8 @@ namespace TunnelClient
 
         /// <summary>
         /// Reads the system DNS servers and hooks the native internal DNS answers. With NRPT the
-        /// listeners are bound on 127.0.0.1 and ::1, at the port passed in or else the DNS port,
-        /// and the bound ports are passed back.
+        /// listeners are bound on 127.0.0.1 and ::1 at the DNS port; the driver is then told no
+        /// DNS port, so dnsPort and dnsIPv6Port are left as they are.
         /// </summary>
         public virtual void Init(TunnelClient tunnelClient, ref int dnsPort, ref int dnsIPv6Port, bool bUseNrptManager)
         {
@@ -107,33 +106,29 @@ namespace TunnelClient
                 return;
             }
 
-            // A listener that cannot bind (port taken, no IPv6) is logged and the other one still serves.
-            try
-            {
-                this.DnsListener.Init(new IPEndPoint(IPAddress.Loopback, dnsPort != 0 ? dnsPort : DNSPORT), this.OnDnsQuery, true);
-                dnsPort = this.DnsListener.GetPort();
-                Log.DebugLog("DNS Listener Server started at 127.0.0.1:{0}", dnsPort);
-            }
-            catch (Exception e)
-            {
-                Log.LogException(e, "DNSHandler::Init DnsListener");
-            }
-
-            try
-            {
-                this.IPv6DnsListener.Init(new IPEndPoint(IPAddress.IPv6Loopback, dnsIPv6Port != 0 ? dnsIPv6Port : DNSPORT), this.OnDnsQuery, true);
-                dnsIPv6Port = this.IPv6DnsListener.GetPort();
-                Log.DebugLog("IPv6 DNS Listener Server started at [::1]:{0}", dnsIPv6Port);
-            }
-            catch (Exception e)
-            {
-                Log.LogException(e, "DNSHandler::Init IPv6DnsListener");
-            }
+            this.StartListener(this.DnsListener, IPAddress.Loopback);
+            this.StartListener(this.IPv6DnsListener, IPAddress.IPv6Loopback);
 
             this.dnsQueryTimer = new System.Timers.Timer(1000);
             this.dnsQueryTimer.Elapsed += this.OnDnsQueryTimeOutEvent;
             this.dnsQueryTimer.AutoReset = true;
             this.dnsQueryTimer.Start();
+        }
+
+        /// <summary>
+        /// A listener that cannot bind (port taken, no IPv6) is logged and the other one still serves.
+        /// </summary>
+        private void StartListener(IUDPServer listener, IPAddress address)
+        {
+            try
+            {
+                listener.Init(new IPEndPoint(address, DNSPORT), this.OnDnsQuery, true);
+                Log.DebugLog("DNS Listener Server started at {0}", new IPEndPoint(address, DNSPORT));
+            }
+            catch (Exception e)
+            {
+                Log.LogException(e, "DNSHandler::Init " + address);
+            }
         }
 
         public void AddWhiteListDomain(IList<string> domains)
@@ -333,27 +328,7 @@ namespace TunnelClient
 
         protected bool IsUEMServerDns(DNS.Protocol.Request request)
         {
-            string uemServer = string.Empty;
-            try
-            {
-                if (Configuration.GetInstance().IsStcMode())
-                {
-                    // The stored server name is a URL.
-                    uemServer = DatabaseHelper.Instance.GetServerName();
-                    if (Uri.TryCreate(uemServer, UriKind.Absolute, out Uri uemUri))
-                    {
-                        uemServer = uemUri.Host;
-                    }
-                }
-                else
-                {
-                    uemServer = Util.GetHubEnrollmentUemServer();
-                }
-            }
-            catch (Exception e)
-            {
-                Log.LogException(e, "DNSHandler::IsUEMServerDns");
-            }
+            string uemServer = Util.GetUemServerHost();
             return !string.IsNullOrEmpty(uemServer) && request.Questions[0].Name.ToString().Equals(uemServer, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -374,10 +349,7 @@ namespace TunnelClient
         protected void ResolveExternalDns(DNS.Protocol.Request request, byte[] data, DNSInfo dnsInfo)
         {
             IList<IPAddress> servers = this.GetDNSServers();
-            if (!int.TryParse(Configuration.GetInstance()["dns_io_timeout"], out int timeout))
-            {
-                timeout = 1000;
-            }
+            int timeout = DnsIoTimeout();
 
             if (dnsInfo != null)
             {
@@ -760,6 +732,14 @@ namespace TunnelClient
         }
 
         /// <summary>
+        /// How long a query waits for its answers: dns_io_timeout ms, default 1000.
+        /// </summary>
+        private static int DnsIoTimeout()
+        {
+            return int.TryParse(Configuration.GetInstance()["dns_io_timeout"], out int timeout) ? timeout : 1000;
+        }
+
+        /// <summary>
         /// Every second: a primary query older than dns_io_timeout ms (default 1000) that is still
         /// unanswered gets a stored answer by preference; whatever is left is dropped.
         /// </summary>
@@ -767,12 +747,8 @@ namespace TunnelClient
         {
             try
             {
-                Configuration config = Configuration.GetInstance();
-                if (!int.TryParse(config["dns_io_timeout"], out int timeout))
-                {
-                    timeout = 1000;
-                }
-                bool.TryParse(config["dns_preference_internal"], out bool preferInternal);
+                int timeout = DnsIoTimeout();
+                bool.TryParse(Configuration.GetInstance()["dns_preference_internal"], out bool preferInternal);
 
                 lock (this.DnsRequestLock)
                 {

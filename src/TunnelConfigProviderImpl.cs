@@ -185,9 +185,12 @@ namespace TunnelClient
                 {
                     if (tunnelConfigServerPollThread.IsAlive)
                     {
-                        // The poll thread blocks in WaitAny and exitEvent is never set here, so
-                        // Abort is what ends it. The shutdown flag alone would not.
-                        tunnelConfigServerPollThread.Abort();
+                        // exitEvent ends the poll thread's WaitAny, and a sync in progress stops at
+                        // its next handler. Abort, which under Mono can leave LiteDB half-written or
+                        // crash the runtime, only ends a thread still running after 5 seconds.
+                        exitEvent.Set();
+                        if (!tunnelConfigServerPollThread.Join(5000))
+                            tunnelConfigServerPollThread.Abort();
                     }
                 }
                 if (syncTimer != null)

@@ -26,7 +26,14 @@ if [ -s ca.crt ] && [ -s gateway.crt ] && [ -s client.p12 ] && [ -s client-nopas
     exit 0
 fi
 
-key() { openssl genrsa -out "$1" 2048 2>/dev/null; }
+# Mono's key store can lose a private key one of whose numbers (private exponent, primes, CRT
+# values) is shorter than its full length: the certificate then comes out of the store without
+# its key. Such a key is drawn again.
+key() {
+    until openssl genrsa -out "$1" 2048 2>/dev/null && openssl rsa -in "$1" -noout -text | awk '/^[a-zA-Z]/ { name = $1; next }
+        { gsub(/[ \t]/, ""); hex[name] = hex[name] $0 } END { for (k in hex)
+        if (split(hex[k], b, ":") - (b[1] == "00") < (k == "privateExponent:" || k == "modulus:" ? 256 : 128)) exit 1 }'; do :; done
+}
 
 # CA
 key ca.key

@@ -1,13 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using Microsoft.Win32;
 using TunnelClient.Storage;
 using TunnelClient.Storage.DBHelper;
 using VPNCommon;
 using Xunit;
+using static TunnelClient.Tests.GatewayFixture;
 
 namespace TunnelClient.Tests
 {
@@ -19,15 +18,30 @@ namespace TunnelClient.Tests
     {
         const string Udid = "H17UDID0001";
 
-        static bool WaitFor(Func<bool> condition, int ms = 10000)
+        /// <summary>
+        /// The body gets a Program (not started yet) and the UEM stand-in (uemArgs) in config_mode
+        /// mode; then the program stops, the settings are put back and LiteDB is emptied.
+        /// </summary>
+        static void WithUem(string mode, Action<Program, UemFixture> body, params string[] uemArgs)
         {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
+            var config = Configuration.GetInstance();
+            string savedMode = config["config_mode"], gateway = config["tunnel_server_address"];
+            var program = new Program();
+            using (var uem = new UemFixture(uemArgs))
             {
-                if (sw.ElapsedMilliseconds > ms) return false;
-                Thread.Sleep(50);
+                try
+                {
+                    config["config_mode"] = mode;
+                    body(program, uem);
+                }
+                finally
+                {
+                    program.Stop();
+                    config["config_mode"] = savedMode;
+                    config["tunnel_server_address"] = gateway;
+                    LiteDbHelper.Instance.CleanupDBData();
+                }
             }
-            return true;
         }
 
         static bool InRoot(string certFile)
@@ -42,120 +56,81 @@ namespace TunnelClient.Tests
         public void StcSyncInstallsThePayloadAndTheProfileTakesEffect()
         {
             var config = Configuration.GetInstance();
-            string mode = config["config_mode"], gateway = config["tunnel_server_address"];
-            var program = new Program();
-            using (var uem = new UemFixture())
+            WithUem("stc", (program, uem) =>
             {
-                try
-                {
-                    config["config_mode"] = "stc";
-                    config["tunnel_server_address"] = "gateway.unset";
-                    uem.EnrollStc(Udid, "h17-secret");
-                    program.Start();
-                    var client = program.TunnelClient;
-                    Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+                config["tunnel_server_address"] = "gateway.unset";
+                uem.EnrollStc(Udid, "h17-secret");
+                program.Start();
+                var client = program.TunnelClient;
+                Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
 
-                    program.ConfigurationManager.StartConfigFetch();
-                    Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
-                    Assert.Equal(VPN_ACTION.BLOCK, client.GetActionForDomain("blocked.example.com"));
-                    Assert.Equal("localhost", config["tunnel_server_address"]);
-                    Assert.Contains("beacon check-in from " + Udid, uem.Log);
-                    Assert.True(uem.Count("GET /DevicesGateway/devices/tunnel/discovery") == 1, uem.Log);
-                    using (var key = Registry.LocalMachine.OpenSubKey(UemFixture.TunnelKey))
-                        Assert.NotNull(key.GetValue("DeviceTrafficRules"));
-                    Assert.NotEmpty(DatabaseHelper.Instance.GetServerCertificateEntity(Udid, string.Empty));
-                    Assert.True(InRoot(Path.Combine(uem.CertDir, "ca.crt")));
-                    Assert.Equal(Tuple.Create("localhost", uem.Port.ToString()), LiteDbHelper.Instance.GetDranerioInfo());
-                }
-                finally
-                {
-                    program.Stop();
-                    config["config_mode"] = mode;
-                    config["tunnel_server_address"] = gateway;
-                    LiteDbHelper.Instance.CleanupDBData();
-                }
-            }
+                program.ConfigurationManager.StartConfigFetch();
+                Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                Assert.Equal(VPN_ACTION.BLOCK, client.GetActionForDomain("blocked.example.com"));
+                Assert.Equal("localhost", config["tunnel_server_address"]);
+                Assert.Contains("beacon check-in from " + Udid, uem.Log);
+                Assert.True(uem.Count("GET /DevicesGateway/devices/tunnel/discovery") == 1, uem.Log);
+                using (var key = Registry.LocalMachine.OpenSubKey(UemFixture.TunnelKey))
+                    Assert.NotNull(key.GetValue("DeviceTrafficRules"));
+                Assert.NotEmpty(DatabaseHelper.Instance.GetServerCertificateEntity(Udid, string.Empty));
+                Assert.True(InRoot(Path.Combine(uem.CertDir, "ca.crt")));
+                Assert.Equal(Tuple.Create("localhost", uem.Port.ToString()), LiteDbHelper.Instance.GetDranerioInfo());
+            });
         }
 
         [Fact]
         public void LiteDbSyncFetchesTheDeviceAndUserProfilesAndThenGets304()
         {
             var config = Configuration.GetInstance();
-            string mode = config["config_mode"], gateway = config["tunnel_server_address"];
             // The console's data with a user profile of its own (payload-<profile uuid>.json).
             string data = Path.Combine(Path.GetTempPath(), "h17-uem-data");
             Directory.CreateDirectory(data);
             foreach (var file in Directory.GetFiles(Path.Combine(UemFixture.RepoRoot, "stubs", "uem"), "*.json"))
                 File.Copy(file, Path.Combine(data, Path.GetFileName(file)), true);
             File.WriteAllText(Path.Combine(data, "payload-user-1.json"), File.ReadAllText(Path.Combine(data, "payload.json")).Replace("*.corp.example.com", "*.user.example.com"));
-            var program = new Program();
-            using (var uem = new UemFixture("--data", data))
+            WithUem("litedb", (program, uem) =>
             {
-                try
-                {
-                    config["config_mode"] = "litedb";
-                    config["tunnel_server_address"] = "gateway.unset";
-                    uem.EnrollHub(Udid, "h17-secret", uem.SyncUrl("device-1"), uem.SyncUrl("user-1", "User"));
-                    program.Start();
-                    var client = program.TunnelClient;
-                    Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+                config["tunnel_server_address"] = "gateway.unset";
+                uem.EnrollHub(Udid, "h17-secret", uem.SyncUrl("device-1"), uem.SyncUrl("user-1", "User"));
+                program.Start();
+                var client = program.TunnelClient;
+                Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
 
-                    program.ConfigurationManager.StartConfigFetch();
-                    Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
-                    Assert.Equal("localhost", config["tunnel_server_address"]);
-                    Assert.True(WaitFor(() => LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true) != null));
-                    string userJson = LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson;
-                    Assert.Contains("*.user.example.com", userJson);
-                    Assert.Equal(1, uem.Count("profile_uuid=user-1 HTTP/1.1 -> 200"));
+                program.ConfigurationManager.StartConfigFetch();
+                Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                Assert.Equal("localhost", config["tunnel_server_address"]);
+                Assert.True(WaitFor(() => LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true) != null));
+                string userJson = LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson;
+                Assert.Contains("*.user.example.com", userJson);
+                Assert.Equal(1, uem.Count("profile_uuid=user-1 HTTP/1.1 -> 200"));
 
-                    // The next sync sends the ETags back; the 304s leave everything as it is.
-                    program.ConfigurationManager.StartConfigFetch();
-                    Assert.True(WaitFor(() => uem.Count("-> 304") == 2), uem.Log);
-                    Assert.Equal(userJson, LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson);
-                    Assert.Equal(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
-                }
-                finally
-                {
-                    program.Stop();
-                    config["config_mode"] = mode;
-                    config["tunnel_server_address"] = gateway;
-                    LiteDbHelper.Instance.CleanupDBData();
-                }
-            }
+                // The next sync sends the ETags back; the 304s leave everything as it is.
+                program.ConfigurationManager.StartConfigFetch();
+                Assert.True(WaitFor(() => uem.Count("-> 304") == 2), uem.Log);
+                Assert.Equal(userJson, LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson);
+                Assert.Equal(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
+            }, "--data", data);
         }
 
         [Fact]
         public void MessagingPollPollsAgainOnEmptyAnswersAndSyncsOnTheSyncCommand()
         {
-            var config = Configuration.GetInstance();
-            string mode = config["config_mode"];
-            var program = new Program();
-            using (var uem = new UemFixture("--poll-wait", "0.5"))
+            WithUem("stc", (program, uem) =>
             {
-                try
-                {
-                    config["config_mode"] = "stc";
-                    uem.EnrollStc(Udid, "h17-secret");
-                    // The messaging host of an earlier sync, as TunnelAPIHandler keeps it.
-                    LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", uem.Port.ToString());
-                    program.Start();
+                uem.EnrollStc(Udid, "h17-secret");
+                // The messaging host of an earlier sync, as TunnelAPIHandler keeps it.
+                LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", uem.Port.ToString());
+                program.Start();
 
-                    Assert.True(WaitFor(() => uem.Count("messaging poll from " + Udid + "WS1TUNNEL -> empty") >= 2), uem.Log);
-                    Assert.Equal(0, uem.Count("beacon check-in"));
-                    Assert.True(uem.Send("sync"));
-                    Assert.True(WaitFor(() => uem.Count("-> SYNCTUNNEL") == 1), uem.Log);
-                    Assert.True(WaitFor(() => program.TunnelClient.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
-                    Assert.Equal(1, uem.Count("beacon check-in from " + Udid));
-                    int polls = uem.Count("messaging poll");
-                    Assert.True(WaitFor(() => uem.Count("messaging poll") > polls), uem.Log);
-                }
-                finally
-                {
-                    program.Stop();
-                    config["config_mode"] = mode;
-                    LiteDbHelper.Instance.CleanupDBData();
-                }
-            }
+                Assert.True(WaitFor(() => uem.Count("messaging poll from " + Udid + "WS1TUNNEL -> empty") >= 2), uem.Log);
+                Assert.Equal(0, uem.Count("beacon check-in"));
+                Assert.True(uem.Send("sync"));
+                Assert.True(WaitFor(() => uem.Count("-> SYNCTUNNEL") == 1), uem.Log);
+                Assert.True(WaitFor(() => program.TunnelClient.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
+                Assert.Equal(1, uem.Count("beacon check-in from " + Udid));
+                int polls = uem.Count("messaging poll");
+                Assert.True(WaitFor(() => uem.Count("messaging poll") > polls), uem.Log);
+            }, "--poll-wait", "0.5");
         }
     }
 }

@@ -180,15 +180,9 @@ namespace TunnelClient.Tests
         }
 
         [Theory]
-        [InlineData('W', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_IN_WHITELIST)]
-        [InlineData('A', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_ADAPTIVE_AUTH)]
-        [InlineData('C', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NON_COMPLIANT)]
-        [InlineData('I', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_API_FAILURE)]
-        [InlineData('M', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_MANAGED)]
-        [InlineData('Z', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_BLOCKED_BY_ZTNA)]
+        [MemberData(nameof(GatewayControlTests.TearDownStatuses), MemberType = typeof(GatewayControlTests))]
         [InlineData('B', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_BLOCKED)]
         [InlineData('D', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_DEVICE_DELETED)]
-        [InlineData('S', VPN_DISCONNECTED_REASON.MULTI_AUTH_SAML_FAILURE)]
         [InlineData('?', VPN_DISCONNECTED_REASON.USER_AUTHENTICATION_FAILED)]
         public void DisconnectReasonForMultiAuthStatus(char status, VPN_DISCONNECTED_REASON expected)
         {

@@ -1,14 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using Microsoft.Win32;
 using TunnelClient.Storage;
 using TunnelClient.Storage.DBHelper;
 using VPNCommon;
 using Xunit;
+using static TunnelClient.Tests.GatewayFixture;
 
 namespace TunnelClient.Tests
 {
@@ -19,17 +18,6 @@ namespace TunnelClient.Tests
     public class EnrollmentTests
     {
         const string Udid = "H18UDID0001";
-
-        static bool WaitFor(Func<bool> condition, int ms = 10000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.ElapsedMilliseconds > ms) return false;
-                Thread.Sleep(50);
-            }
-            return true;
-        }
 
         static X509Certificate2 Find(StoreName name, string thumbprint)
         {

@@ -74,14 +74,20 @@ namespace TunnelClient.Tests
             Assert.True(WaitFor(() => Client.VpnState == VPN_STATE.DISCONNECTED));
         }
 
+        /// <summary>The multi-auth failure statuses that tear the session down, with their disconnect reason.</summary>
+        public static readonly TheoryData<char, VPN_DISCONNECTED_REASON> TearDownStatuses = new TheoryData<char, VPN_DISCONNECTED_REASON>
+        {
+            { 'W', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_IN_WHITELIST },
+            { 'A', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_ADAPTIVE_AUTH },
+            { 'C', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NON_COMPLIANT },
+            { 'I', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_API_FAILURE },
+            { 'M', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_MANAGED },
+            { 'Z', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_BLOCKED_BY_ZTNA },
+            { 'S', VPN_DISCONNECTED_REASON.MULTI_AUTH_SAML_FAILURE },
+        };
+
         [Theory]
-        [InlineData('W', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_IN_WHITELIST)]
-        [InlineData('A', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_ADAPTIVE_AUTH)]
-        [InlineData('C', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NON_COMPLIANT)]
-        [InlineData('I', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_API_FAILURE)]
-        [InlineData('M', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_NOT_MANAGED)]
-        [InlineData('Z', VPN_DISCONNECTED_REASON.MULTI_AUTH_FAILURE_BLOCKED_BY_ZTNA)]
-        [InlineData('S', VPN_DISCONNECTED_REASON.MULTI_AUTH_SAML_FAILURE)]
+        [MemberData(nameof(TearDownStatuses))]
         public void AuthFailureTearsDownWithItsReason(char status, VPN_DISCONNECTED_REASON reason)
         {
             gw.Command("authfail " + status);

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -33,6 +34,7 @@ namespace TunnelClient.Tests
         private const string TunnelConfiguration = "<TunnelConfiguration />";
 
         public static readonly string RepoRoot = FindRepoRoot();
+        private static readonly string MonoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono");
         public string CertDir { get; } = Path.Combine(Path.GetTempPath(), "tc-gateway-" + Guid.NewGuid().ToString("N"));
         public int GatewayPort { get; private set; }
         public int DriverControlPort { get; private set; }
@@ -44,9 +46,8 @@ namespace TunnelClient.Tests
         private readonly StringBuilder gatewayLog = new StringBuilder();
         private readonly List<X509Certificate2> addedToMy = new List<X509Certificate2>();
         private X509Certificate2 pin;
-        private string trustFile, caPem;
         private Process gateway;
-        private bool hadProfileKey = true;
+        private bool hadProfileKey = true, trusted;
 
         public GatewayFixture() : this(null, null) { }
 
@@ -190,12 +191,8 @@ namespace TunnelClient.Tests
 
         private void InstallCertificates()
         {
-            // Mono's TLS (btls) trusts the PEM files <subject hash>.0 of new-certs/Trust (cert-sync
-            // would drop every CA not in its list): the CA joins the file beside other test CAs.
-            caPem = File.ReadAllText(Path.Combine(CertDir, "ca.crt")).Trim() + "\n";
-            string hash = Run("openssl", "x509 -noout -subject_hash -in " + Quote(Path.Combine(CertDir, "ca.crt"))).Trim();
-            trustFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "new-certs", "Trust", hash + ".0");
-            EditTrust(text => text + caPem);
+            Trust(Path.Combine(CertDir, "ca.crt"));
+            trusted = true;
             Pin("gateway.crt");
 
             // client.p12 holds the client certificate and the CA; certmgr adds both to My.
@@ -208,9 +205,17 @@ namespace TunnelClient.Tests
             }
         }
 
-        private void EditTrust(Func<string, string> edit)
+        /// <summary>
+        /// Adds a test CA to Mono's TLS trust, or takes it out again (remove). Mono's TLS (btls)
+        /// trusts the PEM files &lt;subject hash&gt;.0 of new-certs/Trust (cert-sync would drop every CA
+        /// not in its list): the CA joins the file beside other test CAs of the same subject. Other
+        /// test runs may edit the same file: a lock file made with O_EXCL keeps edits whole.
+        /// </summary>
+        public static void Trust(string caFile, bool remove = false)
         {
-            // Other test runs may edit the same file: a lock file made with O_EXCL keeps edits whole.
+            string caPem = File.ReadAllText(caFile).Trim() + "\n";
+            string hash = Run("openssl", "x509 -noout -subject_hash -in " + Quote(caFile)).Trim();
+            string trustFile = Path.Combine(MonoDir, "new-certs", "Trust", hash + ".0");
             string lockPath = Path.Combine(Path.GetTempPath(), "tc-mono-trust.lock");
             FileStream lockFile = null;
             for (int i = 0; lockFile == null && i < 100; i++)
@@ -221,7 +226,8 @@ namespace TunnelClient.Tests
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(trustFile));
-                string text = edit(File.Exists(trustFile) ? File.ReadAllText(trustFile) : string.Empty);
+                string text = File.Exists(trustFile) ? File.ReadAllText(trustFile) : string.Empty;
+                text = remove ? text.Replace(caPem, string.Empty) : text + caPem;
                 if (text.Contains("BEGIN CERTIFICATE"))
                     File.WriteAllText(trustFile, text);
                 else
@@ -260,9 +266,23 @@ namespace TunnelClient.Tests
                 my.Open(OpenFlags.ReadWrite);
                 addedToMy.ForEach(my.Remove);
             }
-            // certmgr kept the client's private key in a key pair file that names its modulus.
-            string keypairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "keypairs");
-            foreach (var modulus in addedToMy.Select(c => Convert.ToBase64String(((System.Security.Cryptography.RSA)c.PublicKey.Key).ExportParameters(false).Modulus)))
+            RemoveKeyPairs(addedToMy);
+            using (var root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+            {
+                root.Open(OpenFlags.ReadWrite);
+                if (pin != null)
+                    root.Remove(pin);
+            }
+            if (trusted)
+                Trust(Path.Combine(CertDir, "ca.crt"), true);
+            try { Directory.Delete(CertDir, true); } catch (IOException) { }
+        }
+
+        /// <summary>Deletes the key pair files in which Mono's store kept the certificates' private keys (each names its modulus).</summary>
+        public static void RemoveKeyPairs(IEnumerable<X509Certificate2> certificates)
+        {
+            string keypairs = Path.Combine(MonoDir, "keypairs");
+            foreach (var modulus in certificates.Select(c => Convert.ToBase64String(((RSA)c.PublicKey.Key).ExportParameters(false).Modulus)))
             {
                 foreach (string file in Directory.Exists(keypairs) ? Directory.GetFiles(keypairs) : new string[0])
                 {
@@ -270,15 +290,6 @@ namespace TunnelClient.Tests
                         File.Delete(file);
                 }
             }
-            using (var root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
-            {
-                root.Open(OpenFlags.ReadWrite);
-                if (pin != null)
-                    root.Remove(pin);
-            }
-            if (trustFile != null)
-                EditTrust(text => text.Replace(caPem, string.Empty));
-            try { Directory.Delete(CertDir, true); } catch (IOException) { }
         }
 
         private static string Run(string file, string args)

@@ -103,12 +103,16 @@ namespace TunnelClient.Tests
             {
                 IFlowManager flows = ((DNSHandler)gw.Client.DnsHandler).FlowManager;
                 // The same app endpoint and destination: once the first flow aged out, a new one.
+                int closes = 0;
                 foreach (string text in new[] { "first", "second" })
                 {
                     int index = SendUdp(gw, app, Port(destination), text);
                     IPEndPoint from = null;
                     Assert.Equal(text, Encoding.ASCII.GetString(destination.Receive(ref from)));
                     Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(index, false) == null, 15000));
+                    // Its close reaches the gateway (before the next datagram opens a flow of that index there).
+                    closes++;
+                    Assert.True(GatewayFixture.WaitFor(() => gw.GatewayLog.Split('\n').Count(l => l.Contains("<- FLOW_CLOSE")) >= closes), gw.GatewayLog);
                 }
             }
         }
@@ -121,6 +125,10 @@ namespace TunnelClient.Tests
                 string rules = GatewayFixture.TunnelLoopbackRules.Replace(">127.0.0.1<", ">127.0.0.1,*.corp.test<");
                 using (var gw = new GatewayFixture(new[] { "dns_server_address_1 127.0.0.1" }, new[] { "127.0.0.1:53=127.0.0.1:" + Port(responder) }, rules))
                 {
+                    // The tunnel's flow to the pushed DNS server (the first DNS flow id) opens just after
+                    // connect; a query sent before it is up is not sent on.
+                    IFlowManager flows = ((DNSHandler)gw.Client.DnsHandler).FlowManager;
+                    Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(50001, false)?.IsFlowConnected == true), gw.GatewayLog);
                     var query = new Request { RecursionDesired = true };
                     query.Questions.Add(new Question(Domain.FromString("intranet.corp.test"), RecordType.A));
                     // NRPT sends the tunneled names to the client's DNS listener on the loopback.

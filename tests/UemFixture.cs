@@ -26,7 +26,7 @@ namespace TunnelClient.Tests
     {
         public const string TunnelKey = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
 
-        public static string RepoRoot { get; } = FindRepoRoot();
+        public static string RepoRoot { get; } = GatewayFixture.RepoRoot;
         public string CertDir { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uem-certs");
         public int Port { get; }
         /// <summary>https://localhost:PORT (Mono's TLS does not match IP addresses in the certificate).</summary>
@@ -37,15 +37,11 @@ namespace TunnelClient.Tests
         private readonly Process process;
         private readonly StringBuilder log = new StringBuilder();
         private readonly List<string> replies = new List<string>();
-        private readonly string caPem, trustFile;
 
         public UemFixture(params string[] args)
         {
             Run("bash", Quote(Path.Combine(RepoRoot, "stubs", "make-certs.sh")), Quote(CertDir));
-            caPem = File.ReadAllText(Path.Combine(CertDir, "ca.crt")).Trim() + "\n";
-            string hash = Run("openssl", "x509", "-noout", "-subject_hash", "-in", Quote(Path.Combine(CertDir, "ca.crt"))).Trim();
-            trustFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "new-certs", "Trust", hash + ".0");
-            Trust(text => text + caPem);
+            GatewayFixture.Trust(Path.Combine(CertDir, "ca.crt"));
             string Cert(string name) => Quote(Path.Combine(CertDir, name));
             var all = new[] { Quote(Path.Combine(RepoRoot, "stubs", "uem", "uem.py")), "--port", "0",
                 "--cert", Cert("gateway.crt"), "--key", Cert("gateway.key"), "--data", Quote(Path.Combine(RepoRoot, "stubs", "uem")),
@@ -124,17 +120,9 @@ namespace TunnelClient.Tests
             catch (InvalidOperationException)
             {
             }
-            Trust(text => text.Replace(caPem, string.Empty));
+            GatewayFixture.Trust(Path.Combine(CertDir, "ca.crt"), true);
             Remove(StoreName.Root, "ca.crt");
-            var client = Remove(StoreName.My, "client.crt");
-            // The client's key pair file (PersistKeySet) names the key's modulus.
-            string modulus = Convert.ToBase64String(((System.Security.Cryptography.RSA)client.PublicKey.Key).ExportParameters(false).Modulus);
-            string keypairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "keypairs");
-            foreach (string file in Directory.Exists(keypairs) ? Directory.GetFiles(keypairs) : new string[0])
-            {
-                if (File.ReadAllText(file).Contains(modulus))
-                    File.Delete(file);
-            }
+            GatewayFixture.RemoveKeyPairs(new[] { Remove(StoreName.My, "client.crt") });
             Registry.LocalMachine.DeleteSubKeyTree(TunnelKey, false);
         }
 
@@ -149,39 +137,6 @@ namespace TunnelClient.Tests
                     store.Remove(found);
             }
             return cert;
-        }
-
-        /// <summary>
-        /// Mono's TLS trusts the PEM files named &lt;subject hash&gt;.0 in new-certs/Trust; the CA is
-        /// added to the machine's file beside other test CAs of the same subject, and taken out again
-        /// (the lock file is GatewayFixture's, so runs at the same time keep the file whole).
-        /// </summary>
-        private void Trust(Func<string, string> edit)
-        {
-            string lockPath = Path.Combine(Path.GetTempPath(), "tc-mono-trust.lock");
-            FileStream lockFile = null;
-            for (int i = 0; lockFile == null && i < 100; i++)
-            {
-                try { lockFile = new FileStream(lockPath, FileMode.CreateNew); }
-                catch (IOException) { Thread.Sleep(100); }
-            }
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(trustFile));
-                string text = edit(File.Exists(trustFile) ? File.ReadAllText(trustFile) : string.Empty);
-                if (text.Contains("BEGIN CERTIFICATE"))
-                    File.WriteAllText(trustFile, text);
-                else
-                    File.Delete(trustFile);
-            }
-            finally
-            {
-                if (lockFile != null)
-                {
-                    lockFile.Dispose();
-                    File.Delete(lockPath);
-                }
-            }
         }
 
         private string WaitReply(Func<string, bool> match, int ms = 10000)
@@ -231,13 +186,6 @@ namespace TunnelClient.Tests
         private static string Quote(string s)
         {
             return "\"" + s + "\"";
-        }
-
-        private static string FindRepoRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
-            return dir?.FullName ?? "/work/main";
         }
     }
 }

@@ -71,13 +71,12 @@ namespace TunnelClient.DRANERIOClient
 
         public void Init()
         {
-            // Fire-and-forget; the loop never ends on its own, so the task only stops with the
-            // process.
+            // Fire-and-forget; the loop ends at its next round once Quit has disposed the handler.
             this.dranerioClientHandlerTask = Task.Run(() => this.ProcessRequestAsync());
         }
 
         /// <summary>
-        /// Endless poll loop; disabled service, missing server info and three quick failures each
+        /// Poll loop until Quit; disabled service, missing server info and three quick failures each
         /// pause it for 5 minutes.
         /// </summary>
         public async Task ProcessRequestAsync()
@@ -89,7 +88,7 @@ namespace TunnelClient.DRANERIOClient
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
 
-            while (true)
+            while (!this.disposed)
             {
                 if (!Configuration.GetInstance().DranerioServiceEnabled())
                 {

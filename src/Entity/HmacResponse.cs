@@ -1,12 +1,10 @@
-using System;
 using System.Collections.Generic;
 
 namespace TunnelClient.WebApi
 {
     /// <summary>
     /// Result of a signed call: the reply JSON or a status word ("Unauthorized", "NotModified", ...),
-    /// whether it succeeded, and the reply headers the caller asked to keep (the ETag). The header
-    /// names compare case-insensitively.
+    /// whether it succeeded, and the reply headers the caller asked to keep (the ETag).
     /// </summary>
     public class HmacResponse
     {
@@ -14,7 +12,7 @@ namespace TunnelClient.WebApi
         {
             Response = response;
             Success = success;
-            ResponseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            ResponseHeaders = new Dictionary<string, string>();
         }
 
         public HmacResponse(string response, bool success, string headerName, string headerValue) : this(response, success)

@@ -12,7 +12,7 @@ namespace TunnelClient.Entity
     /// </summary>
     public static class JsonToXMLProfileAdapter
     {
-        private static readonly Log4Net Log = Log4Net.GetLogger();
+        private static VPNCommon.Log4Net Log = VPNCommon.Log4Net.GetLogger();
 
         /// <summary>
         /// Null when the payload has no traffic rule set or no configuration.

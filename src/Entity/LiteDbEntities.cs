@@ -9,13 +9,7 @@ namespace TunnelClient.Entity
         public string Id { get; set; }
         public string TunnelConfigJson { get; set; }
         public string DeviceUdid { get; set; }
-        public string ConfigUuid { get; set; }
-        public string OgUuid { get; set; }
-        public bool UserProfile { get; set; }
-        public string ConfigMode { get; set; }
-        public string ConfigName { get; set; }
         public string GatewayHost { get; set; }
-        public string ProfileUuid { get; set; }
         public bool UserProfileEnabled { get; set; }
     }
 
@@ -37,17 +31,14 @@ namespace TunnelClient.Entity
     {
         public string Id { get; set; }
         public string Thumbprint { get; set; }
-        public string DeviceUdid { get; set; }
     }
 
     /// <summary>
-    /// A single named value (HMAC, JWT, ETag, active profile, sync time, messaging host and port) and
-    /// the device it was written for.
+    /// A single named value (HMAC, JWT, ETag, active profile, sync time, messaging host and port).
     /// </summary>
     public class DeviceValueEntity
     {
         public string Id { get; set; }
         public string Value { get; set; }
-        public string DeviceUdid { get; set; }
     }
 }

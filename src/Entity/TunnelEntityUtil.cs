@@ -7,7 +7,7 @@ namespace TunnelClient.Entity
     /// </summary>
     public static class TunnelEntityUtil
     {
-        private static readonly Log4Net Log = Log4Net.GetLogger();
+        private static VPNCommon.Log4Net Log = VPNCommon.Log4Net.GetLogger();
 
         /// <summary>
         /// The meta block is authoritative for organisation group, uuid and version: they are copied

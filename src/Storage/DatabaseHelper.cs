@@ -22,7 +22,7 @@ namespace TunnelClient.Storage
         private const string TunnelKey = Util.C_TUNNEL_REG_KEY;
         private const string StorageKey = TunnelKey + "\\Storage";
 
-        private static readonly Log4Net Log = Log4Net.GetLogger();
+        private static VPNCommon.Log4Net Log = VPNCommon.Log4Net.GetLogger();
 
         public static DatabaseHelper Instance { get; } = new DatabaseHelper();
 

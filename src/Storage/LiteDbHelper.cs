@@ -11,7 +11,8 @@ namespace TunnelClient.Storage.DBHelper
     /// litedb_folder (a relative folder is taken from the program's folder). Collections: tunnel
     /// configurations (one per profile), profile endpoints, certificate-profile mappings and single
     /// named values (HMAC, JWT, ETags, active profiles, sync time, messaging host and port). The file
-    /// is opened per call, under one lock.
+    /// is opened per call, under one lock. It holds one device, so the device UDID the callers pass
+    /// with a named value or a certificate mapping is not kept.
     /// </summary>
     public class LiteDbHelper
     {
@@ -21,7 +22,7 @@ namespace TunnelClient.Storage.DBHelper
         private const string CertificateMappingCollection = "certificate_profile_mapping";
         private const string DeviceValueCollection = "device_value";
 
-        private static readonly Log4Net Log = Log4Net.GetLogger();
+        private static VPNCommon.Log4Net Log = VPNCommon.Log4Net.GetLogger();
         private static readonly object dbLock = new object();
 
         public static LiteDbHelper Instance { get; } = new LiteDbHelper();
@@ -37,7 +38,7 @@ namespace TunnelClient.Storage.DBHelper
 
         public bool StoreHmac(string hmac)
         {
-            return !string.IsNullOrEmpty(hmac) && SaveValue("Hmac", hmac, null);
+            return !string.IsNullOrEmpty(hmac) && SaveValue("Hmac", hmac);
         }
 
         /// <summary>
@@ -50,7 +51,7 @@ namespace TunnelClient.Storage.DBHelper
 
         public bool SaveActiveProfile(string profileUuid, bool userProfile, string deviceUdid)
         {
-            return SaveValue(userProfile ? "ActiveUserProfile" : "ActiveDeviceProfile", profileUuid, deviceUdid);
+            return SaveValue(userProfile ? "ActiveUserProfile" : "ActiveDeviceProfile", profileUuid);
         }
 
         public bool SaveProfileEndpointDetails(string profileUuid, string friendlyName, string syncUrl, bool isDefault)
@@ -66,7 +67,7 @@ namespace TunnelClient.Storage.DBHelper
 
         public bool SaveEtag(string etag, string deviceUdid, bool userProfile)
         {
-            return SaveValue(userProfile ? "UserProfileEtag" : "Etag", etag, deviceUdid);
+            return SaveValue(userProfile ? "UserProfileEtag" : "Etag", etag);
         }
 
         /// <summary>
@@ -82,12 +83,12 @@ namespace TunnelClient.Storage.DBHelper
         public bool SaveCertificateUserProfileMapping(string thumbprint, string profileUuid, string deviceUdid)
         {
             return Run("SaveCertificateUserProfileMapping", db => db.GetCollection<CertificateProfileMappingEntity>(CertificateMappingCollection).Upsert(
-                new CertificateProfileMappingEntity { Id = ProfileId(profileUuid), Thumbprint = thumbprint, DeviceUdid = deviceUdid }));
+                new CertificateProfileMappingEntity { Id = ProfileId(profileUuid), Thumbprint = thumbprint }));
         }
 
         /// <summary>
-        /// Keeps the payload of the given profile and makes it the active one of its kind (device or
-        /// user profile).
+        /// Keeps the payload of the given profile with what its readers use (device UDID, gateway
+        /// host, user profile switch).
         /// </summary>
         public bool SaveTunnelConfigurationJson(string tunnelConfigJson, string deviceUdid, string configUuid, string ogUuid, bool userProfile,
             string configMode, string configName, string gatewayHost, string profileUuid, bool userProfileEnabled)
@@ -97,13 +98,7 @@ namespace TunnelClient.Storage.DBHelper
                 Id = TunnelConfigId(userProfile, profileUuid),
                 TunnelConfigJson = tunnelConfigJson,
                 DeviceUdid = deviceUdid,
-                ConfigUuid = configUuid,
-                OgUuid = ogUuid,
-                UserProfile = userProfile,
-                ConfigMode = configMode,
-                ConfigName = configName,
                 GatewayHost = gatewayHost,
-                ProfileUuid = profileUuid,
                 UserProfileEnabled = userProfileEnabled
             }));
         }
@@ -121,7 +116,7 @@ namespace TunnelClient.Storage.DBHelper
 
         public bool SaveJWTToken(string jwtToken, string deviceUdid)
         {
-            return SaveValue("JwtToken", jwtToken ?? string.Empty, deviceUdid);
+            return SaveValue("JwtToken", jwtToken ?? string.Empty);
         }
 
         public string GetJwtToken()
@@ -131,12 +126,12 @@ namespace TunnelClient.Storage.DBHelper
 
         public bool SaveSyncTime(string syncTime, string deviceUdid)
         {
-            return SaveValue("SyncTime", syncTime, deviceUdid);
+            return SaveValue("SyncTime", syncTime);
         }
 
         public bool SaveDranerioInfo(string deviceUdid, string hostname, string port)
         {
-            return SaveValue("DranerioHost", hostname, deviceUdid) && SaveValue("DranerioPort", port, deviceUdid);
+            return SaveValue("DranerioHost", hostname) && SaveValue("DranerioPort", port);
         }
 
         /// <summary>
@@ -183,10 +178,10 @@ namespace TunnelClient.Storage.DBHelper
             return entity?.Value;
         }
 
-        private bool SaveValue(string name, string value, string deviceUdid)
+        private bool SaveValue(string name, string value)
         {
             return Run("SaveValue " + name, db => db.GetCollection<DeviceValueEntity>(DeviceValueCollection).Upsert(
-                new DeviceValueEntity { Id = name, Value = value, DeviceUdid = deviceUdid }));
+                new DeviceValueEntity { Id = name, Value = value }));
         }
 
         private static bool Run(string context, Action<LiteDatabase> action)

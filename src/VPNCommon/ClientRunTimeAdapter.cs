@@ -148,7 +148,26 @@ namespace VPNCommon
         private static ClientRunTime.FlowAction IoCallBackHandler(int protocol, string srcIp, int srcPort, string destIp, int destPort,
             int pid, int index, string processPath)
         {
-            var data = new DriverCallbackData
+            return ToFlowAction(ioCallBack(NewCallbackData<DriverCallbackData>(protocol, srcIp, srcPort, destIp, destPort, pid, index, processPath)));
+        }
+
+        /// <summary>
+        /// The verdict on the DNS packet comes later through SetPacketAction.
+        /// </summary>
+        private static void DnsIoCallbackHandler(int protocol, string srcIp, int srcPort, string destIp, int destPort,
+            int pid, int index, string processPath, IntPtr data, int length)
+        {
+            var dnsData = NewCallbackData<DnsCallbackData>(protocol, srcIp, srcPort, destIp, destPort, pid, index, processPath);
+            dnsData.DnsData = new byte[length];
+            dnsData.Length = length;
+            Marshal.Copy(data, dnsData.DnsData, 0, length);
+            dnsIoCallback(dnsData);
+        }
+
+        private static T NewCallbackData<T>(int protocol, string srcIp, int srcPort, string destIp, int destPort,
+            int pid, int index, string processPath) where T : DriverCallbackData, new()
+        {
+            return new T
             {
                 Protocol = (VPN_PROTOCOL)protocol,
                 SrcIp = srcIp,
@@ -159,30 +178,6 @@ namespace VPNCommon
                 Index = index,
                 ProcessName = processPath
             };
-            return ToFlowAction(ioCallBack(data));
-        }
-
-        /// <summary>
-        /// The verdict on the DNS packet comes later through SetPacketAction.
-        /// </summary>
-        private static void DnsIoCallbackHandler(int protocol, string srcIp, int srcPort, string destIp, int destPort,
-            int pid, int index, string processPath, IntPtr data, int length)
-        {
-            var dnsData = new byte[length];
-            Marshal.Copy(data, dnsData, 0, length);
-            dnsIoCallback(new DnsCallbackData
-            {
-                Protocol = (VPN_PROTOCOL)protocol,
-                SrcIp = srcIp,
-                SrcPort = srcPort,
-                DestIp = destIp,
-                DestPort = destPort,
-                Pid = pid,
-                Index = index,
-                ProcessName = processPath,
-                DnsData = dnsData,
-                Length = length
-            });
         }
     }
 }

@@ -10,7 +10,6 @@ namespace VPNCommon
         INFO = 2,
         WARN = 3,
         ERROR = 4,
-        ALWAYS = 5,
     }
 
     public enum VPN_STATE
@@ -220,7 +219,6 @@ namespace VPNCommon
     /// </summary>
     public enum FLOW_STATE
     {
-        RESUME = 0,
         PAUSE = 1,
     }
 
@@ -279,10 +277,9 @@ namespace VPNCommon
         Local = 0,
     }
 
-    // An entity that names no store (a client certificate) means My.
+    // An entity that names no store (0, a client certificate) means My.
     public enum CertificateStore
     {
-        My = 0,
         Root = 1,
     }
 }

@@ -22,9 +22,6 @@ namespace VPNCommon
         [DllImport("wtsapi32.dll", SetLastError = true)]
         private static extern bool WTSQueryUserToken(uint sessionId, out IntPtr token);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        internal static extern bool CloseHandle(IntPtr handle);
-
         private IntPtr userToken = IntPtr.Zero;
         private WindowsImpersonationContext impersonationContext;
 
@@ -98,7 +95,7 @@ namespace VPNCommon
             impersonationContext = null;
             if (userToken != IntPtr.Zero)
             {
-                CloseHandle(userToken);
+                Win32ApiHelper.CloseHandle(userToken);
                 userToken = IntPtr.Zero;
             }
         }

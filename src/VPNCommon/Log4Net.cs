@@ -20,8 +20,7 @@ namespace VPNCommon
         private const string C_LOG_FILE_NAME = "TunnelClient.log";
         private static readonly object configLock = new object();
         private static bool configured;
-        private static Hierarchy hierarchy;
-        private static LOG_LEVEL logLevel = LOG_LEVEL.DEBUG;
+        private const LOG_LEVEL C_LOG_LEVEL = LOG_LEVEL.DEBUG;
         private static readonly Level alwaysLevel = new Level(Level.Emergency.Value, "ALWAYS");
 
         private readonly ILogger logger;
@@ -42,16 +41,7 @@ namespace VPNCommon
             return new Log4Net(LogManager.GetLogger(typeof(Log4Net).Assembly, caller).Logger);
         }
 
-        public LOG_LEVEL LogLevel
-        {
-            get { return logLevel; }
-            set
-            {
-                logLevel = value;
-                if (hierarchy != null)
-                    hierarchy.Root.Level = ToLevel(value);
-            }
-        }
+        public LOG_LEVEL LogLevel => C_LOG_LEVEL;
 
         public void TraceLog(string fmt, params object[] args) => Write(Level.Trace, fmt, args);
         public void DebugLog(string fmt, params object[] args) => Write(Level.Debug, fmt, args);
@@ -114,7 +104,7 @@ namespace VPNCommon
                 // Set first: Configuration below gets its own logger through GetLogger.
                 configured = true;
 
-                hierarchy = (Hierarchy)LogManager.GetRepository(typeof(Log4Net).Assembly);
+                var hierarchy = (Hierarchy)LogManager.GetRepository(typeof(Log4Net).Assembly);
                 var layout = new PatternLayout("%date [%thread] %-5level %logger - %message%newline");
                 layout.ActivateOptions();
 
@@ -145,7 +135,7 @@ namespace VPNCommon
                     Console.Error.WriteLine("Log file not available: {0}", e.Message);
                 }
 
-                hierarchy.Root.Level = ToLevel(logLevel);
+                hierarchy.Root.Level = ToLevel(C_LOG_LEVEL);
                 hierarchy.Configured = true;
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -83,6 +82,16 @@ namespace VPNCommon
         }
 
         /// <summary>
+        /// Host name of the management server: that of the enrolled server URL in STC mode, else
+        /// the hub agent's.
+        /// </summary>
+        internal static string GetUemServerHost()
+        {
+            string uemServer = Configuration.GetInstance().IsStcMode() ? global::TunnelClient.Storage.DatabaseHelper.Instance.GetServerName() : GetHubEnrollmentUemServer();
+            return Uri.TryCreate(uemServer, UriKind.Absolute, out Uri uemUri) ? uemUri.Host : uemServer;
+        }
+
+        /// <summary>
         /// The switch the user or the admin turns the tunnel off with; on when never set.
         /// </summary>
         public static bool IsTunnelEnabled()
@@ -150,7 +159,7 @@ namespace VPNCommon
             {
                 return false;
             }
-            ImpersonationHelper.CloseHandle(token);
+            Win32ApiHelper.CloseHandle(token);
             return true;
         }
 
@@ -257,10 +266,6 @@ namespace VPNCommon
         private static bool ReadRegistryBool(string subKeyPath, string valueName, bool defaultValue)
         {
             object value = FetchConfigurationFromRegistry(subKeyPath, valueName, null, typeof(string), false);
-            if (value is int number)
-            {
-                return number != 0;
-            }
             return bool.TryParse(value?.ToString(), out bool result) ? result : defaultValue;
         }
 
@@ -635,20 +640,7 @@ namespace VPNCommon
         /// </summary>
         public static string GetModelName()
         {
-            try
-            {
-                var process = new Process { StartInfo = { FileName = "cmd.exe", Arguments = "/c wmic computersystem get model", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true } };
-                process.Start();
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                // The first line is the column header "Model".
-                return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).FirstOrDefault()?.Trim() ?? string.Empty;
-            }
-            catch (Exception e)
-            {
-                Log.LogException(e, "GetModelName");
-                return string.Empty;
-            }
+            return VPNUtils.Utilities.RunWmic("computersystem get model")?.FirstOrDefault()?.Trim() ?? string.Empty;
         }
 
         #endregion

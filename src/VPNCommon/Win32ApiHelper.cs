@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace VPNCommon
 {
     /// <summary>
-    /// kernel32 calls on process handles.
+    /// kernel32 calls on process and token handles.
     /// </summary>
     public static class Win32ApiHelper
     {

@@ -16,15 +16,12 @@ namespace VPNUtils
         /// </summary>
         public static Task<string> ProcessHmacTokenRequest(string appId)
         {
-            return Task.Run(() =>
+            string hmac = Util.FetchConfigurationFromRegistry(Util.C_TUNNEL_REG_KEY + "\\HubHmac", appId, string.Empty, typeof(string), false)?.ToString();
+            if (string.IsNullOrEmpty(hmac))
             {
-                string hmac = Util.FetchConfigurationFromRegistry(Util.C_TUNNEL_REG_KEY + "\\HubHmac", appId, string.Empty, typeof(string), false)?.ToString();
-                if (string.IsNullOrEmpty(hmac))
-                {
-                    Log.WarnLog("ProcessHmacTokenRequest: no hmac for {0}", appId);
-                }
-                return hmac;
-            });
+                Log.WarnLog("ProcessHmacTokenRequest: no hmac for {0}", appId);
+            }
+            return Task.FromResult(hmac);
         }
     }
 }

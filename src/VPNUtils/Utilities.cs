@@ -106,14 +106,8 @@ namespace VPNUtils
         /// </summary>
         public static void AddFirewallScript()
         {
-            Configuration config = Configuration.GetInstance();
-            string uemServer = config.IsStcMode() ? global::TunnelClient.Storage.DatabaseHelper.Instance.GetServerName() : Util.GetHubEnrollmentUemServer();
-            if (Uri.TryCreate(uemServer, UriKind.Absolute, out Uri uemUri))
-            {
-                uemServer = uemUri.Host;
-            }
             var endpoints = new List<string>();
-            foreach (string host in new[] { config["tunnel_server_address"], uemServer }.Where(h => !string.IsNullOrEmpty(h)))
+            foreach (string host in new[] { Configuration.GetInstance()["tunnel_server_address"], Util.GetUemServerHost() }.Where(h => !string.IsNullOrEmpty(h)))
             {
                 try
                 {
@@ -149,13 +143,13 @@ namespace VPNUtils
         /// </summary>
         public static string GetTunnelUILaunchStatus()
         {
-            string output = RunCommand("wmic.exe", "process where \"name='TunnelUI.exe'\" get CommandLine");
-            if (output == null)
+            IEnumerable<string> commandLines = RunWmic("process where \"name='TunnelUI.exe'\" get CommandLine");
+            if (commandLines == null)
             {
                 return "KeyPresent";
             }
-            // After the header line, each line is a command line: the quoted exe path, then the arguments.
-            foreach (string line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1))
+            // Each row is a command line: the quoted exe path, then the arguments.
+            foreach (string line in commandLines)
             {
                 string commandLine = line.Trim();
                 int exeEnd = commandLine.StartsWith("\"") ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOf(' ') + 1;
@@ -165,6 +159,14 @@ namespace VPNUtils
                 }
             }
             return "KeyNotPresent";
+        }
+
+        /// <summary>
+        /// The rows wmic prints after its column header; null when it cannot be run.
+        /// </summary>
+        internal static IEnumerable<string> RunWmic(string arguments)
+        {
+            return RunCommand("wmic.exe", arguments)?.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1);
         }
 
         /// <summary>

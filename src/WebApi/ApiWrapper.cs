@@ -24,7 +24,7 @@ namespace TunnelClient.WebApi
         /// </summary>
         public Task<HmacResponse> HmacPost(string postUrl, string udid, string content, string hmac, string bundleId, string lanvaRenAuthToken = "", bool canAddRequestBodyToSignature = true, bool popNotificationForForbiddenResponse = false, bool useDeviceServicesHeader = false)
         {
-            return TunnelHmacApiHelper.HmacPost(postUrl, udid, Encoding.UTF8.GetBytes(content ?? string.Empty), hmac, bundleId, lanvaRenAuthToken, canAddRequestBodyToSignature, popNotificationForForbiddenResponse, useDeviceServicesHeader);
+            return TunnelHmacApiHelper.HmacPost(postUrl, udid, Encoding.UTF8.GetBytes(content), hmac, bundleId, lanvaRenAuthToken, canAddRequestBodyToSignature, popNotificationForForbiddenResponse, useDeviceServicesHeader);
         }
 
         public Task<HmacResponse> HmacPost(string postUrl, string udid, byte[] content, string hmac, string bundleId, string lanvaRenAuthToken = "", bool canAddRequestBodyToSignature = true, bool useDeviceServicesHeader = false)

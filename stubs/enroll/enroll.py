@@ -1,11 +1,10 @@
 #!/usr/bin/env python3
 """Stand-in for the enrollment UI (and, with --sync-url, for the device management agent of a hub
-enrollment): writes what they leave for TunnelClient in the registry, HKLM\\SOFTWARE\\Workspace ONE
-Tunnel\\Tunnel, where DatabaseHelper, Util and HmacHelper read it.
+enrollment): writes what they leave for TunnelClient in the registry, under the tunnel key
+(HKLM\\<Util.C_TUNNEL_REG_KEY>), where DatabaseHelper, Util and HmacHelper read it.
 
   enroll.py --udid UDID --hmac KEY --server https://localhost:PORT        (STC enrollment)
   enroll.py --udid UDID --hmac KEY --sync-url URL [--user-sync-url URL]   (hub enrollment, MDM modes)
-  common: [--registry DIR]
 
 STC: ServerName, DeviceUdid, Hmac, EnrollmentStatus=True.
 Hub: DeviceUdid, HubEnrollmentStatus=True, RapidDtrEnabled=True, TunnelConfigurationSyncEndpointUrl
@@ -13,15 +12,22 @@ Hub: DeviceUdid, HubEnrollmentStatus=True, RapidDtrEnabled=True, TunnelConfigura
 A sync URL needs three or more query parameters, the profile uuid being the value of the third.
 
 Mono keeps HKLM in files: <DIR>/LocalMachine/<key path in lower case>/values.xml, DIR being
---registry, else $MONO_REGISTRY_PATH, else /etc/mono/registry (what Mono uses). Values already
+$MONO_REGISTRY_PATH, else /etc/mono/registry (what Mono uses). Values already
 there are kept; Mono reads the file again each time the key is opened.
 """
-import argparse, base64, os, sys, tempfile
+import argparse, os, re, tempfile
 import xml.etree.ElementTree as ET
-from urllib.parse import urlsplit
 
-TUNNEL_KEY = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel"
-BUNDLE_ID = "com.ws1.windows-tunnel"
+
+def from_src(path, pattern):
+    """A string as the client's source writes it (src/ of this repository), so it is written once."""
+    with open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "..", "src", path)) as f:
+        return re.search(pattern, f.read()).group(1).replace("\\\\", "\\")
+
+
+REGISTRY = os.environ.get("MONO_REGISTRY_PATH") or "/etc/mono/registry"
+TUNNEL_KEY = from_src("VPNCommon/Util.cs", r'C_TUNNEL_REG_KEY = "([^"]*)"')
+BUNDLE_ID = from_src("WebApi/TunnelAPIHandler.cs", r'ProcessHmacTokenRequest\("([^"]*)"\)')
 
 
 def esc(text):
@@ -62,16 +68,8 @@ def set_values(root, path, values):
         print("HKLM\\%s : %s = %r" % (path, name, value))
 
 
-def sync_url(url):
-    parts = urlsplit(url).query.split("&")
-    if urlsplit(url).scheme != "https" or len(parts) < 3 or "=" not in parts[2]:
-        sys.exit("enroll: sync url needs https and 3+ query parameters, the profile uuid 3rd: " + url)
-    return [url]
-
-
 def main():
     ap = argparse.ArgumentParser(description="Enrollment UI / hub agent stand-in: registry values for TunnelClient.")
-    ap.add_argument("--registry", default=os.environ.get("MONO_REGISTRY_PATH") or "/etc/mono/registry")
     ap.add_argument("--udid", required=True)
     ap.add_argument("--hmac", required=True)
     mode = ap.add_mutually_exclusive_group(required=True)
@@ -81,19 +79,14 @@ def main():
     args = ap.parse_args()
 
     if args.server:
-        server = args.server.rstrip("/")
-        if urlsplit(server).scheme != "https" or not urlsplit(server).hostname:
-            sys.exit("enroll: --server must be an absolute https URL")
-        set_values(args.registry, TUNNEL_KEY, {"ServerName": server, "DeviceUdid": args.udid,
-                                               "Hmac": args.hmac, "EnrollmentStatus": "True"})
+        set_values(REGISTRY, TUNNEL_KEY, {"ServerName": args.server.rstrip("/"), "DeviceUdid": args.udid,
+                                          "Hmac": args.hmac, "EnrollmentStatus": "True"})
         return
-    set_values(args.registry, TUNNEL_KEY, {"DeviceUdid": args.udid, "HubEnrollmentStatus": "True",
-                                           "RapidDtrEnabled": "True",
-                                           "TunnelConfigurationSyncEndpointUrl": sync_url(args.sync_url)})
-    set_values(args.registry, TUNNEL_KEY + "\\HubHmac", {BUNDLE_ID: args.hmac})
+    set_values(REGISTRY, TUNNEL_KEY, {"DeviceUdid": args.udid, "HubEnrollmentStatus": "True",
+                                      "RapidDtrEnabled": "True", "TunnelConfigurationSyncEndpointUrl": [args.sync_url]})
+    set_values(REGISTRY, TUNNEL_KEY + "\\HubHmac", {BUNDLE_ID: args.hmac})
     if args.user_sync_url:
-        set_values(args.registry, TUNNEL_KEY + "\\UserProfile",
-                   {"TunnelConfigurationSyncEndpointUrl": sync_url(args.user_sync_url)})
+        set_values(REGISTRY, TUNNEL_KEY + "\\UserProfile", {"TunnelConfigurationSyncEndpointUrl": [args.user_sync_url]})
 
 
 if __name__ == "__main__":

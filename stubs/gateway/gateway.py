@@ -38,19 +38,18 @@ import threading
 
 # ---- Wire values, mirrored from the client ----------------------------------------------------
 # VPN_OP_CODE (src/VPNCommon/Enums.cs, table in DESIGN.md): byte 0 of a frame is opcode << 2.
-SOCKS5_UDP_PACKET_FORWARD = AW_SOCKS5_RESPONSE = OP_Sock5_Data = SocksData = 1
-CONNECTION_LESS_PACKET_FORWARD = AW_SOCKS5_FLOW_CLOSE = OP_Sock5_Control_Command = 2
-MA_FAIL_OVER = AW_SOCKS5_FLOW_SHUTDOWN = FlowShutdown = 3
-DTLS_HANDSHAKE = AW_SOCKS5_FLOW_CTRL = OP_SOCK_5_Vpn = 4
-DISCONNECT_REQUEST_ACK = AW_DISCONNECT = 5
-SOCKS5_UDP_ASSOCIATE_RESPONSE = AW_PUSH_COMPLETE = 6
-SAML_SSO = AW_MULTI_ATH = OP_Multi_AuthenticateRequest = 7
-JWT_REQUEST = AW_MULTI_AUTH_JWT_TOKEN = MultiAuth = 8
-SOCKS5_UDP_PACKET_RETRANSMIT = AW_MULTI_AUTH_FAILED = 9
-CONFIG_PROPERTIES = AW_PUSH = AW_SAML_CONFIG_REQUEST = 32
+AW_SOCKS5_RESPONSE = OP_Sock5_Data = 1
+AW_SOCKS5_FLOW_CLOSE = OP_Sock5_Control_Command = 2
+AW_SOCKS5_FLOW_SHUTDOWN = FlowShutdown = 3
+AW_SOCKS5_FLOW_CTRL = OP_SOCK_5_Vpn = 4
+AW_DISCONNECT = 5
+AW_PUSH_COMPLETE = 6
+AW_MULTI_ATH = OP_Multi_AuthenticateRequest = 7
+AW_MULTI_AUTH_JWT_TOKEN = MultiAuth = 8
+AW_MULTI_AUTH_FAILED = 9
+AW_PUSH = AW_SAML_CONFIG_REQUEST = 32
 # SAML_AUTH_MODE, MULTI_AUTH_STATE, JWT_COMMAND (src/VPNCommon/Enums.cs): one byte each.
 SAML_AUTH_CLIENT_MODE = 1
-MULTI_AUTH_CONTINUE_REQUEST_IN_PROGRESS = 1
 MULTI_AUTH_CONTINUE_REQUEST_END = 2
 SAML_AUTHNREQUEST_REDIRECT = 3
 SAML_JWT_AUTHNREQUEST_REDIRECT = 4
@@ -58,15 +57,15 @@ MULTI_AUTH_CLIENT_JWT_REQ_WITHOUT_TOKEN = 1
 MULTI_AUTH_CLIENT_JWT_REQ_WITH_TOKEN = 2
 MULTI_AUTH_SERVER_JWT_TOKEN_SAVE = 3
 MULTI_AUTH_JWT_TOKEN_DELETE = 4
-# FLOW_SHUTDOWN, FLOW_STATE (src/VPNCommon/Enums.cs): 4-byte little-endian words.
+# FLOW_SHUTDOWN, FLOW_STATE (src/VPNCommon/Enums.cs): 4-byte little-endian words; any other
+# shutdown word closes both ways, any flow state word but PAUSE resumes.
 SHUT_RD = 0
 SHUT_WR = 1
-SHUT_BOTH = 2
 FLOW_STATE_RESUME = 0
 FLOW_STATE_PAUSE = 1
-# Socks5_Vpn_VERSION_HEAD_LEN (src/Socks5.cs): 4-byte little-endian words from the client.
+# Socks5_Vpn_VERSION_HEAD_LEN (src/Socks5.cs): 4-byte little-endian words from the client; any word
+# but PAUSE resumes.
 CLIENT_SOCKS5_BYPASS_TUNNEL_PAUSE = 1
-CLIENT_SOCKS5_UNBYPASS_TUNNEL_RESUME = 2
 CLIENT_SOCKS5_FlOW_CLOSED = 3
 # Flow_Closed (src/Flow_Closed.cs): the reason word of AW_SOCKS5_FLOW_CLOSE.
 FLOW_CLOSED_BACK_END_DISCONNECTED = 5

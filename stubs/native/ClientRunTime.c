@@ -23,8 +23,8 @@
  *   reset
  *       A driver error. Calls the reset callback and answers "ok".
  *
- * Before WsoEnableFiltering(true) an io command is answered "bypass 0 0", a dns command "bypass 0". A command that does
- * not parse is answered "error <command>". Quit stops the thread.
+ * Before WsoEnableFiltering(true) an io command is answered "bypass 0 0", a dns command "bypass 0".
+ * A command that does not parse is answered "error <command>". Quit stops the thread.
  */
 #include <arpa/inet.h>
 #include <errno.h>

@@ -1,28 +1,25 @@
 /*
  * Stand-in for winclientlib.dll, the native data plane (TLS session to the gateway and local
  * proxies) that TunnelClient.NativeGo P/Invokes. Plain stand-in: it has no TLS here. Check
- * answers true, the handler setters keep the callbacks, LoadCertificateFromStore keeps the
- * certificate named for the session, StartSession fails (there is no session to make), so no
- * packet can be sent, and the local proxies have no ports (0).
+ * answers true, the handler setters keep the callbacks, LoadCertificateFromStore reports whether a
+ * certificate was named, StartSession fails (there is no session to make), so no packet can be
+ * sent, and the local proxies have no ports (0).
  */
 #include <stdio.h>
-#include <string.h>
 
 typedef void (*callback0)(void);
 typedef void (*callback_string)(const char *data);
 typedef void (*callback_buffer)(void *data, int *length);
 typedef int (*callback_buffer_bool)(void *data, int *length);
 
-static int log_level;
 static callback_string new_configuration_handler;
 static callback0 disconnect_handler, ssl_auth_failure_handler, impersonate_handler, revert_impersonation_handler;
 static callback_buffer internal_dns_response_handler, client_info_handler, mfa_handler;
 static callback_buffer_bool cert_validate_handler;
-static char certificate_store[16], certificate_thumbprint[128];
 
 unsigned char Check(void) { return 1; }
 
-void SetLogLevel(int level) { log_level = level; }
+void SetLogLevel(int level) {}
 
 unsigned char StartSession(const char *address, int port)
 {
@@ -68,9 +65,4 @@ void SetRevertImpersonationHandler(callback0 h) { revert_impersonation_handler =
 /* Without a session there is nothing to send the query on. */
 int SendInternalDns(const unsigned char *bytes, int length) { return -1; }
 
-int LoadCertificateFromStore(const char *store, const char *thumbprint)
-{
-    snprintf(certificate_store, sizeof certificate_store, "%s", store);
-    snprintf(certificate_thumbprint, sizeof certificate_thumbprint, "%s", thumbprint);
-    return thumbprint[0] != '\0';
-}
+int LoadCertificateFromStore(const char *store, const char *thumbprint) { return thumbprint[0] != '\0'; }

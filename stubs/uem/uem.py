@@ -7,38 +7,36 @@ certificate metadata (a PKCS#12 from a file, or SCEP), the SCEP URL (answers the
 check-in beacon and the messaging long poll (SYNCTUNNEL when told so, else an empty answer).
 It plays the console; it does not check the HMAC signatures, it logs the Authorization header.
 
-  uem.py --port N --cert CERT --key KEY [--data DIR] [--host 127.0.0.1] [--name localhost]
-         [--p12 FILE --p12-password PW]
-         [--scep-p12 FILE] [--cert-mode certificate|scep] [--poll-wait SECONDS] [--set NAME=VALUE ...]
-         [--set-file NAME=PATH ...]
+  uem.py --port N --cert CERT --key KEY [--data DIR] [--p12 FILE --p12-password PW]
+         [--scep-p12 FILE] [--poll-wait SECONDS] [--set-file NAME=PATH ...]
 
 DIR holds discovery.json, payload.json (payload-<profile_uuid>.json, when present, for that profile),
 metadata-certificate.json and metadata-scep.json. Strings in them may name ${UEM_URL}, ${UEM_HOST},
-${UEM_PORT}, ${P12_BASE64}, ${P12_PASSWORD}, ${CHALLENGE} and the --set / --set-file names.
-Port 0 takes a free port. Prints "READY <port>" when listening; logs requests to stderr.
-stdin commands: "sync" (the next long poll answers SYNCTUNNEL), "certmode certificate|scep", "quit".
+${UEM_PORT}, ${P12_BASE64}, ${P12_PASSWORD}, ${CHALLENGE} and the --set-file names (the file's text).
+It listens on 127.0.0.1 and hands out https://localhost:<port> URLs. Port 0 takes a free port.
+Prints "READY <port>" when listening; logs requests to stderr. stdin commands: "sync" (the next
+long poll answers SYNCTUNNEL), "certmode certificate|scep" (the metadata handed out; certificate
+at first), "quit".
 """
-import argparse, base64, hashlib, http.server, json, os, re, secrets, socket, ssl, sys, threading
+import argparse, base64, hashlib, http.server, json, os, re, secrets, ssl, sys, threading
 from urllib.parse import urlsplit, parse_qsl
 
-LOOPBACK = ("127.0.0.1", "::1", "localhost")
 BEACON_SUCCESS = 1  # D.Status of a successful check-in: VPNCommon.BeaconStatus.SUCCESS
 
 
 class Console:
     def __init__(self, args):
         self.args, self.lock, self.cond = args, threading.Lock(), threading.Condition()
-        self.cert_mode = args.cert_mode
+        self.cert_mode = "certificate"
         self.tokens, self.challenges = set(), set()  # one-time token and SCEP challenge, each good once
         self.pending_sync = 0
-        self.vars = dict(kv.split("=", 1) for kv in args.set)
+        self.vars = {}
         for kv in args.set_file:
             name, path = kv.split("=", 1)
             self.vars[name] = open(path).read()
         p12 = open(args.p12, "rb").read() if args.p12 else b""
         self.vars.update(P12_BASE64=base64.b64encode(p12).decode(), P12_PASSWORD=args.p12_password)
-        scep = args.scep_p12 or (args.p12 if not args.p12_password else None)
-        self.scep_p12 = open(scep, "rb").read() if scep else None
+        self.scep_p12 = open(args.scep_p12, "rb").read() if args.scep_p12 else None
 
     def template(self, name, **extra):
         """A JSON file of the data folder with ${NAME} put in its strings; None when absent."""
@@ -218,8 +216,6 @@ class Server(http.server.ThreadingHTTPServer):
 
 def main():
     ap = argparse.ArgumentParser(description="UEM console and messaging stand-in (loopback HTTPS).")
-    ap.add_argument("--host", default="127.0.0.1", choices=LOOPBACK, help="address to listen on")
-    ap.add_argument("--name", default="localhost", choices=LOOPBACK, help="host name in the URLs handed out")
     ap.add_argument("--port", type=int, required=True)
     ap.add_argument("--cert", required=True)
     ap.add_argument("--key", required=True)
@@ -227,21 +223,18 @@ def main():
     ap.add_argument("--p12")
     ap.add_argument("--p12-password", default="")
     ap.add_argument("--scep-p12")
-    ap.add_argument("--cert-mode", default="certificate", choices=("certificate", "scep"))
     ap.add_argument("--poll-wait", type=float, default=2.0)
-    ap.add_argument("--set", action="append", default=[])
     ap.add_argument("--set-file", action="append", default=[])
     args = ap.parse_args()
 
-    Server.address_family = socket.AF_INET6 if ":" in args.host else socket.AF_INET
-    server = Server((args.host, args.port), Handler)
+    server = Server(("127.0.0.1", args.port), Handler)
     server.tls = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     server.tls.load_cert_chain(args.cert, args.key)
     port = server.server_address[1]
-    host = "[%s]" % args.name if ":" in args.name else args.name
     console = server.console = Console(args)
     console.server = server
-    console.vars.update(UEM_URL="https://%s:%d" % (host, port), UEM_HOST=args.name, UEM_PORT=str(port))
+    # Mono's TLS matches no IP address in a certificate, so the URLs name localhost.
+    console.vars.update(UEM_URL="https://localhost:%d" % port, UEM_HOST="localhost", UEM_PORT=str(port))
 
     def read_commands():
         for line in sys.stdin:
