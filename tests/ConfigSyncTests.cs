@@ -122,7 +122,7 @@ namespace TunnelClient.Tests
                 LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", uem.Port.ToString());
                 program.Start();
 
-                Assert.True(WaitFor(() => uem.Count("messaging poll from " + Udid + "WS1TUNNEL -> empty") >= 2), uem.Log);
+                Assert.True(WaitFor(() => uem.Count("messaging poll from " + Udid + global::TunnelClient.DRANERIOClient.DranerioClientHandler.OriginUidAppend + " -> empty") >= 2), uem.Log);
                 Assert.Equal(0, uem.Count("beacon check-in"));
                 Assert.True(uem.Send("sync"));
                 Assert.True(WaitFor(() => uem.Count("-> SYNCTUNNEL") == 1), uem.Log);

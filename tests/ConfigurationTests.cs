@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using TunnelClient.Storage.DBHelper;
@@ -17,7 +16,7 @@ namespace TunnelClient.Tests
     /// </summary>
     public class ConfigurationTests
     {
-        private static readonly string TunnelKey = (string)typeof(Util).GetField("C_TUNNEL_REG_KEY", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        private const string TunnelKey = Util.C_TUNNEL_REG_KEY;
         private const string NrptTable = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig";
         private static readonly string[] ProfileValues = { "DeviceTrafficRules", "TunnelConfiguration", "CustomConfiguration" };
 

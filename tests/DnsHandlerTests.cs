@@ -22,7 +22,7 @@ namespace TunnelClient.Tests
     /// </summary>
     public sealed class DnsHandlerFixture : IDisposable
     {
-        private const string ProfileKey = @"SOFTWARE\Workspace ONE Tunnel\Tunnel";
+        private const string ProfileKey = VPNCommon.Util.C_TUNNEL_REG_KEY;
         private static readonly string[] ProfileValues = { "DeviceTrafficRules", "TunnelConfiguration" };
         private readonly object[] savedProfile;
 

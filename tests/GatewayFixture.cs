@@ -25,8 +25,8 @@ namespace TunnelClient.Tests
     /// </summary>
     public class GatewayFixture : IDisposable
     {
-        // The registry key the client reads its device profile from (Util.C_TUNNEL_REG_KEY).
-        public static readonly string ProfileKey = (string)typeof(Util).GetField("C_TUNNEL_REG_KEY", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetRawConstantValue();
+        // The registry key the client reads its device profile from.
+        public const string ProfileKey = Util.C_TUNNEL_REG_KEY;
         public const string TunnelLoopbackRules =
             "<TrafficRules><DefaultAction>BYPASS</DefaultAction><TunnelMode>FullDevice</TunnelMode><TrafficRuleList>" +
             "<TrafficRule><SequenceNumber>1</SequenceNumber><TrafficAction>TUNNEL</TrafficAction>" +

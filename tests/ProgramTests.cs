@@ -25,7 +25,7 @@ namespace TunnelClient.Tests
     sealed class AgentRun : IDisposable
     {
         public const string App = "/opt/apps/tunneled";
-        const string TunnelKey = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
+        const string TunnelKey = VPNCommon.Util.C_TUNNEL_REG_KEY;
 
         public readonly Program Agent = new Program();
         public readonly int ControlPort = FreePort(SocketType.Dgram, ProtocolType.Udp);

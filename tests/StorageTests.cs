@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Text;
 using Microsoft.Win32;
 using TunnelClient.Storage;
@@ -31,7 +30,7 @@ namespace TunnelClient.Tests
         /// </summary>
         internal sealed class Device : IDisposable
         {
-            internal static readonly string TunnelKey = (string)typeof(Util).GetField("C_TUNNEL_REG_KEY", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            internal const string TunnelKey = Util.C_TUNNEL_REG_KEY;
             private static readonly string[] Values = { "EnrollmentStatus", "HubEnrollmentStatus", "RapidDtrEnabled", "TunnelConfigurationSyncEndpointUrl", "DeviceTrafficRules", "TunnelConfiguration", "CustomConfiguration" };
             private static readonly string[] Settings = { "config_mode", "device_id", "tunnel_server_address" };
             private readonly string[] saved;

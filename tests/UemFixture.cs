@@ -24,7 +24,7 @@ namespace TunnelClient.Tests
     /// </summary>
     public sealed class UemFixture : IDisposable
     {
-        public const string TunnelKey = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
+        public const string TunnelKey = VPNCommon.Util.C_TUNNEL_REG_KEY;
 
         public static string RepoRoot { get; } = GatewayFixture.RepoRoot;
         public string CertDir { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uem-certs");

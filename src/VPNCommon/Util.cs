@@ -22,7 +22,7 @@ namespace VPNCommon
         private static VPNCommon.Log4Net Log = VPNCommon.Log4Net.GetLogger();
 
         // Device profile values live in the tunnel key, the user profile's in its UserProfile sub key.
-        internal const string C_TUNNEL_REG_KEY = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
+        public const string C_TUNNEL_REG_KEY = "SOFTWARE\\Workspace ONE Tunnel\\Tunnel";
         internal const string C_USER_PROFILE_REG_KEY = C_TUNNEL_REG_KEY + "\\UserProfile";
 
         // NRPT rules: the local table and the group policy table. Each rule is a sub key holding the
