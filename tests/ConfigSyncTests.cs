@@ -11,8 +11,9 @@ using static TunnelClient.Tests.GatewayFixture;
 namespace TunnelClient.Tests
 {
     /// <summary>
-    /// Issue 9 jobs 1, 2 and 4: the configuration sync in STC and MDM mode and the messaging long
-    /// poll, through the program's parts as Program joins them, against the UEM stand-in.
+    /// Issue 9 jobs 1, 2 and 4, issue 12: the configuration sync in STC and MDM mode (the first at
+    /// start after enrollment) and the messaging long poll, through the program's parts as Program
+    /// joins them, against the UEM stand-in.
     /// </summary>
     public class ConfigSyncTests
     {
@@ -60,11 +61,9 @@ namespace TunnelClient.Tests
             {
                 config["tunnel_server_address"] = "gateway.unset";
                 uem.EnrollStc(Udid, "h17-secret");
+                // With no sync yet, the enrollment's sync interval has the start sync at once.
                 program.Start();
                 var client = program.TunnelClient;
-                Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
-
-                program.ConfigurationManager.StartConfigFetch();
                 Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
                 Assert.Equal(VPN_ACTION.BLOCK, client.GetActionForDomain("blocked.example.com"));
                 Assert.Equal("localhost", config["tunnel_server_address"]);
@@ -94,9 +93,6 @@ namespace TunnelClient.Tests
                 uem.EnrollHub(Udid, "h17-secret", uem.SyncUrl("device-1"), uem.SyncUrl("user-1", "User"));
                 program.Start();
                 var client = program.TunnelClient;
-                Assert.NotEqual(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
-
-                program.ConfigurationManager.StartConfigFetch();
                 Assert.True(WaitFor(() => client.GetActionForDomain("app.corp.example.com") == VPN_ACTION.TUNNEL), uem.Log);
                 Assert.Equal("localhost", config["tunnel_server_address"]);
                 Assert.True(WaitFor(() => LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true) != null));
@@ -118,6 +114,7 @@ namespace TunnelClient.Tests
             WithUem("stc", (program, uem) =>
             {
                 uem.EnrollStc(Udid, "h17-secret");
+                DatabaseHelper.Instance.SaveLastSyncTime(DateTime.Now, Udid);
                 // The messaging host of an earlier sync, as TunnelAPIHandler keeps it.
                 LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", uem.Port.ToString());
                 program.Start();

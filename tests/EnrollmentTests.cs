@@ -83,9 +83,8 @@ namespace TunnelClient.Tests
                     uem.EnrollStc(Udid, "h18-secret");
                     program.Start();
 
-                    // No client certificate yet: the sync fetches a one-time token and the metadata,
-                    // which hand out the PKCS#12; it is installed with its key and recorded.
-                    program.ConfigurationManager.StartConfigFetch();
+                    // No client certificate yet: the start sync fetches a one-time token and the
+                    // metadata, which hand out the PKCS#12; it is installed with its key and recorded.
                     Assert.True(WaitFor(() => DatabaseHelper.Instance.GetClientCertificateEntity(Udid, string.Empty) != null), uem.Log);
                     Assert.Equal(thumbprint, DatabaseHelper.Instance.GetClientCertificateEntity(Udid, string.Empty).CertificateThumbprint);
                     Assert.True(Find(StoreName.My, thumbprint)?.HasPrivateKey, "client certificate with its key in LocalMachine\\My");

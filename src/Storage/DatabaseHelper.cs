@@ -165,6 +165,11 @@ namespace TunnelClient.Storage
         public string GetSyncInterval(string deviceUdid)
         {
             var configuration = ReadEntity<ConfigurationEntity>(DeviceKey(deviceUdid), "Configuration");
+            if (configuration == null)
+            {
+                // No sync has stored a configuration yet: the interval the enrollment left.
+                return Util.FetchConfigurationFromDeviceProfileRegistry("TunnelConfigurationSyncInterval", string.Empty, typeof(string[]), false)?.ToString();
+            }
             return configuration != null && configuration.sync_interval > 0 ? configuration.sync_interval.ToString(CultureInfo.InvariantCulture) : string.Empty;
         }
 

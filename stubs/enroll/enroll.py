@@ -6,6 +6,8 @@ enrollment): writes what they leave for TunnelClient in the registry, under the 
   enroll.py --udid UDID --hmac KEY --server https://localhost:PORT        (STC enrollment)
   enroll.py --udid UDID --hmac KEY --sync-url URL [--user-sync-url URL]   (hub enrollment, MDM modes)
 
+Both: TunnelConfigurationSyncInterval (multi-string, minutes; --sync-interval, default 60), the
+interval the client's first sync timer is armed with: with no sync yet, it fires at start.
 STC: ServerName, DeviceUdid, Hmac, EnrollmentStatus=True.
 Hub: DeviceUdid, HubEnrollmentStatus=True, RapidDtrEnabled=True, TunnelConfigurationSyncEndpointUrl
 (multi-string), HubHmac\\<bundle id> = KEY; --user-sync-url sets UserProfile\\TunnelConfigurationSyncEndpointUrl.
@@ -76,14 +78,17 @@ def main():
     mode.add_argument("--server", help="STC: the tunnel server (console) URL")
     mode.add_argument("--sync-url", help="hub: the device profile's configuration sync URL")
     ap.add_argument("--user-sync-url", help="hub: the user profile's configuration sync URL")
+    ap.add_argument("--sync-interval", type=int, default=60, help="minutes between configuration syncs")
     args = ap.parse_args()
 
+    interval = [str(args.sync_interval)]
     if args.server:
         set_values(REGISTRY, TUNNEL_KEY, {"ServerName": args.server.rstrip("/"), "DeviceUdid": args.udid,
-                                          "Hmac": args.hmac, "EnrollmentStatus": "True"})
+                                          "Hmac": args.hmac, "EnrollmentStatus": "True", "TunnelConfigurationSyncInterval": interval})
         return
     set_values(REGISTRY, TUNNEL_KEY, {"DeviceUdid": args.udid, "HubEnrollmentStatus": "True",
-                                      "RapidDtrEnabled": "True", "TunnelConfigurationSyncEndpointUrl": [args.sync_url]})
+                                      "RapidDtrEnabled": "True", "TunnelConfigurationSyncEndpointUrl": [args.sync_url],
+                                      "TunnelConfigurationSyncInterval": interval})
     set_values(REGISTRY, TUNNEL_KEY + "\\HubHmac", {BUNDLE_ID: args.hmac})
     if args.user_sync_url:
         set_values(REGISTRY, TUNNEL_KEY + "\\UserProfile", {"TunnelConfigurationSyncEndpointUrl": [args.user_sync_url]})
