@@ -9,7 +9,7 @@ namespace TunnelClient
 {
     /// <summary>
     /// The tunnel agent: creates the parts, joins their callbacks, starts them and stops them in
-    /// reverse order on Ctrl+C or SIGTERM.
+    /// reverse order on Ctrl+C (SIGINT) or SIGTERM.
     /// </summary>
     public class Program
     {
@@ -34,6 +34,14 @@ namespace TunnelClient
             TunnelClient.SetTriggerSyncCallback(TunnelConfigProvider.StartConfigFetch);
             NetworkChangeNotifier = new NetworkChangeNotifierImpl(TunnelClient);
             TunnelClient.ForceNetworkChange = NetworkChangeNotifier.ForceNetworkChangeEvent;
+            // A profile that only a start puts in place restarts the started client.
+            ConfigurationManager.ForceNetworkChange = () =>
+            {
+                if (TunnelClient.ClientStarted)
+                {
+                    NetworkChangeNotifier.ForceNetworkChangeEvent();
+                }
+            };
             DranerioClientHandler = new DranerioClientHandler(ConfigurationManager, new HttpClientHandler());
             EnrollmentProvider = new EnrollmentProvider();
             // The client's parts and the notifier registered as handlers in their constructors, so
@@ -48,8 +56,15 @@ namespace TunnelClient
             }
 
             TunnelConfigProvider.Init();
-            // The notifier stops the client on a network change; its callback starts it again.
-            NetworkChangeNotifier.Init(TunnelClient.StartClient);
+            // The notifier stops the client on a network change; its callback starts it again
+            // where the client may connect (not on a trusted network).
+            NetworkChangeNotifier.Init(() =>
+            {
+                if (NetworkChangeNotifier.IsReadyToConnect())
+                {
+                    TunnelClient.StartClient();
+                }
+            });
             DranerioClientHandler.Init();
             EnrollmentProvider.Init();
             TunnelClient.StartClient();
@@ -69,7 +84,7 @@ namespace TunnelClient
         {
             ManualResetEvent stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            new Thread(() => { UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM) }); stop.Set(); }) { IsBackground = true }.Start();
+            new Thread(() => { UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGTERM), new UnixSignal(Signum.SIGINT) }); stop.Set(); }) { IsBackground = true }.Start();
 
             Program agent = new Program();
             agent.Start();

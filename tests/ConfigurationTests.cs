@@ -132,7 +132,7 @@ namespace TunnelClient.Tests
         }
 
         // Each NRPT rule as "name=servers", sorted.
-        private static string[] NrptRules()
+        internal static string[] NrptRules()
         {
             using (var table = Registry.LocalMachine.CreateSubKey(NrptTable))
             {

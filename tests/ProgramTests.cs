@@ -48,12 +48,38 @@ namespace TunnelClient.Tests
                 {
                     string name = part is TrafficRules ? "DeviceTrafficRules" : part.GetType().Name;
                     savedProfile[name] = key.GetValue(name);
-                    var xml = new StringWriter();
-                    new XmlSerializer(part.GetType()).Serialize(xml, part);
-                    key.SetValue(name, xml.ToString());
+                    Profile(part);
                 }
             }
             Agent.Start();
+        }
+
+        /// <summary>
+        /// The body runs with the agent's gateway port open (a listener that accepts nothing) and the
+        /// notifier polling each second, so a network change starts the client again at once.
+        /// </summary>
+        public static void WithReachableGateway(TrafficRules rules, Action<AgentRun> body)
+        {
+            var gateway = new TcpListener(IPAddress.Loopback, 0);
+            gateway.Start();
+            try
+            {
+                using (var run = new AgentRun(rules, "net_info_poll_time 1", "port " + ((IPEndPoint)gateway.LocalEndpoint).Port))
+                    body(run);
+            }
+            finally
+            {
+                gateway.Stop();
+            }
+        }
+
+        /// <summary>A part of the profile written to the registry as the configuration install writes it.</summary>
+        public void Profile(object part)
+        {
+            var xml = new StringWriter();
+            new XmlSerializer(part.GetType()).Serialize(xml, part);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TunnelKey))
+                key.SetValue(part is TrafficRules ? "DeviceTrafficRules" : part.GetType().Name, xml.ToString());
         }
 
         public static TrafficRules Rules(string defaultAction, string mode, params string[] rules)
@@ -186,11 +212,7 @@ namespace TunnelClient.Tests
         public void DriverResetRestartsTheClientThroughTheNotifier()
         {
             // The notifier starts the client again only once the gateway is reachable.
-            var gateway = new TcpListener(IPAddress.Loopback, 0);
-            gateway.Start();
-            using (var run = new AgentRun(AgentRun.Rules("BYPASS", "PerApp", "BLOCK *"), "net_info_poll_time 1",
-                "port " + ((IPEndPoint)gateway.LocalEndpoint).Port))
-            try
+            AgentRun.WithReachableGateway(AgentRun.Rules("BYPASS", "PerApp", "BLOCK *"), run =>
             {
                 IAppConnectionHandler proxies = run.Agent.TunnelClient.AppConnectionHandler;
                 int oldPort = proxies.BlockTcpPort;
@@ -207,11 +229,35 @@ namespace TunnelClient.Tests
                 Assert.True(SpinWait.SpinUntil(() => proxies.BlockTcpPort != oldPort
                     && (answer = run.Io("tcp", "127.0.0.4", 40001, timeout: 500)) != null, 15000));
                 Assert.Equal(new[] { "block", proxies.BlockTcpPort.ToString() }, answer.Take2());
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void ProfileAppliedWhileRunningRestartsTheClient()
+        {
+            AgentRun.WithReachableGateway(AgentRun.Rules("BYPASS", "PerApp", "TUNNEL *"), run =>
             {
-                gateway.Stop();
-            }
+                // A new tunneled domain reaches the NRPT rules only through the client's start.
+                run.Profile(new TunnelConfiguration { TunnelDomainResolution = "new.example.test" });
+                run.Agent.ConfigurationManager.UpdateConfigurationFromRegistryOnRegistryChanged(false);
+                Assert.True(SpinWait.SpinUntil(() => ConfigurationTests.NrptRules().Contains("new.example.test=127.0.0.1"), 15000));
+            });
+        }
+
+        [Fact]
+        public void NetworkChangeOnATrustedNetworkLeavesTheClientStopped()
+        {
+            AgentRun.WithReachableGateway(AgentRun.Rules("BYPASS", "PerApp", "TUNNEL *"), run =>
+            {
+                // The gateway's own port answers the profile's trusted network probe.
+                run.Profile(new CustomConfiguration { TrustedNetworkProbeUrl = "127.0.0.1:" + Configuration.GetInstance()["port"] });
+                run.Agent.ConfigurationManager.UpdateConfigurationFromRegistryOnRegistryChanged(false);
+                TunnelClient client = run.Agent.TunnelClient;
+                run.Agent.NetworkChangeNotifier.ForceNetworkChangeEvent();
+                Assert.True(SpinWait.SpinUntil(() => !client.ClientStarted && client.VpnDisconnectedReason == VPN_DISCONNECTED_REASON.VPN_TRUSTED_NETWORK, 10000));
+                Thread.Sleep(1500);
+                Assert.False(client.ClientStarted);
+            });
         }
 
         /// <summary>

@@ -27,6 +27,13 @@ namespace VPNCommon
         private ITunnelConfigProvider tunnelConfigProvider;
         // The registry values last applied, so a reload of an unchanged profile can be skipped.
         private string lastRegistryProfile;
+        private Action forceNetworkChange;
+
+        /// <summary>
+        /// The tunnel agent's restart of the started client: a profile that a handler puts in place
+        /// only at the client's start (CONFIGURATION_CHANGED, TUNNEL_CONFIGURATION_IGNORE) runs it.
+        /// </summary>
+        public Action ForceNetworkChange { set { forceNetworkChange = value; } }
 
         public static void RegisterConfigurationHandler(IConfigChange handler)
         {
@@ -167,17 +174,23 @@ namespace VPNCommon
                 handlers = new List<IConfigChange>(configChangeHandlers);
             }
             // A handler that fails is logged; the others still get the profile.
+            bool restart = false;
             foreach (IConfigChange handler in handlers)
             {
                 try
                 {
                     TUNNEL_STATE state = handler.OnConfigChanged(pc);
                     Log.DebugLog("ConfigurationManager: {0} => {1}", handler.GetType().Name, state);
+                    restart |= state == TUNNEL_STATE.CONFIGURATION_CHANGED || state == TUNNEL_STATE.TUNNEL_CONFIGURATION_IGNORE;
                 }
                 catch (Exception e)
                 {
                     Log.LogException(e, "ConfigurationManager::OnConfigChanged " + handler.GetType().Name);
                 }
+            }
+            if (restart)
+            {
+                forceNetworkChange?.Invoke();
             }
         }
 
