@@ -304,7 +304,8 @@ namespace TunnelClient
             }
             byte[] data = BitConverter.GetBytes((int)Socks5_Vpn_VERSION_HEAD_LEN.CLIENT_SOCKS5_FlOW_CLOSED);
             byte[] packet = VpnFormat.AddSocks5VpnHeader(data, VPN_OP_CODE.OP_Sock5_Control_Command, id, 0);
-            tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Control_Command, packet, this, false);
+            // No session has come up yet: the gateway knows no flow to close.
+            tunnelUpStream?.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Control_Command, packet, this, false);
             flowSocks5state = Socks5State.SOCKS5_FLOW_CLOSED;
         }
 

@@ -199,6 +199,8 @@ namespace TunnelClient
                     // close the flow
 
                     this.flowManager.CloseFlow(tflow);
+                    // The app's connection is not the flow's yet.
+                    appClient.Close();
 
                     return;
                 }

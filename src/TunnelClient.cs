@@ -1417,6 +1417,7 @@ namespace TunnelClient
                     break;
                 case VPN_OP_CODE.AW_DISCONNECT:
                     Log.DebugLog("Received AW_DISCONNECT");
+                    UpdateDisconnectReason(VPN_DISCONNECTED_REASON.SERVER_REQUESTED_REMOTE_DISCONNECT);
                     CleanUpClient();
                     break;
                 case VPN_OP_CODE.AW_MULTI_ATH:

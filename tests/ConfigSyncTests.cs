@@ -77,8 +77,10 @@ namespace TunnelClient.Tests
             });
         }
 
-        [Fact]
-        public void LiteDbSyncFetchesTheDeviceAndUserProfilesAndThenGets304()
+        [Theory]
+        [InlineData("litedb")]
+        [InlineData("mdm")]
+        public void MdmSyncFetchesTheDeviceAndUserProfilesAndThenGets304(string mode)
         {
             var config = Configuration.GetInstance();
             // The console's data with a user profile of its own (payload-<profile uuid>.json).
@@ -87,7 +89,7 @@ namespace TunnelClient.Tests
             foreach (var file in Directory.GetFiles(Path.Combine(UemFixture.RepoRoot, "stubs", "uem"), "*.json"))
                 File.Copy(file, Path.Combine(data, Path.GetFileName(file)), true);
             File.WriteAllText(Path.Combine(data, "payload-user-1.json"), File.ReadAllText(Path.Combine(data, "payload.json")).Replace("*.corp.example.com", "*.user.example.com"));
-            WithUem("litedb", (program, uem) =>
+            WithUem(mode, (program, uem) =>
             {
                 config["tunnel_server_address"] = "gateway.unset";
                 uem.EnrollHub(Udid, "h17-secret", uem.SyncUrl("device-1"), uem.SyncUrl("user-1", "User"));
@@ -100,9 +102,14 @@ namespace TunnelClient.Tests
                 Assert.Contains("*.user.example.com", userJson);
                 Assert.Equal(1, uem.Count("profile_uuid=user-1 HTTP/1.1 -> 200"));
 
-                // The next sync sends the ETags back; the 304s leave everything as it is.
-                program.ConfigurationManager.StartConfigFetch();
-                Assert.True(WaitFor(() => uem.Count("-> 304") == 2), uem.Log);
+                // The next sync (asked again while the first one is still ending) sends the ETags
+                // back; the 304s, the user profile's too, leave everything as it is.
+                Assert.True(WaitFor(() =>
+                {
+                    if (uem.Count("-> 304") == 0)
+                        program.ConfigurationManager.StartConfigFetch();
+                    return uem.Count("-> 304") == 2;
+                }), uem.Log);
                 Assert.Equal(userJson, LiteDbHelper.Instance.GetActiveTunnelConfigEntityByUserProfile(true).TunnelConfigJson);
                 Assert.Equal(VPN_ACTION.TUNNEL, client.GetActionForDomain("app.corp.example.com"));
             }, "--data", data);

@@ -146,6 +146,7 @@ namespace TunnelClient.Tests
                     Assert.Null(Find(StoreName.Root, gatewayThumbprint));
                     Assert.Null(DatabaseHelper.Instance.GetServerName());
                     Assert.Null(DatabaseHelper.Instance.GetHmac());
+                    Assert.False(Util.GetEnrollmentStatus());
                     Assert.Null(DatabaseHelper.Instance.GetScepEntity().ScepEntity);
                     Assert.Null(DatabaseHelper.Instance.GetClientCertificateEntity(Udid, string.Empty));
                     Assert.Empty(DatabaseHelper.Instance.GetServerCertificateEntity(Udid, string.Empty));

@@ -71,7 +71,7 @@ namespace TunnelClient.Tests
 
             gw.Command("disconnect");
             gw.WaitEvent("CLOSED");
-            Assert.True(WaitFor(() => Client.VpnState == VPN_STATE.DISCONNECTED));
+            Assert.True(Disconnected(VPN_DISCONNECTED_REASON.SERVER_REQUESTED_REMOTE_DISCONNECT));
         }
 
         /// <summary>The multi-auth failure statuses that tear the session down, with their disconnect reason.</summary>

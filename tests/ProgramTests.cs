@@ -170,14 +170,21 @@ namespace TunnelClient.Tests
                 Assert.True(client.ClientStarted);
 
                 // The driver stand-in sends a tunneled app to the client's local proxies.
-                string[] tcp = run.Io("tcp", "127.0.0.4", 40001), udp = run.Io("udp", "127.0.0.4", 40002);
+                int appPort = AgentRun.FreePort(SocketType.Stream, ProtocolType.Tcp);
+                string[] tcp = run.Io("tcp", "127.0.0.4", appPort), udp = run.Io("udp", "127.0.0.4", 40002);
                 Assert.Equal(new[] { "redirect", client.AppConnectionHandler.RedirectTcpPort.ToString() }, tcp.Take2());
                 Assert.Equal(new[] { "redirect", client.AppConnectionHandler.LocalTunnelUdpPort.ToString() }, udp.Take2());
                 tcpPort = int.Parse(tcp[1]);
                 udpPort = int.Parse(udp[1]);
                 controlPort = run.ControlPort;
-                using (var app = new TcpClient())
+                // The app, from the port the driver saw, waits for a tunnel that cannot come up (the
+                // dial is refused); when its flow gives up, its connection is closed.
+                using (var app = new TcpClient(new IPEndPoint(IPAddress.Loopback, appPort)))
+                {
                     app.Connect(IPAddress.Loopback, tcpPort);
+                    app.ReceiveTimeout = 45000;
+                    Assert.Equal(0, app.GetStream().Read(new byte[1], 0, 1));
+                }
 
                 // The provider moves on from NONE only when a fetch reaches its poll thread.
                 TunnelConfigProviderImpl provider = run.Agent.TunnelConfigProvider;

@@ -195,7 +195,7 @@ namespace TunnelClient.Storage
                         return;
                     }
 
-                    foreach (var name in new[] { "ServerName", "DeviceUdid", "Hmac", "HmacV2", "ScepEntity" })
+                    foreach (var name in new[] { "ServerName", "DeviceUdid", "Hmac", "HmacV2", "ScepEntity", "EnrollmentStatus" })
                     {
                         key.DeleteValue(name, false);
                     }

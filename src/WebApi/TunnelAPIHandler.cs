@@ -187,6 +187,8 @@ namespace TunnelClient.WebApi
 
                                 if (result && response.Equals("NotModified", StringComparison.OrdinalIgnoreCase))
                                 {
+                                    // Unchanged: the stored device payload still tells whether the user profile is on.
+                                    isUserProfileEnabled = liteStorage.GetActiveTunnelConfigEntityByUserProfile(false)?.UserProfileEnabled == true;
                                     bresult = true;
                                 }
                                 else
