@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using DNS.Protocol;
 using DNS.Protocol.ResourceRecords;
@@ -72,26 +71,21 @@ namespace TunnelClient.Tests
         }
 
         [Fact]
-        public void UdpDatagramReachesDestinationAndAnswerComesBackWithWsoHeader()
+        public void UdpDatagramsReachDestinationAndAnswersComeBackToTheApp()
         {
             using (var gw = new GatewayFixture())
             using (UdpClient destination = Udp(), app = Udp())
             {
-                SendUdp(gw, app, Port(destination), "ping");
-                IPEndPoint gatewaySide = null;
-                Assert.Equal("ping", Encoding.ASCII.GetString(destination.Receive(ref gatewaySide)));
-                destination.Send(Encoding.ASCII.GetBytes("pong"), 4, gatewaySide);
-
-                // The answer goes from the UDP proxy to the inbound listener, where the driver takes it.
-                var handler = (AppConnectionHandler)gw.Client.AppConnectionHandler;
-                object listener = typeof(AppConnectionHandler).GetField("localUdpInboundListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(handler);
-                var inbound = (UdpClient)typeof(UDPServer).GetField("mUdpClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener);
-                Assert.True(inbound.Client.Poll(10000000, SelectMode.SelectRead), gw.GatewayLog);
-                IPEndPoint proxy = null;
-                byte[] framed = inbound.Receive(ref proxy);
-                Assert.Equal(handler.LocalTunnelUdpPort, proxy.Port);
-                Assert.Equal(WsoHeader(Port(destination), Port(app)), framed.Take(20).ToArray());
-                Assert.Equal("pong", Encoding.ASCII.GetString(framed, 20, framed.Length - 20));
+                // The answers go from the UDP proxy to the inbound listener, where the driver
+                // stand-in takes them and hands them to the app's own socket.
+                foreach (string text in new[] { "ping", "ping again" })
+                {
+                    SendUdp(gw, app, Port(destination), text);
+                    IPEndPoint gatewaySide = null, from = null;
+                    Assert.Equal(text, Encoding.ASCII.GetString(destination.Receive(ref gatewaySide)));
+                    destination.Send(Encoding.ASCII.GetBytes("re: " + text), text.Length + 4, gatewaySide);
+                    Assert.Equal("re: " + text, Encoding.ASCII.GetString(app.Receive(ref from)));
+                }
             }
         }
 

@@ -24,11 +24,26 @@
  *       A driver error. Calls the reset callback and answers "ok".
  *
  * Before WsoEnableFiltering(true) an io command is answered "bypass 0 0", a dns command "bypass 0".
- * A command that does not parse is answered "error <command>". Quit stops the thread.
+ * A command that does not parse is answered "error <command>".
+ *
+ * The inbound half: the client hands each UDP reply, behind the WSO header (WsoUdpHeader, 20
+ * bytes, or WsoUdpIPv6Header, 44), from its UDP proxy socket (the udp and udp v6 ports of
+ * InformLocalAddressPort) to its inbound listeners on 127.0.0.1 and ::1, whose ports it tells
+ * nobody. This library runs in the client's process, so a second thread looks for them among the
+ * process's own sockets (/proc/self/fd): a UDP socket bound to 127.0.0.1 or ::1 whose first waiting
+ * datagram (peeked, not taken) comes from the UDP proxy port is a listener; one whose first
+ * datagram comes from anywhere else is not looked at again while it lives (same fd and inode).
+ * From a listener it takes each datagram, reads the app's address and port from the header (the
+ * source fields), strips the header and sends the payload to the app from a socket of its own
+ * (the app sees it come from that socket, not from the original destination).
+ *
+ * StartIODevice starts both threads, Quit stops them.
  */
 #include <arpa/inet.h>
+#include <dirent.h>
 #include <errno.h>
 #include <netinet/in.h>
+#include <poll.h>
 #include <pthread.h>
 #include <spawn.h>
 #include <stdint.h>
@@ -36,6 +51,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <sys/stat.h>
 #include <sys/time.h>
 #include <time.h>
 #include <unistd.h>
@@ -73,7 +89,8 @@ static flow_index_callback on_flow_index;
 
 static int redirect_port, redirect_v6_port, block_port, udp_port, udp_v6_port, dns_port, dns_v6_port;
 static volatile int filtering, running;
-static pthread_t control_thread;
+static pthread_t control_thread, inbound_thread;
+static int control_socket = -1;
 static int last_index;
 
 /* The DNS packet waiting for the client's action. */
@@ -241,6 +258,110 @@ static void *control_loop(void *arg)
     return NULL;
 }
 
+/* What the inbound thread knows of a socket fd (fds below MAX_FDS): its inode and whether it is an
+   inbound listener. */
+#define MAX_FDS 4096
+enum { SOCKET_UNKNOWN, SOCKET_LISTENER, SOCKET_OTHER };
+static struct { ino_t inode; int kind; } sockets[MAX_FDS];
+
+/* The port of a loopback address (127.0.0.1 or ::1), else 0. */
+static int loopback_port(const struct sockaddr_storage *address)
+{
+    if (address->ss_family == AF_INET) {
+        const struct sockaddr_in *v4 = (const struct sockaddr_in *)address;
+        return v4->sin_addr.s_addr == htonl(INADDR_LOOPBACK) ? ntohs(v4->sin_port) : 0;
+    }
+    if (address->ss_family == AF_INET6) {
+        const struct sockaddr_in6 *v6 = (const struct sockaddr_in6 *)address;
+        return IN6_IS_ADDR_LOOPBACK(&v6->sin6_addr) ? ntohs(v6->sin6_port) : 0;
+    }
+    return 0;
+}
+
+/* Fills fds with this process's UDP sockets on a loopback address that are not known to be others;
+   returns how many. */
+static int candidate_sockets(struct pollfd *fds, int capacity)
+{
+    int n = 0;
+    DIR *dir = opendir("/proc/self/fd");
+    if (!dir)
+        return 0;
+    for (struct dirent *entry; (entry = readdir(dir)) != NULL && n < capacity;) {
+        int fd = atoi(entry->d_name), type = 0;
+        struct stat status;
+        struct sockaddr_storage address;
+        socklen_t length = sizeof type;
+        if (fd <= 2 || fd >= MAX_FDS || fd == control_socket || fstat(fd, &status) != 0
+            || !S_ISSOCK(status.st_mode))
+            continue;
+        if (sockets[fd].inode != status.st_ino) {
+            sockets[fd].inode = status.st_ino;
+            sockets[fd].kind = SOCKET_UNKNOWN;
+        }
+        if (sockets[fd].kind == SOCKET_OTHER || getsockopt(fd, SOL_SOCKET, SO_TYPE, &type, &length) != 0 || type != SOCK_DGRAM)
+            continue;
+        length = sizeof address;
+        if (getsockname(fd, (struct sockaddr *)&address, &length) == 0 && loopback_port(&address))
+            fds[n++] = (struct pollfd){ .fd = fd, .events = POLLIN };
+    }
+    closedir(dir);
+    return n;
+}
+
+/* Takes the waiting datagram of a listener and sends its payload to the app the header names. */
+static void deliver(int fd, int family, int sender_v4, int sender_v6)
+{
+    static unsigned char packet[65536];
+    int header = family == AF_INET ? 20 : 44, source = family == AF_INET ? 8 : 20;
+    ssize_t n = recv(fd, packet, sizeof packet, MSG_DONTWAIT);
+    if (n <= header)
+        return;
+    struct sockaddr_storage app = { .ss_family = family };
+    socklen_t length;
+    if (family == AF_INET) {
+        struct sockaddr_in *v4 = (struct sockaddr_in *)&app;
+        memcpy(&v4->sin_addr, packet + source, 4);
+        memcpy(&v4->sin_port, packet + 16, 2);
+        length = sizeof *v4;
+    } else {
+        struct sockaddr_in6 *v6 = (struct sockaddr_in6 *)&app;
+        memcpy(&v6->sin6_addr, packet + source, 16);
+        memcpy(&v6->sin6_port, packet + 40, 2);
+        length = sizeof *v6;
+    }
+    sendto(family == AF_INET ? sender_v4 : sender_v6, packet + header, n - header, 0, (struct sockaddr *)&app, length);
+}
+
+static void *inbound_loop(void *arg)
+{
+    int sender_v4 = socket(AF_INET, SOCK_DGRAM, 0), sender_v6 = socket(AF_INET6, SOCK_DGRAM, 0);
+    struct pollfd fds[256];
+    while (running) {
+        int n = candidate_sockets(fds, 256);
+        if (poll(fds, n, 200) <= 0)
+            continue;
+        for (int i = 0; i < n; i++) {
+            if (!(fds[i].revents & POLLIN))
+                continue;
+            struct sockaddr_storage from;
+            socklen_t length = sizeof from;
+            char first;
+            if (recvfrom(fds[i].fd, &first, 1, MSG_PEEK | MSG_DONTWAIT, (struct sockaddr *)&from, &length) < 0)
+                continue;
+            int port = loopback_port(&from), proxy = from.ss_family == AF_INET ? udp_port : udp_v6_port;
+            if (!port || port != proxy) {
+                sockets[fds[i].fd].kind = SOCKET_OTHER;
+                continue;
+            }
+            sockets[fds[i].fd].kind = SOCKET_LISTENER;
+            deliver(fds[i].fd, from.ss_family, sender_v4, sender_v6);
+        }
+    }
+    close(sender_v4);
+    close(sender_v6);
+    return NULL;
+}
+
 int StartIODevice(int control_port)
 {
     if (running)
@@ -257,7 +378,9 @@ int StartIODevice(int control_port)
         return 0;
     }
     running = 1;
+    control_socket = sock;
     pthread_create(&control_thread, NULL, control_loop, (void *)(intptr_t)sock);
+    pthread_create(&inbound_thread, NULL, inbound_loop, NULL);
     fprintf(stderr, "[ClientRunTime] IO started, control port %d\n", control_port);
     return 1;
 }
@@ -351,5 +474,6 @@ void Quit(void)
         pthread_detach(control_thread);
     else
         pthread_join(control_thread, NULL);
+    pthread_join(inbound_thread, NULL);
     fprintf(stderr, "[ClientRunTime] IO stopped\n");
 }
