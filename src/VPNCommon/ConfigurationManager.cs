@@ -173,8 +173,8 @@ namespace VPNCommon
             {
                 handlers = new List<IConfigChange>(configChangeHandlers);
             }
-            // A handler that fails is logged; the others still get the profile.
             bool restart = false;
+            // A handler that fails is logged; the others still get the profile.
             foreach (IConfigChange handler in handlers)
             {
                 try
