@@ -258,11 +258,10 @@ static void *control_loop(void *arg)
     return NULL;
 }
 
-/* What the inbound thread knows of a socket fd (fds below MAX_FDS): its inode and whether it is an
-   inbound listener. */
+/* What the inbound thread knows of a socket fd (fds below MAX_FDS): its inode and whether it is
+   known not to be an inbound listener. */
 #define MAX_FDS 4096
-enum { SOCKET_UNKNOWN, SOCKET_LISTENER, SOCKET_OTHER };
-static struct { ino_t inode; int kind; } sockets[MAX_FDS];
+static struct { ino_t inode; int other; } sockets[MAX_FDS];
 
 /* The port of a loopback address (127.0.0.1 or ::1), else 0. */
 static int loopback_port(const struct sockaddr_storage *address)
@@ -296,9 +295,9 @@ static int candidate_sockets(struct pollfd *fds, int capacity)
             continue;
         if (sockets[fd].inode != status.st_ino) {
             sockets[fd].inode = status.st_ino;
-            sockets[fd].kind = SOCKET_UNKNOWN;
+            sockets[fd].other = 0;
         }
-        if (sockets[fd].kind == SOCKET_OTHER || getsockopt(fd, SOL_SOCKET, SO_TYPE, &type, &length) != 0 || type != SOCK_DGRAM)
+        if (sockets[fd].other || getsockopt(fd, SOL_SOCKET, SO_TYPE, &type, &length) != 0 || type != SOCK_DGRAM)
             continue;
         length = sizeof address;
         if (getsockname(fd, (struct sockaddr *)&address, &length) == 0 && loopback_port(&address))
@@ -312,7 +311,7 @@ static int candidate_sockets(struct pollfd *fds, int capacity)
 static void deliver(int fd, int family, int sender_v4, int sender_v6)
 {
     static unsigned char packet[65536];
-    int header = family == AF_INET ? 20 : 44, source = family == AF_INET ? 8 : 20;
+    int header = family == AF_INET ? 20 : 44;
     ssize_t n = recv(fd, packet, sizeof packet, MSG_DONTWAIT);
     if (n <= header)
         return;
@@ -320,12 +319,12 @@ static void deliver(int fd, int family, int sender_v4, int sender_v6)
     socklen_t length;
     if (family == AF_INET) {
         struct sockaddr_in *v4 = (struct sockaddr_in *)&app;
-        memcpy(&v4->sin_addr, packet + source, 4);
+        memcpy(&v4->sin_addr, packet + 8, 4);
         memcpy(&v4->sin_port, packet + 16, 2);
         length = sizeof *v4;
     } else {
         struct sockaddr_in6 *v6 = (struct sockaddr_in6 *)&app;
-        memcpy(&v6->sin6_addr, packet + source, 16);
+        memcpy(&v6->sin6_addr, packet + 20, 16);
         memcpy(&v6->sin6_port, packet + 40, 2);
         length = sizeof *v6;
     }
@@ -350,10 +349,9 @@ static void *inbound_loop(void *arg)
                 continue;
             int port = loopback_port(&from), proxy = from.ss_family == AF_INET ? udp_port : udp_v6_port;
             if (!port || port != proxy) {
-                sockets[fds[i].fd].kind = SOCKET_OTHER;
+                sockets[fds[i].fd].other = 1;
                 continue;
             }
-            sockets[fds[i].fd].kind = SOCKET_LISTENER;
             deliver(fds[i].fd, from.ss_family, sender_v4, sender_v6);
         }
     }
