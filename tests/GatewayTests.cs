@@ -25,7 +25,8 @@ namespace TunnelClient.Tests
             using (var gw = new GatewayFixture(new[] { "max_packet_size 60000" }, null))
             {
                 Assert.Equal("windows", gw.WaitEvent("CONFIG ").Split(',')[7]);
-                Assert.Equal(60000, gw.Client.MaxPacketSize);
+                // The gateway reports the request before the client has taken the push that follows it.
+                Assert.True(GatewayFixture.WaitFor(() => gw.Client.MaxPacketSize == 60000), "max packet size " + gw.Client.MaxPacketSize);
 
                 gw.Pin("wrong-pin.crt");
                 gw.Restart();
