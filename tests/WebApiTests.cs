@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using TunnelClient.Entity;
 using TunnelClient.Storage;
 using TunnelClient.Storage.DBHelper;
 using TunnelClient.WebApi;
@@ -92,11 +93,27 @@ namespace TunnelClient.Tests
         [InlineData(false, "GET", "", "UDID123:IkzYc/h/ou49N0gCHFHTrt6LGqQ7qT8FgMtgYC3UrNg=")]
         [InlineData(true, "GET", "", "UDID123:Yd7Ysx/D/lLg7L0P9qcUGL+l+lA8y3dqjINSMaANNh8=")]
         [InlineData(true, "POST", "{\"x\":1}", "UDID123:6b0fjNrTxngtbxCPjwKtQMSu4mVSl0FsR436/16NnEk=")]
-        public void AuthorizationOfBothSchemesForKnownKeyDateAndUrl(bool deviceServices, string verb, string body, string expected)
+        [InlineData(false, "GET", "", "UDID123:IkzYc/h/ou49N0gCHFHTrt6LGqQ7qT8FgMtgYC3UrNg=", "de-DE")]
+        [InlineData(true, "GET", "", "UDID123:Yd7Ysx/D/lLg7L0P9qcUGL+l+lA8y3dqjINSMaANNh8=", "de-DE")]
+        public void AuthorizationOfBothSchemesForKnownKeyDateAndUrl(bool deviceServices, string verb, string body, string expected, string culture = null)
         {
-            var client = new TunnelWebClient(new Uri(Url), verb, "UDID123", Encoding.UTF8.GetBytes("secret"), "application/json", Encoding.UTF8.GetBytes(body),
-                "bundle", new DateTime(2024, 3, 5, 14, 7, 9, DateTimeKind.Utc), deviceServices, string.Empty, true, !deviceServices, "\"etag1\"");
-            Assert.Equal(expected, client.MWebRequest.Headers["Authorization"]);
+            var saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = culture == null ? saved : new CultureInfo(culture);
+            try
+            {
+                var client = new TunnelWebClient(new Uri(Url), verb, "UDID123", Encoding.UTF8.GetBytes("secret"), "application/json", Encoding.UTF8.GetBytes(body),
+                    "bundle", new DateTime(2024, 3, 5, 14, 7, 9, DateTimeKind.Utc), deviceServices, string.Empty, true, !deviceServices, "\"etag1\"");
+                Assert.Equal(expected, client.MWebRequest.Headers["Authorization"]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+
+            // An ETag asked for is sent on both schemes.
+            var conditional = new TunnelWebClient(new Uri(Url), verb, "UDID123", Encoding.UTF8.GetBytes("secret"), "application/json", Encoding.UTF8.GetBytes(body),
+                "bundle", DateTime.UtcNow, deviceServices, string.Empty, true, true, "\"etag1\"");
+            Assert.Equal("\"etag1\"", conditional.MWebRequest.Headers["If-None-Match"]);
         }
 
         // Scheme A from the spec's formula: verb, the nine standard headers (only If-None-Match
@@ -152,6 +169,54 @@ namespace TunnelClient.Tests
                 Assert.Equal(requests, server.Requests.Count);
                 if (requests == 2)
                     Assert.Equal(serverDate.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture), server.Requests[1].Headers["aw-date"]);
+            }
+        }
+
+        // The retry on a clock-mismatch 403 is once per request: a retry that succeeds leaves the
+        // next request its own.
+        [Fact]
+        public void EachRequestGetsItsOwnForbiddenRetry()
+        {
+            var date = DateTime.UtcNow.AddMinutes(60).ToString("r", CultureInfo.InvariantCulture);
+            int count = 0;
+            using (var server = new LoopbackHttp(r => ++count % 2 == 1 ? LoopbackHttp.Reply(403, "", "Date: " + date + "\r\n") : LoopbackHttp.Reply(200, "{}")))
+            {
+                for (int i = 0; i < 2; i++)
+                    Assert.True(new ApiWrapper().HmacGet(server.Url + "/x", StorageTests.Udid, StorageTests.Key, "bundle", string.Empty, true, true).Result.Success);
+                Assert.Equal(4, server.Requests.Count);
+            }
+        }
+
+        // The endpoint fetch reports the server's answer; the plain GET sends no body.
+        [Theory]
+        [InlineData(200, true)]
+        [InlineData(500, false)]
+        public void EndpointFetchAndPlainGetGiveTheReply(int status, bool expected)
+        {
+            using (var server = new LoopbackHttp(r => LoopbackHttp.Reply(status, "{}")))
+            using (new StorageTests.Device("stc", server.Url))
+            {
+                var api = new TunnelAPIHandler(DatabaseHelper.Instance, new ApiWrapper(), LiteDbHelper.Instance);
+                Assert.Equal(expected, api.GetTunnelEndpoint(out _));
+                if (expected)
+                    Assert.Equal("{}", TunnelHmacApiHelper.GetRequestSynchornus(server.Url + "/x", string.Empty));
+            }
+        }
+
+        // With no match and no default, the user profile is the first one not in device context.
+        [Fact]
+        public void UserProfileEndpointIsNeverADeviceContextOne()
+        {
+            using (new StorageTests.Device("litedb", "http://127.0.0.1:1"))
+            {
+                var api = new TunnelAPIHandler(DatabaseHelper.Instance, new ApiWrapper(), LiteDbHelper.Instance);
+                var models = new List<ProfileEndpointDetailModel>
+                {
+                    new ProfileEndpointDetailModel { ProfileUuid = "U1", TunnelConfigurationSyncEndpointUrl = Url },
+                    new ProfileEndpointDetailModel { ProfileUuid = "U2", TunnelConfigurationSyncEndpointUrl = Url.Replace("=Device", "=User") },
+                };
+                Assert.Equal(Url.Replace("=Device", "=User"), api.ParseTEndpoints(models, true, "U9", out var uuid));
+                Assert.Equal("U2", uuid);
             }
         }
     }

@@ -311,7 +311,7 @@ namespace TunnelClient.WebApi
                             else
                             {
                                 var installResult = InstallTunnelPayload(response, result, deviceUdid, eTagHeader, eTagValue, config.IsStcMode(), true, ref fetchScep, ref isUserProfileEnabled);
-                                if (!string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, true))
+                                if (installResult && !string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, true))
                                 {
                                     bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, true);
                                 }
@@ -949,8 +949,10 @@ namespace TunnelClient.WebApi
 
                     if (string.IsNullOrEmpty(endpoint))
                     {
-                        endpoint = profileEndpointDetailModels.FirstOrDefault()?.TunnelConfigurationSyncEndpointUrl;
-                        finalProfileUuid = profileEndpointDetailModels.FirstOrDefault()?.ProfileUuid;
+                        // The first user profile; device-context entries are skipped here as above.
+                        var firstUserProfile = profileEndpointDetailModels.FirstOrDefault(p => !p.TunnelConfigurationSyncEndpointUrl.Contains("profile_context=Device"));
+                        endpoint = firstUserProfile?.TunnelConfigurationSyncEndpointUrl;
+                        finalProfileUuid = firstUserProfile?.ProfileUuid ?? string.Empty;
                         Log.DebugLog("Endpoint is empty getting first Profile details {0} {1}", finalProfileUuid, profileUuid);
                         return endpoint;
                     }
@@ -1023,7 +1025,6 @@ namespace TunnelClient.WebApi
                     return bresult;
                 }
 
-                bresult = true;
                 return bresult;
 
             }

@@ -7,6 +7,7 @@ namespace TunnelClient.WebApi
     using System.Net;
     using System.Security.Cryptography;
     using System.Text;
+    using System.Threading;
     using System.Threading.Tasks;
     using System.Web;
     using Newtonsoft.Json.Linq;
@@ -25,9 +26,10 @@ namespace TunnelClient.WebApi
         private static readonly Log4Net Log = Log4Net.GetLogger();
 
         /// <summary>
-        /// A flag to track if the call has been made to handle forbidden response
+        /// A flag to track if the call has been made to handle forbidden response; it holds only
+        /// for the retry of the request that set it
         /// </summary>
-        private static bool forBiddenCalled = false;
+        private static readonly AsyncLocal<bool> forBiddenCalled = new AsyncLocal<bool>();
 
         /// <summary>
         /// Sends an HMAC get request
@@ -214,16 +216,10 @@ namespace TunnelClient.WebApi
             string responseData = string.Empty;
             try
             {
-                // Even for GET this writes a body, so the content type and length are always set
-                // from the given content string.
+                // A GET carries no body, so the content string is not sent.
                 WebRequest request = WebRequest.Create(getUrl);
                 request.Method = "GET";
                 request.ContentType = "application/json";
-                byte[] byteArray = Encoding.UTF8.GetBytes(content);
-                request.ContentLength = byteArray.Length;
-
-                Stream dataStream = request.GetRequestStream();
-                dataStream.Write(byteArray, 0, byteArray.Length);
 
                 WebResponse response = request.GetResponse();
                 Stream datastream = response.GetResponseStream();
@@ -357,6 +353,7 @@ namespace TunnelClient.WebApi
                 // without one the failure happened at network level and is handled further down.
                 if (webException.Response != null)
                 {
+                    using var errorResponse = webException.Response;
                     HttpStatusCode responseStatus = ((HttpWebResponse)webException.Response).StatusCode;
                     string errorMessage = string.Empty;
 
@@ -503,6 +500,7 @@ namespace TunnelClient.WebApi
                 // caller.
                 HttpStatusCode? responseStatus = (webException.Response as HttpWebResponse)?.StatusCode;
                 Log.ErrorLog($"Error while executing API : {method} {url} \r\n Status : {responseStatus} \r\n Error : {webException.Message}");
+                webException.Response?.Close();
             }
             catch (Exception ex)
             {
@@ -548,12 +546,11 @@ namespace TunnelClient.WebApi
             var date = response.Headers.Get("Date");
 
             // Flag keeps the recursive call from going into an infinite loop
-            if (forBiddenCalled)
+            if (forBiddenCalled.Value)
             {
-                // The static flag holds across all calls and threads: the second 403 in a row
-                // resets it and gives up. Concurrent requests share it, so one request's retry can
-                // cut short another's.
-                forBiddenCalled = false;
+                // The flag flows only into the retry below, so a second 403 in a row gives up
+                // while other requests, and later ones, keep their own retry.
+                forBiddenCalled.Value = false;
                 return new HmacResponse("Forbidden::" + date, false);
             }
 
@@ -591,7 +588,7 @@ namespace TunnelClient.WebApi
 
                     // The flag must be set before the recursive call so that a second 403 from the
                     // retry stops instead of retrying again.
-                    forBiddenCalled = true;
+                    forBiddenCalled.Value = true;
                     return await HmacHttpCall(method, postUrl, udid, contentBytes, hmac, bundleId, serverDateTime, lanvaRenAuthToken, canAddRequestBodyToSignature, popNotificationForForbiddenResponse, bUseDeviceServicesHeaders, useIfNoneMatchHeader, ifNoneMatchHeader);
                 }
             }
@@ -614,7 +611,7 @@ namespace TunnelClient.WebApi
                 DateTime deviceDateTime = DateTime.Now.ToUniversalTime();
 
                 // Add a buffer of 15 mins in the device time to avoid False Positives
-                TimeSpan difference = serverDateTime - deviceDateTime;
+                TimeSpan difference = serverDateTime.ToUniversalTime() - deviceDateTime;
                 // For example, a server 20 minutes ahead gives 20 > 15, which returns true and
                 // allows a retry; a gap of 10 minutes returns false.
                 return Math.Abs(difference.TotalMinutes) > 15;

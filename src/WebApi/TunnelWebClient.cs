@@ -289,7 +289,12 @@ namespace TunnelClient.WebApi
             // Framework internals.
             var methodInfo = mWebRequest.Headers.GetType().GetMethod("AddWithoutValidate", BindingFlags.Instance | BindingFlags.NonPublic);
             methodInfo.Invoke(mWebRequest.Headers, new object[] { "Date", this.date });
-            // Authorization is computed after Date and the aw- headers are set, but
+            if (this.useIfNoneMatchHeader)
+            {
+                this.AddHeader("If-None-Match", this.ifNoneMatchHeader);
+            }
+
+            // Authorization is computed after Date, If-None-Match and the aw- headers are set, but
             // Accept-Language and the auth token come later and so are not signed.
             this.AddHeader("Authorization", this.deviceUid + ":" + this.ComputeSignature());
             this.AddHeader("Accept-Language", System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
@@ -449,9 +454,9 @@ namespace TunnelClient.WebApi
                 serverDateTime = DateTime.UtcNow;
             }
 
-            // The format is fixed to "MM/dd/yyyy HH:mm:ss". For example, 5 March 2024 14:07:09
-            // becomes "03/05/2024 14:07:09". The server must parse this same format.
-            string UTCDateString = Convert.ToDateTime(serverDateTime).ToString("MM/dd/yyyy HH:mm:ss");
+            // The format is fixed to "MM/dd/yyyy HH:mm:ss" in any culture. For example, 5 March
+            // 2024 14:07:09 becomes "03/05/2024 14:07:09". The server must parse this same format.
+            string UTCDateString = Convert.ToDateTime(serverDateTime).ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
             Log.DebugLog("DateTime being used : " + serverDateTime.ToString());
 
