@@ -1,7 +1,12 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
+using TunnelClient.DRANERIOClient;
 using TunnelClient.Storage;
 using TunnelClient.Storage.DBHelper;
 using VPNCommon;
@@ -135,6 +140,34 @@ namespace TunnelClient.Tests
                 int polls = uem.Count("messaging poll");
                 Assert.True(WaitFor(() => uem.Count("messaging poll") > polls), uem.Log);
             }, "--poll-wait", "0.5");
+        }
+
+        /// <summary>The messaging service answering every poll with a server error.</summary>
+        sealed class FailingMessaging : IHttpClientHandler
+        {
+            public int Polls;
+            public HttpClient Client { get; } = new HttpClient();
+            public Task<HttpResponseMessage> SendAsync(HttpRequestMessage message)
+            {
+                Interlocked.Increment(ref Polls);
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.InternalServerError));
+            }
+        }
+
+        // Refused polls are failures: three quick ones in a row pause the poll.
+        [Fact]
+        public void RefusedMessagingPollsPauseThePoll()
+        {
+            using (new StorageTests.Device("stc", "http://127.0.0.1:1"))
+            {
+                LiteDbHelper.Instance.SaveDranerioInfo(Udid, "localhost", "1");
+                var messaging = new FailingMessaging();
+                var handler = new DranerioClientHandler(null, messaging);
+                handler.Init();
+                Thread.Sleep(5500);
+                handler.Quit();
+                Assert.Equal(3, messaging.Polls);
+            }
         }
     }
 }

@@ -99,7 +99,7 @@ namespace TunnelClient.DRANERIOClient
 
                 try
                 {
-                    // After three failures, wait 5 minutes and start counting again.
+                    // After three failures in a row, wait 5 minutes and start counting again.
                     if (retries >= 3)
                     {
                         Logger.DebugLog("Dranerio Service retry exceeded 3 times, will check back after 5 mins.");
@@ -130,10 +130,17 @@ namespace TunnelClient.DRANERIOClient
 
                     response = await this.PostRequestSynchornusAsync().ConfigureAwait(false);
 
+                    // An empty string is a failed poll and counts as a retry.
+                    if (string.IsNullOrEmpty(response))
+                    {
+                        throw new Exception("DRANERIO poll failed");
+                    }
+
+                    retries = 0;
                     var parsedResponse = JsonConvert.DeserializeObject<DranerioResponseEntity>(response);
 
-                    // Only the first message's command is handled; an empty or null body
-                    // deserializes to null and is skipped.
+                    // Only the first message's command is handled; a null body deserializes to
+                    // null and is skipped.
                     if (parsedResponse == null || (parsedResponse.Messages.Length == 0 || (parsedResponse.Messages.Length != 0 && parsedResponse.Messages[0]?.Payload?.Command == null)))
                     {
                         Logger.DebugLog("Dranerio Service response has either no message or any commands to process : {0}.", response);
@@ -171,8 +178,7 @@ namespace TunnelClient.DRANERIOClient
 
         /// <summary>
         /// Returns the response body, or an empty string on missing device id, missing settings or
-        /// a non-success status; empty input then fails JSON parsing in the caller and counts as a
-        /// retry.
+        /// a non-success status; the caller counts an empty string as a retry.
         /// </summary>
         public async Task<string> PostRequestSynchornusAsync()
         {
