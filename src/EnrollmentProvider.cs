@@ -62,13 +62,9 @@ namespace TunnelClient
             Log.DebugLog("EnrollmentProvider: RestartEnrollmentThread");
             try
             {
-                // Setting shutdown briefly could let the polling loop exit if it checks the flag
-                // during this window; the flag is then cleared again.
-                shutdown = true;
-
+                // shutdown is left as it is, so the polling loop keeps running and launches the
+                // UI again.
                 KillTunnelUI();
-
-                shutdown = false;
             }
             catch (Exception e)
             {
@@ -359,11 +355,11 @@ namespace TunnelClient
         private void StartInteractiveProcess(string applicationPath, string strcomandline)
         {
             Log.DebugLog("StartInteractiveProcess entry");
+            IntPtr currentUserToken = IntPtr.Zero;
             try
             {
                 ProcessInfo processInfo = new ProcessInfo();
                 processInfo.PInfo = new Util.PROCESS_INFORMATION();
-                IntPtr currentUserToken = IntPtr.Zero;
                 ImpersonationHelper helper = new ImpersonationHelper();
 
                 if (true == helper.GetCurrentUserToken(ref currentUserToken))
@@ -386,16 +382,18 @@ namespace TunnelClient
                                 Win32ApiHelper.TerminateProcess(processInfo.PInfo.HProcess, exitCode);
                                 break;
                         }
-                        // The user token is closed only when the launch reports success. If the
-                        // launch fails, the token is never closed here.
-                        if (currentUserToken != System.IntPtr.Zero)
-                            Win32ApiHelper.CloseHandle(currentUserToken);
                     }
                 }
             }
             catch (Exception e)
             {
                 Log.LogException(e, "StartInteractiveProcess");
+            }
+            finally
+            {
+                // The user token is closed whether the launch succeeds, fails or throws.
+                if (currentUserToken != System.IntPtr.Zero)
+                    Win32ApiHelper.CloseHandle(currentUserToken);
             }
         }
 

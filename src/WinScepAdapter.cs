@@ -182,6 +182,8 @@ namespace TunnelClient
             }
             finally
             {
+                // A throw after the impersonation began must not leave the thread as the user.
+                helper.RevertImpersonation();
                 if (!string.IsNullOrEmpty(_))
                     Log.DebugLog(_);
                 certColl?.Clear();
