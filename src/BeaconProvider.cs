@@ -31,16 +31,18 @@ namespace TunnelClient
                 {
                     // Runs wmic through cmd and reads its output; the header word and line breaks
                     // are stripped to leave only the value.
-                    var process = new Process {StartInfo = {FileName = "cmd.exe", Arguments = "/c wmic bios get serialnumber", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true}};
-                    process.Start();
-                    // Waits for exit before reading output, so a large output could block the
-                    // child on a full pipe.
-                    process.WaitForExit();
+                    using (var process = new Process {StartInfo = {FileName = "cmd.exe", Arguments = "/c wmic bios get serialnumber", UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true}})
+                    {
+                        process.Start();
+                        // Waits for exit before reading output, so a large output could block the
+                        // child on a full pipe.
+                        process.WaitForExit();
 
-                    return process.StandardOutput.ReadToEnd().Replace("\r", string.Empty)
-                                  .Replace("\n", string.Empty)
-                                  .Replace("SerialNumber", string.Empty)
-                                  .Trim();
+                        return process.StandardOutput.ReadToEnd().Replace("\r", string.Empty)
+                                      .Replace("\n", string.Empty)
+                                      .Replace("SerialNumber", string.Empty)
+                                      .Trim();
+                    }
                 }
                 catch (Exception e)
                 {

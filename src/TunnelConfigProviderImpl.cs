@@ -473,9 +473,9 @@ namespace TunnelClient
                     configState = TUNNEL_CONFIG_STATE.TUNNEL_CONFIG_STATE_FAIL;
                 }
 
-                // Overwrites the device fetch's flag, so only the user profile call's throttle
-                // result reaches ScheduleSyncTimer.
-                tooManyRequests = tooManyRequest;
+                // Kept with the device fetch's flag, so a throttle on either call reaches
+                // ScheduleSyncTimer.
+                tooManyRequests |= tooManyRequest;
             }
             catch (Exception e)
             {
