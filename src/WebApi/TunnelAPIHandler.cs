@@ -131,7 +131,7 @@ namespace TunnelClient.WebApi
                             else
                             {
                                 bresult = InstallTunnelPayload(response, result, deviceUdid, eTagHeader, eTagValue, isStc, false, ref fetchScep, ref isUserProfileEnabled);
-                                if (!string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, false))
+                                if (bresult && !string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, false))
                                 {
                                     bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, false);
                                 }
