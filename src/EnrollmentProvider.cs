@@ -62,9 +62,13 @@ namespace TunnelClient
             Log.DebugLog("EnrollmentProvider: RestartEnrollmentThread");
             try
             {
-                // shutdown is left as it is, so the polling loop keeps running and launches the
-                // UI again.
+                // Setting shutdown briefly could let the polling loop exit if it checks the flag
+                // during this window; the flag is then cleared again.
+                shutdown = true;
+
                 KillTunnelUI();
+
+                shutdown = false;
             }
             catch (Exception e)
             {
