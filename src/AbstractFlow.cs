@@ -146,7 +146,7 @@ namespace TunnelClient
                 byte[] outBuff = VpnFormat.AddMultiAuthVpnHeader(fragmentSizedData, VPN_OP_CODE.OP_Multi_AuthenticateRequest, SAML_AUTH_MODE.SAML_AUTH_CLIENT_MODE, multiAuthState);
                 tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Multi_AuthenticateRequest, outBuff, null, highPriority);
 
-                logData?.Invoke(true, data.Length);
+                logData?.Invoke(true, currentFragmentSize);
             }
 
             return VPN_RESULT.SUCCESS;
@@ -339,7 +339,7 @@ namespace TunnelClient
                 byte[] header = VpnFormat.AddSocks5VpnHeader(fragmentSizedData, VPN_OP_CODE.OP_Sock5_Data, id, socks5DataSequenceNumber++);
                 tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Data, header, this, highPriority);
                 
-                logData?.Invoke(true, data.Length);
+                logData?.Invoke(true, currentFragmentSize);
             }
 
             return VPN_RESULT.SUCCESS;
@@ -386,7 +386,7 @@ namespace TunnelClient
         private void HandleAuthResponse(byte[] socks5Response)
         {
             // Byte 1 holds the method or status. Zero is treated as success, and any other value
-            // ends in SOCKS5_AUTH_FAILED.
+            // ends in SOCKS5_AUTH_FAILED and fails the flow as a refused connect does.
             if (socks5Response[1] == 0)
             {
                 Log.DebugLog("FLOW#{0} Auth Complete", id);
@@ -396,6 +396,7 @@ namespace TunnelClient
             {
                 Log.DebugLog("FLOW#{0} Auth Failed", id);
                 flowSocks5state = Socks5State.SOCKS5_AUTH_FAILED;
+                OnFlowConnectFailed();
             }
         }
 
@@ -531,7 +532,7 @@ namespace TunnelClient
             Log.DebugLog("FLOW#{0} Sending TCP Connect", Id);
             // A domain name is preferred, so the gateway resolves it. The numeric address is used
             // only when no name was given.
-            byte[] connectPayload = VpnFormat.CreateSocks5Connect(remoteHostName ?? remoteAddress, remotePort);
+            byte[] connectPayload = VpnFormat.CreateSocks5Connect(string.IsNullOrEmpty(remoteHostName) ? remoteAddress : remoteHostName, remotePort);
             byte[] packet = VpnFormat.AddSocks5VpnHeader(connectPayload, VPN_OP_CODE.OP_Sock5_Data, Id, Socks5DataSequenceNumber++);
             Log.DebugLog("FLOW#{0} Sending SOCKS CONNECT Len:{1}", Id, packet.Length);
             tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Data, packet, this, true);
@@ -552,7 +553,7 @@ namespace TunnelClient
             }
 
             Log.DebugLog("FLOW#{0} Sending UDP Associate", Id);
-            byte[] associatePayload = VpnFormat.CreateSocks5UDPAssociate(remoteHostName ?? remoteAddress, remotePort);
+            byte[] associatePayload = VpnFormat.CreateSocks5UDPAssociate(string.IsNullOrEmpty(remoteHostName) ? remoteAddress : remoteHostName, remotePort);
             byte[] packet = VpnFormat.AddSocks5VpnHeader(associatePayload, VPN_OP_CODE.OP_Sock5_Data, Id, Socks5DataSequenceNumber++);
             tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Data, packet, this, true);
         }

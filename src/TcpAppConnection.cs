@@ -35,9 +35,11 @@ namespace TunnelClient
             {
                 inBoundDataQueue.Enqueue(data);
                 /* Let only one thread go past monitor. This makes sure 
-                 * that TX happens in same order data comes from driver
+                 * that TX happens in same order data comes from driver.
+                 * After letting go the queue is checked again, as a packet
+                 * may have come while another thread failed TryEnter.
                  */ 
-                   if (System.Threading.Monitor.TryEnter(readLock, 0))
+                   while (!inBoundDataQueue.IsEmpty && System.Threading.Monitor.TryEnter(readLock, 0))
                 {
                     /* Drain queue till no item remains*/
                     while (!inBoundDataQueue.IsEmpty)
@@ -46,9 +48,9 @@ namespace TunnelClient
                         {
                             if (inBoundDataQueue.TryDequeue(out byte[] item))
                             {
-                                connection.WriteAsync(item, OnWrite);
                                 /* Increase pending packet to be fed into TcpClient*/
                                 System.Threading.Interlocked.Increment(ref pendingpackets);
+                                connection.WriteAsync(item, OnWrite);
                             }
                         }
                         catch (Exception exp)
@@ -59,6 +61,7 @@ namespace TunnelClient
                             throw exp;
                         }
                     }
+                    System.Threading.Monitor.Exit(readLock);
                 }
             }
             catch (Exception e)
@@ -95,9 +98,9 @@ namespace TunnelClient
         {
             try
             {
-                // SendToApp called after Close throws a NullReferenceException when it tries to
-                // enqueue.
-                inBoundDataQueue = null; // Assigned to null so that all reference of inBoundDataQueue gets removed and it becomes eligible for garbage collection
+                // An empty queue takes the place of the old one, so the queued data can be
+                // collected and a SendToApp racing with Close still finds a queue.
+                inBoundDataQueue = new ConcurrentQueue<byte[]>();
                 connection.Close();
             }
             catch (Exception ex)

@@ -144,14 +144,16 @@ namespace TunnelClient
 
         /// <summary>
         /// Order matters here. Set shutdown and signal exit first so the sender loop stops, then
-        /// drop the queue and stop the thread, and only then close the base flow.
+        /// drop the queued datagrams and stop the thread, and only then close the base flow. The
+        /// queue is swapped for an empty one, as the sender thread or an enqueuing thread may
+        /// still reach it.
         /// </summary>
         public override void CloseFlow()
         {
             this.shutdown = true;
             this.exitEvent.Set();
 
-            outBoundDataQueue = null;
+            outBoundDataQueue = new ConcurrentQueue<byte[]>();
 
             if (this.sendThread != null)
             {
@@ -209,8 +211,8 @@ namespace TunnelClient
         }
 
         /// <summary>
-        /// Queues the datagram for the sender thread and wakes it. The status stays VPN_ERROR even
-        /// when the datagram is queued.
+        /// Queues the datagram for the sender thread and wakes it. VPN_OK means the datagram was
+        /// queued.
         /// </summary>
         public  VPNCommon.VPN_RESULT EnqueueOutboundPacket(byte[] data, bool highPriority = false)
         {
@@ -229,6 +231,7 @@ namespace TunnelClient
             this.lastIoTime = DateTime.Now;
             this.outBoundDataQueue.Enqueue(data);
             this.sendEvent.Set();
+            status = VPNCommon.VPN_RESULT.VPN_OK;
 
             return status;
         }

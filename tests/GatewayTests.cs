@@ -63,6 +63,9 @@ namespace TunnelClient.Tests
                             Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(index, false) == null));
                         }
                     }
+                    // A flow given an empty name (none known) asks the gateway for its address.
+                    flows.NewFlow(VPN_PROTOCOL.TCP, "app", "app", "127.0.0.1", echoPort, "127.0.0.1", 1, 60001, "", "127.0.0.1", (uint)Pid);
+                    Accept(echo).Close();
                 }
             }
             finally
@@ -87,6 +90,15 @@ namespace TunnelClient.Tests
                     destination.Send(Encoding.ASCII.GetBytes("re: " + text), text.Length + 4, gatewaySide);
                     Assert.Equal("re: " + text, Encoding.ASCII.GetString(app.Receive(ref from)));
                 }
+
+                // A flow given an empty name (none known) asks the gateway for its address; a
+                // datagram that comes while it closes is taken without a fault.
+                IFlowManager flows = ((DNSHandler)gw.Client.DnsHandler).FlowManager;
+                flows.NewFlow(VPN_PROTOCOL.UDP, "app", "app", "127.0.0.1", Port(destination), "127.0.0.1", 1, 60001, "", "127.0.0.1", (uint)Pid);
+                Assert.True(GatewayFixture.WaitFor(() => flows.FindFlow(60001, false)?.IsFlowConnected == true), gw.GatewayLog);
+                var flow = (UDPFlow)flows.FindFlow(60001, false);
+                flows.CloseFlow(flow);
+                flow.EnqueueOutboundPacket(new byte[1]);
             }
         }
 

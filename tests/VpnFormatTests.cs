@@ -46,6 +46,7 @@ namespace TunnelClient.Tests
         [InlineData("::1", 443, false, "05-01-00-04-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-01-01-BB")]
         [InlineData("::1", 53, true, "05-03-00-04-00-00-00-00-00-00-00-00-00-00-00-00-00-00-00-01-00-35")]
         [InlineData("127.0.0.1", 80, false, "05-01-00-01-7F-00-00-01-00-50")]
+        [InlineData("127.0.0.1", 53, true, "05-03-00-01-7F-00-00-01-00-35")]
         [InlineData("a.example.test", 443, false, "05-01-00-03-0E-61-2E-65-78-61-6D-70-6C-65-2E-74-65-73-74-01-BB")]
         public void Socks5RequestNamesTheDestination(string destination, int port, bool udp, string expected)
         {

@@ -195,8 +195,7 @@ class UdpDestination(asyncio.DatagramProtocol):
 
 
 def parse_destination(req):
-    """SOCKS5 request `05 CMD 00 ATYP ADDR PORT`; bytes after the port are ignored (the client pads
-    IPv4 literals with zeros)."""
+    """SOCKS5 request `05 CMD 00 ATYP ADDR PORT`; bytes after the port are ignored."""
     atyp = req[3]
     if atyp == SOCKS5_IPv4:
         host, end = str(ipaddress.IPv4Address(req[4:8])), 8
