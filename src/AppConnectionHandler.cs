@@ -192,6 +192,13 @@ namespace TunnelClient
                 }
 
                 tflow = (TCPFlow)this.flowManager.FindFlow(flowKey);
+                // With no flow for the port there is nothing to attach the connection to.
+                if (tflow == null)
+                {
+                    Log.DebugLog("HandleTcpAppConnection no flow for {0}", flowKey);
+                    appClient.Close();
+                    return;
+                }
                 // After 30 retries, about 30 seconds at one second apart, the flow is closed.
                 if (retries > 30)
                 {

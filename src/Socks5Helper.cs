@@ -95,6 +95,10 @@ namespace TunnelClient
                     return "SOCKS5_FLOW_SHUTDOWN";
                 case Socks5State.SOCKS5_AUTHENTICATING_UDP:
                     return "SOCKS5_AUTHENTICATING_UDP";
+                case Socks5State.SOCKS5_FLOW_CLEAR_STATE:
+                    return "SOCKS5_FLOW_CLEAR_STATE";
+                case Socks5State.SOCKS5_FLOW_CLOSED:
+                    return "SOCKS5_FLOW_CLOSED";
                 default:
                     return "UNKNOWN";
             }

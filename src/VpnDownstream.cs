@@ -31,7 +31,7 @@ namespace TunnelClient
 
         public void RegisterOpCodeHandler(VPN_OP_CODE opCode, Action<VPN_OP_CODE, byte[]> handler)
         {
-            Log.DebugLog("OpCode: {0} Handler:{1}.{2}", opCode, handler.Target.ToString(), handler.Method.Name);
+            Log.DebugLog("OpCode: {0} Handler:{1}.{2}", opCode, handler.Target?.ToString(), handler.Method.Name);
             // Dictionary.Add throws if the same operation code is registered twice, so each code
             // has exactly one handler.
             opCodeHandler.Add(opCode, handler);
