@@ -109,15 +109,17 @@ namespace TunnelClient
         }
 
         /// <summary>
-        /// checks if destination is contained in given destination
+        /// checks if given destination is contained in this destination
         /// </summary>
         /// <param name="otherdest">otherdest</param>
-        /// <returns>true if this is contained in otherdest, else false</returns>
+        /// <returns>true if otherdest is contained in this, else false</returns>
         public override bool Contains(IDestination otherdest)
         {
             // Only the other destination's first port range is checked, and only its low port. The
-            // other destination must have at least one range and must be an IPDestination.
-            return this.IsSameNetwork((IPDestination)otherdest) &&
+            // other destination must have at least one range and must be an IPDestination, with a
+            // prefix no shorter than this one.
+            return this.Prefix <= ((IPDestination)otherdest).Prefix &&
+                        this.IsSameNetwork((IPDestination)otherdest) &&
                         this.IsPortInRange(otherdest.PortRanges[0].LowPort);
         }
 
@@ -128,7 +130,7 @@ namespace TunnelClient
         /// <returns>true is equal, else false</returns>
         public override bool IsEquals(IDestination ipdest)
         {
-            if(!this.IsSameNetwork((IPDestination)ipdest))
+            if(this.Prefix != ((IPDestination)ipdest).Prefix || !this.IsSameNetwork((IPDestination)ipdest))
             {
                 return false;
             }
@@ -239,21 +241,12 @@ namespace TunnelClient
                 return isbytequal;
             }
 
-            // For 16-byte addresses, a byte that is zero on either side counts as a match. The
-            // result reflects the last byte compared, and n = 0 returns false.
+            // The first differing byte makes the result false, and n = 0 returns true.
+            isbytequal = true;
             for(int i = 0; i < n; i++)
             {
                 if(addr1[i] != addr2[i])
                 {
-                    if(addr1.Length == 16)
-                    {
-                        if(addr1[i] == 0 || addr2[i] == 0)
-                        {
-                            isbytequal = true;
-                            continue;
-                        }
-                    }
-
                     isbytequal = false;
                     break;
                 }

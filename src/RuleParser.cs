@@ -29,8 +29,8 @@ namespace TunnelClient
                     ipNum.Trim();
                     if (ipNum.Length > 3 || !int.TryParse(ipNum, out num) || num > maxPort)
                     {
-                        // Stops at the first bad part, but ret may already be true from the parts
-                        // before it.
+                        // Stops at the first bad part, which fails the whole address.
+                        ret = false;
                         break;
                     }
                     ret = true;
@@ -96,6 +96,7 @@ namespace TunnelClient
                 ipNum.Trim();
                 if (ipNum.Length > 4 || (ipNum.Length > 0 && !long.TryParse(ipNum, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out num)) || num > maxPort)
                 {
+                    ret = false;
                     break;
                 }
                 ret = true;
@@ -459,10 +460,8 @@ namespace TunnelClient
                     else
                     {
                         int port1 = 0;
-                        if (int.TryParse(portrange, out port1))
+                        if (int.TryParse(portrange, out port1) && port1 >= 0 && port1 <= ushort.MaxValue)
                         {
-                            // The cast to ushort wraps values outside 0 to 65535, for example
-                            // 70000 becomes 4464.
                             var p = new PortRange((ushort)port1, (ushort)port1);
                             portRangeList.Add(p);
                             isSuccess = true;
@@ -489,7 +488,7 @@ namespace TunnelClient
                 else
                 {
                     int port = 0;
-                    if (int.TryParse(str, out port))
+                    if (int.TryParse(str, out port) && port >= 0 && port <= ushort.MaxValue)
                     {
                         var p = new PortRange((ushort)port, (ushort)port);
                         portRangeList.Add(p);
@@ -520,7 +519,7 @@ namespace TunnelClient
                 {
                     int minport = 0;
                     int maxport = 0;
-                    if (int.TryParse(myArray[0], out minport) && int.TryParse(myArray[1], out maxport) && maxport > minport)
+                    if (int.TryParse(myArray[0], out minport) && int.TryParse(myArray[1], out maxport) && maxport > minport && minport >= 0 && maxport <= ushort.MaxValue)
                     {
                         portrange = new PortRange((ushort)minport, (ushort)maxport);
                         isSuccess = true;
