@@ -162,6 +162,12 @@ namespace TunnelClient
                         this.DnsRequests.Add(request.Id, dnsInfo);
                         this.ResolveExternalDns(request, data, dnsInfo);
                     }
+                    else
+                    {
+                        // A query repeating a pending transaction ID gets the primary's answer.
+                        dnsInfo.Primary = false;
+                        this.DnsRequests.Add(request.Id, dnsInfo);
+                    }
                 }
                 else
                 {
@@ -380,6 +386,12 @@ namespace TunnelClient
                         dnsInfo.Primary = true;
                         this.DnsRequests.Add(request.Id, dnsInfo);
                         this.ResolveExternalDns(request, data, dnsInfo);
+                    }
+                    else
+                    {
+                        // A query repeating a pending transaction ID gets the primary's answer.
+                        dnsInfo.Primary = false;
+                        this.DnsRequests.Add(request.Id, dnsInfo);
                     }
                 }
                 else
@@ -651,15 +663,15 @@ namespace TunnelClient
                         {
                             Log.DebugLog("{0} DNS response sent to app nonprimary record transactionId {1}", responseType, dnsinfoItem.TransactionId);
 
-                            if (dnsInfo.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
+                            if (dnsinfoItem.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
                             {
-                                sendBytes = this.AddWsoHeader(dnsInfo.WsoUdpHeaderInfo, data);
-                                this.DnsListener.Send(sendBytes, endpoint);
+                                sendBytes = this.AddWsoHeader(dnsinfoItem.WsoUdpHeaderInfo, data);
+                                this.DnsListener.Send(sendBytes, new IPEndPoint(IPAddress.Loopback, localDnsInboundListener.GetPort()));
                             }
-                            else if (dnsInfo.LocalEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
+                            else if (dnsinfoItem.LocalEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
                             {
-                                sendBytes = this.AddWsoV6Header(dnsInfo.WsoUdpIPv6HeaderInfo, data);
-                                this.IPv6DnsListener.Send(sendBytes, endpoint);
+                                sendBytes = this.AddWsoV6Header(dnsinfoItem.WsoUdpIPv6HeaderInfo, data);
+                                this.IPv6DnsListener.Send(sendBytes, new IPEndPoint(IPAddress.IPv6Loopback, this.localIPv6DnsInboundListener.GetPort()));
                             }
 
                             Task.Run(async () =>

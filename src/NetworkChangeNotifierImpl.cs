@@ -662,8 +662,8 @@ namespace TunnelClient
             // Runs till appliction shutns down
             while (!shutdown)
             {
-                // The catch at the bottom keeps the loop alive. An exception also skips the poll
-                // sleep, so the next pass starts immediately.
+                // The catch at the bottom keeps the loop alive. An exception skips the poll sleep,
+                // so the catch waits the default poll time before the next pass.
                 try
                 {
                     Configuration cfg = Configuration.GetInstance();
@@ -706,7 +706,7 @@ namespace TunnelClient
 
                         // When the client is ready, the tunnel server must also be reachable
                         // before the callback fires. An invalid "port" value throws and the pass
-                        // restarts through the catch.
+                        // restarts through the catch after its wait.
                         if (IsReadyToConnect() && (Util.GetNetworkConnectivity(cfg["tunnel_server_address"],
                             int.Parse(cfg["port"])) == false))
                         {
@@ -762,6 +762,7 @@ namespace TunnelClient
                 catch (Exception e)
                 {
                     Log.ErrorLog("NetworkChangeNotifier: network loop exception {0}", e.Message);
+                    Thread.Sleep(5 * 1000);
                 }
             }
             Log.DebugLog("NetworkChangeNotifier Shutting down the Thread ");

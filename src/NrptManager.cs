@@ -196,7 +196,7 @@ namespace TunnelClient
             {
                 // In the non-STC branch, the value is passed on as a host name with no URI
                 // parsing.
-                dsServer = Util.GetHubEnrollmentUemServer();
+                dsServer = Util.GetHubEnrollmentUemServer()?.ToLower();
                 if (!string.IsNullOrEmpty(dsServer))
                 {
                     ExcludeServerDNSNRPT(dsServer);

@@ -247,7 +247,7 @@ namespace TunnelClient
                         if (result == null || string.IsNullOrEmpty(result.Uid))
                             continue;
 
-                        action = GetAction(rule, ipdest, proxyInfo);
+                        action = GetAction(rule, ipdest, ref proxyInfo);
                         if (VPN_ACTION.UNASSIGNED == action)
                             continue;
                         else
@@ -255,7 +255,7 @@ namespace TunnelClient
                     }
                     else
                     {
-                        action = GetAction(rule, ipdest, proxyInfo);
+                        action = GetAction(rule, ipdest, ref proxyInfo);
                     }
                     if (VPN_ACTION.UNASSIGNED != action)
                         break;
@@ -319,7 +319,7 @@ namespace TunnelClient
 
             if (!string.IsNullOrWhiteSpace(pc.TunnelConfiguration.TunnelDomainResolution))
             {
-                var incomingTunnelDomais = pc.TunnelConfiguration.TunnelDomainResolution.Split(',');
+                var incomingTunnelDomais = pc.TunnelConfiguration.TunnelDomainResolution.Split(',').Select(item => item.Trim()).ToArray();
                 foreach (var item in incomingTunnelDomais)
                 {
                     if (!tunnelDomainResolution.Contains(item))
@@ -722,10 +722,12 @@ namespace TunnelClient
 
         public void ClearTrafficRules()
         {
+            rwLock.EnterWriteLock();
             if (rules != null)
             {
                 rules.Clear();
             }
+            rwLock.ExitWriteLock();
         }
 
         public bool CheckIfDomainPartOfUseInternalDnsForDomains(string hostname)
@@ -777,6 +779,7 @@ namespace TunnelClient
                     appInfo.Uid = destString.Trim();
                     appInfo.Type = path.Type;
                     appInfo.FriendlyName = path.FriendlyName;
+                    appInfo.SubjectName = path.SubjectName;
                     lstAppInfo.Add(appInfo);
                     if (!File.Exists(appInfo.Uid.Trim()))
                     {
@@ -811,6 +814,7 @@ namespace TunnelClient
                 appInfo.Uid = destString.Trim();
                 appInfo.Type = path.Type;
                 appInfo.FriendlyName = path.FriendlyName;
+                appInfo.SubjectName = path.SubjectName;
                 Log.DebugLog("expanded application path {0} adding to pathlist", destString);
                 lstAppInfo.Add(appInfo);
                 if (!File.Exists(appInfo.Uid.Trim()))
@@ -889,7 +893,7 @@ namespace TunnelClient
                         foreach (X509ChainElement element in chain.ChainElements)
                         {
                             Log.TraceLog("ValidateApplicationIntegrity:: Element certificate is valid: {0}", element.Certificate.Verify());
-                            if(chain.ChainStatus.Length > 1)
+                            if(chain.ChainStatus.Length > 0)
                             {
                                 for(var i = 0; i < element.ChainElementStatus.Length; i++)
                                 {
@@ -934,7 +938,7 @@ namespace TunnelClient
         {
             try
             {
-                string psCommand = string.Format("$path = '{0}'; $res = Get-AuthenticodeSignature $path; $res.SignerCertificate.Subject",
+                string psCommand = string.Format("$path = '{0}'; $res = Get-AuthenticodeSignature $path; if ($res.Status -eq 'Valid') {{ $res.SignerCertificate.Subject }}",
                     uid.Replace("'", "''"));
 
                 using (Process process = Process.Start(new ProcessStartInfo
@@ -975,7 +979,7 @@ namespace TunnelClient
 
         private List<AppInfo> GetActualPathFromEnvironmentVariable(List<AppInfo> paths)
         {
-            List<AppInfo> lstAppInfo = null;
+            List<AppInfo> lstAppInfo = new List<AppInfo>();
             ImpersonationHelper helper = null;
             IntPtr hToken = IntPtr.Zero;
             try
@@ -1410,7 +1414,7 @@ namespace TunnelClient
             return action;
         }
 
-        private VPN_ACTION GetAction(RuleInformation rule, IDestination idest, ProxyInfo proxyInfo)
+        private VPN_ACTION GetAction(RuleInformation rule, IDestination idest, ref ProxyInfo proxyInfo)
         {
             var action = VPN_ACTION.UNASSIGNED;
 

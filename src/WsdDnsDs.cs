@@ -439,7 +439,7 @@ namespace TunnelClient
 
         public void RemoveAAAACache(string host)
         {
-            host.Trim();
+            host = host.Trim();
             if (string.IsNullOrEmpty(host))
             {
                 return;
@@ -455,7 +455,7 @@ namespace TunnelClient
 
         private void Remove(string host)
         {
-            host.Trim();
+            host = host.Trim();
             if (string.IsNullOrEmpty(host))
             {
                 return;
