@@ -67,6 +67,7 @@ namespace TunnelClient.Tests
             Assert.Equal(expected, ips[0].Contains(ips[1]));
         }
 
+        // Every group of an IPv6 address must be valid hex; the empty ones "::" leaves are.
         [Theory]
         [InlineData("1::zz", false)]
         [InlineData("::1", true)]
