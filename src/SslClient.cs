@@ -585,8 +585,7 @@ namespace TunnelClient
                 Configuration appConfig = Configuration.GetInstance();
 
                 Log.DebugLog("SSL timeout invoked");
-                // Closing the timer means a later Start on the same instance no longer fires. From
-                // then on only a new SslClient gets a handshake timeout again.
+                // Close only stops the one-shot timer; the next Start on this instance arms it again.
                 sslHandshakeTimeoutTimer.Close();
 
                 // The timer can fire after a handshake that succeeded, because OnAuthenticated

@@ -174,7 +174,8 @@ namespace TunnelClient
 
         public void Close()
         {
-            sslStream.Close();
+            // No TLS stream before OnConnect, as after a failed connect; the TCP socket still closes.
+            sslStream?.Close();
             tcpConnection.Close();
         }
 

@@ -190,10 +190,11 @@ namespace TunnelClient
 
         void OnAsyncWrite(IAsyncResult ar)
         {
+            Action<int> onWrite = null;
             try
             {
                 object[] param = (object[])ar.AsyncState;
-                Action<int> onWrite = (Action<int>)param[0];
+                onWrite = (Action<int>)param[0];
                 // Reports 0 bytes when the connection was closed in the meantime, but still calls
                 // onWrite so pending counts drop.
                 int bytesWritten = (tcpStream != null ? (int)param[1] : 0);
@@ -203,6 +204,8 @@ namespace TunnelClient
             catch (Exception ex)
             {
                 Log.LogException(ex, "TcpConnectionAsync::OnAsyncWrite");
+                // A failed write reports 0 bytes, so pending counts still drop.
+                onWrite?.Invoke(0);
             }
         }
     }

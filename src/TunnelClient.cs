@@ -400,7 +400,7 @@ namespace TunnelClient
                     }
                 }
                 bool prelogonRules = trafficRulesEnforcer.GetPrelogonStatus();
-                doReconnectTunnel = Connected && !prelogonRules;
+                doReconnectTunnel = doReconnectTunnel || (Connected && !prelogonRules);
                 Log.DebugLog("Reconnect the tunnel re-evaluate traffic rules connected: {0} : prelogontrafficrules: {1}",
                     Connected, prelogonRules);
             }
@@ -724,7 +724,8 @@ namespace TunnelClient
             ImpersonationHelper impersonationHelper = null;
             StoreLocation location = StoreLocation.LocalMachine;
 
-            if (Util.IsUserProfileEnable() && Util.IsInteractiveUserLoggedIn())
+            // A device certificate was fetched from the machine store, as in FetchClientCertFromStore.
+            if (Util.IsUserProfileEnable() && Util.IsInteractiveUserLoggedIn() && !UseDeviceCertAuth)
             {
                 impersonationHelper = new ImpersonationHelper();
                 location = StoreLocation.CurrentUser;
@@ -885,7 +886,18 @@ namespace TunnelClient
 
             Configuration configuration = Configuration.GetInstance();
 
-            FetchClientCertFromStoreNative();
+            try
+            {
+                FetchClientCertFromStoreNative();
+            }
+            catch
+            {
+                // A failed certificate load ends this dial, so the next one isn't refused as still
+                // in progress.
+                DisconnectClient();
+                UpdateDisconnectReason(VPN_DISCONNECTED_REASON.USER_AUTHENTICATION_FAILED);
+                throw;
+            }
 
             // Server validation and the SSL callbacks are handed to native code. The delegates
             // must stay reachable while the session runs.

@@ -42,7 +42,7 @@ namespace TunnelClient
             if (addr == null)
             {
                 // A null address is rejected before any state changes. Other failures in Init are
-                // only logged.
+                // logged and passed on to the caller.
                 throw new NullReferenceException();
             }
             mShutdownFlag = false;
@@ -75,6 +75,7 @@ namespace TunnelClient
             catch (Exception e)
             {
                 Log.LogException(e, "UdpServer::Init");
+                throw;
             }
         }
 
@@ -180,12 +181,13 @@ namespace TunnelClient
                     Log.DebugLog("UDPServer::AsyncReceiveData received data from {0} but callback not set hence blocked", endpoint);
                 }
                 // The event is signalled after the callback returns, so packets are handed over
-                // one at a time in order. If EndReceive throws, the event is not set here.
+                // one at a time in order. If EndReceive or the callback throws, it is set below.
                 mThreadEvent.Set();
             }
             catch (Exception e)
             {
                 Log.LogException(e, "UDPServer::AsyncReceiveData");
+                mThreadEvent.Set();
             }
         }
 

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using DNS.Protocol;
 using DNS.Protocol.ResourceRecords;
 using VPNCommon;
@@ -141,6 +143,96 @@ namespace TunnelClient.Tests
                     Assert.Equal(query.Id, answer.Id);
                     Assert.Equal(IPAddress.Parse("127.0.0.9"), ((IPAddressResourceRecord)answer.AnswerRecords.Single()).IPAddress);
                 }
+            }
+        }
+
+        [Fact]
+        public void ClearBindCacheAsksForAReconnectBeforeLogon()
+        {
+            // An app path with a %variable%, resolved with no user logged on: the client started before logon.
+            string rules = GatewayFixture.TunnelLoopbackRules.Replace("</Destination>", "</Destination><Applications><ApplicationList>" +
+                "<ApplicationItem><Type>Desktop</Type><Text>%TEMP%/app</Text></ApplicationItem></ApplicationList></Applications>");
+            using (var gw = new GatewayFixture(null, null, rules))
+            {
+                var config = Configuration.GetInstance();
+                string clear = config["clear_bind_cache"];
+                try
+                {
+                    config["clear_bind_cache"] = "true";
+                    Assert.True(gw.Client.DoReconnectTunnel());
+                }
+                finally
+                {
+                    config["clear_bind_cache"] = clear;
+                }
+            }
+        }
+
+        [Fact]
+        public void TcpWriteToAResetPeerAndCloseAfterAFailedConnectEndCleanly()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                // Every write calls back, also those the peer's reset makes fail (0 bytes).
+                using (var peer = new TcpClient())
+                {
+                    peer.Connect(IPAddress.Loopback, port);
+                    var connection = new TcpConnection(listener.AcceptTcpClient());
+                    peer.LingerState = new LingerOption(true, 0);
+                    peer.Close();
+                    Thread.Sleep(200);
+                    int calls = 0;
+                    for (int i = 0; i < 20; i++)
+                        connection.WriteAsync(new byte[65536], n => Interlocked.Increment(ref calls));
+                    Assert.True(GatewayFixture.WaitFor(() => calls == 20, 5000), calls + " of 20 writes called back");
+                    connection.Close();
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+
+            // Nothing listens now: the connect fails and Quit still closes the client.
+            var ssl = new SslClient();
+            var failed = new ManualResetEventSlim();
+            ssl.Init("127.0.0.1", port, null, null, null, failed.Set, null);
+            ssl.Connect(null);
+            Assert.True(failed.Wait(10000));
+            ssl.Quit();
+        }
+
+        [Fact]
+        public void UdpServerRefusesAnAddressItCannotBindAndGoesOnAfterAFailedCallback()
+        {
+            // 198.51.100.1 is no address of this machine.
+            Assert.Throws<SocketException>(() => new UDPServer().Init(new IPEndPoint(IPAddress.Parse("198.51.100.1"), 0), null));
+
+            var received = new BlockingCollection<string>();
+            int calls = 0;
+            var server = new UDPServer();
+            server.Init(new IPEndPoint(IPAddress.Loopback, 0), (data, from) =>
+            {
+                received.Add(Encoding.ASCII.GetString(data));
+                if (Interlocked.Increment(ref calls) == 1)
+                    throw new InvalidOperationException("the first datagram's handler fails");
+            });
+            try
+            {
+                using (UdpClient app = Udp())
+                    foreach (string text in new[] { "one", "two" })
+                    {
+                        app.Send(Encoding.ASCII.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Loopback, server.GetPort()));
+                        Assert.True(received.TryTake(out string got, 5000), text + " not received");
+                        Assert.Equal(text, got);
+                    }
+            }
+            finally
+            {
+                server.Quit();
             }
         }
 
