@@ -199,7 +199,10 @@ namespace TunnelClient
                 // onWrite so pending counts drop.
                 int bytesWritten = (tcpStream != null ? (int)param[1] : 0);
                 tcpStream?.EndWrite(ar);
-                onWrite?.Invoke(bytesWritten);
+                // Once written, a throw is the callback's own and it is not called again below.
+                Action<int> written = onWrite;
+                onWrite = null;
+                written?.Invoke(bytesWritten);
             }
             catch (Exception ex)
             {
