@@ -190,19 +190,25 @@ namespace TunnelClient
 
         void OnAsyncWrite(IAsyncResult ar)
         {
+            Action<int> onWrite = null;
             try
             {
                 object[] param = (object[])ar.AsyncState;
-                Action<int> onWrite = (Action<int>)param[0];
+                onWrite = (Action<int>)param[0];
                 // Reports 0 bytes when the connection was closed in the meantime, but still calls
                 // onWrite so pending counts drop.
                 int bytesWritten = (tcpStream != null ? (int)param[1] : 0);
                 tcpStream?.EndWrite(ar);
-                onWrite?.Invoke(bytesWritten);
+                // Once written, a throw is the callback's own and it is not called again below.
+                Action<int> written = onWrite;
+                onWrite = null;
+                written?.Invoke(bytesWritten);
             }
             catch (Exception ex)
             {
                 Log.LogException(ex, "TcpConnectionAsync::OnAsyncWrite");
+                // A failed write reports 0 bytes, so pending counts still drop.
+                onWrite?.Invoke(0);
             }
         }
     }
