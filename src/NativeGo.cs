@@ -173,6 +173,7 @@ namespace TunnelClient
 
         //Allows getting certificate from the cert type stores 
         [DllImport("winclientlib.dll", EntryPoint = "LoadCertificateFromStore", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
         public static extern bool LoadCertificateFromStore(string storeLoc, string thumbprint);
 
         // Allows the native code to revert the impersonation

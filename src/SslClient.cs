@@ -585,8 +585,8 @@ namespace TunnelClient
                 Configuration appConfig = Configuration.GetInstance();
 
                 Log.DebugLog("SSL timeout invoked");
-                // Close only stops the one-shot timer; the next Start on this instance arms it again.
-                sslHandshakeTimeoutTimer.Close();
+                // Stopped, not closed: the next Start on this instance arms it again.
+                sslHandshakeTimeoutTimer.Stop();
 
                 // The timer can fire after a handshake that succeeded, because OnAuthenticated
                 // never stops it, so authentication is checked before the timeout is reported.

@@ -65,4 +65,4 @@ void SetRevertImpersonationHandler(callback0 h) { revert_impersonation_handler =
 /* Without a session there is nothing to send the query on. */
 int SendInternalDns(const unsigned char *bytes, int length) { return -1; }
 
-int LoadCertificateFromStore(const char *store, const char *thumbprint) { return thumbprint[0] != '\0'; }
+unsigned char LoadCertificateFromStore(const char *store, const char *thumbprint) { return thumbprint[0] != '\0'; }
