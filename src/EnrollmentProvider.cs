@@ -190,7 +190,7 @@ namespace TunnelClient
                             // Launching Enrollment UI
                             StartInteractiveProcess(enrollmentUI, arguments);
                         }
-                        else if (!IsEvteToTunnelUIProcessExists())
+                        else if (!IsTunnelUIProcessExists())
                         {
                             string key = GetDecryptedKey(false);
                             Log.DebugLog("Launch normal Tunnel UI");
@@ -301,7 +301,7 @@ namespace TunnelClient
             return isValid;
         }
 
-        private bool IsEvteToTunnelUIProcessExists()
+        private bool IsTunnelUIProcessExists()
         {
             bool isTunnelUIRunning = false;
 
@@ -374,15 +374,15 @@ namespace TunnelClient
                         // With an infinite timeout this wait blocks the polling loop until the UI
                         // exits, so the loop only checks the UI again after the user closes it or
                         // it is killed.
-                        uint Timeout = Win32ApiHelper.WaitForSingleObject(processInfo.PInfo.HProcess, 0xFFFFFFFF);
-                        switch (Timeout)
+                        uint waitResult = Win32ApiHelper.WaitForSingleObject(processInfo.PInfo.HProcess, 0xFFFFFFFF);
+                        switch (waitResult)
                         {
                             case WaitObject0:
                                 Log.DebugLog("StartInteractiveProcess::Process has exited");
                                 break;
                             case WaitTimeout:
                                 Log.DebugLog("StartInteractiveProcess::Process Timed-out");
-                                uint exitCode = (uint)10;
+                                uint exitCode = 10;
                                 Win32ApiHelper.TerminateProcess(processInfo.PInfo.HProcess, exitCode);
                                 break;
                         }

@@ -100,16 +100,16 @@ namespace TunnelClient
 
             JWT_COMMAND jwtCommand = (JWT_COMMAND) incomingPacket[4];
             
-            IStorage ParamStore = global::TunnelClient.Storage.DatabaseHelper.Instance;
-            LiteDbHelper LiteDbParamStore = LiteDbHelper.Instance;
+            IStorage paramStore = global::TunnelClient.Storage.DatabaseHelper.Instance;
+            LiteDbHelper liteDbParamStore = LiteDbHelper.Instance;
                         
                 switch (jwtCommand)
                 {
                     case JWT_COMMAND.MULTI_AUTH_JWT_TOKEN_DELETE:
                         Log.DebugLog("SamlAuthenticationHandler::Received invalidate JWT Token from server, deleting..");
-                        ret = ParamStore.SaveJWTToken(string.Empty, ParamStore.GetDeviceUdId());
+                        ret = paramStore.SaveJWTToken(string.Empty, paramStore.GetDeviceUdId());
                         // Both stores are written, but only the first store's result is returned.
-                        isSave = LiteDbParamStore.SaveJWTToken(string.Empty, config["device_id"]);
+                        isSave = liteDbParamStore.SaveJWTToken(string.Empty, config["device_id"]);
                         Log.DebugLog("SamlAuthenticationHandler::Delete JWTToken returns {0}", ret);
                         Log.DebugLog("SamlAuthenticationHandler::Delete JWTToken returns {0}", isSave);
                         break;
@@ -135,8 +135,8 @@ namespace TunnelClient
                         }
                         string jwttoken = System.Text.Encoding.UTF8.GetString(incomingPacket, nOffset,
                         jwtTokenLen);
-                        ret = ParamStore.SaveJWTToken(jwttoken, ParamStore.GetDeviceUdId());
-                        isSave = LiteDbParamStore.SaveJWTToken(jwttoken, config["device_id"]);                        
+                        ret = paramStore.SaveJWTToken(jwttoken, paramStore.GetDeviceUdId());
+                        isSave = liteDbParamStore.SaveJWTToken(jwttoken, config["device_id"]);                        
                         Log.DebugLog("SamlAuthenticationHandler::Save JWTToken returns {0}", ret);
                         Log.DebugLog("SamlAuthenticationHandler::Save JWTToken returns {0}", isSave);
                         break;
@@ -322,7 +322,7 @@ namespace TunnelClient
         /// </summary>
         private void SetSAMLRedirectURLandFlag(string redirectURL)
         {
-            if (tunnelClient.VpnDisconnectedReason == VPN_DISCONNECTED_REASON.SERVER_REQUESTED_REMOTE_DISCONNECT && IsEvteToTunnelUIProcessExists())
+            if (tunnelClient.VpnDisconnectedReason == VPN_DISCONNECTED_REASON.SERVER_REQUESTED_REMOTE_DISCONNECT && IsTunnelUIProcessExists())
             {
                 KillTunnelUI();
                 Thread.Sleep(6000);
@@ -332,7 +332,7 @@ namespace TunnelClient
             SamlRedirectURL = redirectURL;
         }
 
-        private bool IsEvteToTunnelUIProcessExists()
+        private bool IsTunnelUIProcessExists()
         {
             bool bReturn = false;
             try
