@@ -133,7 +133,7 @@ namespace TunnelClient.WebApi
                                 bresult = InstallTunnelPayload(response, result, deviceUdid, eTagHeader, eTagValue, isStc, false, ref fetchScep, ref isUserProfileEnabled);
                                 if (bresult && !string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, false))
                                 {
-                                    bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, false);
+                                    liteStorage.SaveEtag(eTagHeader, deviceUdid, false);
                                 }
                             }
 
@@ -197,7 +197,7 @@ namespace TunnelClient.WebApi
                                     {
                                         if (storage.SaveEtag(eTagHeader, deviceUdid, false))
                                         {
-                                            bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, false);
+                                            liteStorage.SaveEtag(eTagHeader, deviceUdid, false);
                                         }
                                     }
 
@@ -313,7 +313,7 @@ namespace TunnelClient.WebApi
                                 var installResult = InstallTunnelPayload(response, result, deviceUdid, eTagHeader, eTagValue, config.IsStcMode(), true, ref fetchScep, ref isUserProfileEnabled);
                                 if (installResult && !string.IsNullOrWhiteSpace(eTagHeader) && storage.SaveEtag(eTagHeader, deviceUdid, true))
                                 {
-                                    bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, true);
+                                    liteStorage.SaveEtag(eTagHeader, deviceUdid, true);
                                 }
                                 return installResult;
                             }
@@ -332,7 +332,7 @@ namespace TunnelClient.WebApi
                     }
 
                     string hmac = dbStorage.GetHmacV2();
-                    var defaultTCSy = Util.FetchConfigurationFromDeviceProfileRegistry("TunnelConfigurationSyncEndpointUrl", string.Empty, typeof(string[]), false)?.ToString();
+                    var defaultTunnelConfigSyncUrl = Util.FetchConfigurationFromDeviceProfileRegistry("TunnelConfigurationSyncEndpointUrl", string.Empty, typeof(string[]), false)?.ToString();
                     deviceUdid = config.GetDeviceUdid();
                     var fallbackDtrUrl = Util.FetchConfigurationFromUserProfileRegistry("TunnelConfigurationSyncEndpointUrl", string.Empty, typeof(string[]), false)?.ToString();
                     if (!deviceResponse)
@@ -383,7 +383,7 @@ namespace TunnelClient.WebApi
                             {
                                 if (storage.SaveEtag(eTagHeader, deviceUdid, true))
                                 {
-                                    bool dbsuccess = liteStorage.SaveEtag(eTagHeader, deviceUdid, true);
+                                    liteStorage.SaveEtag(eTagHeader, deviceUdid, true);
                                 }
                             }
                         }
@@ -410,35 +410,35 @@ namespace TunnelClient.WebApi
                 Configuration config = Configuration.GetInstance();
                 IStorage storage = DatabaseHelper.Instance;
                 LiteDbHelper helper = LiteDbHelper.Instance;
-                string hamcV2 = string.Empty;
+                string hmacV2 = string.Empty;
 
                 if (forceRetrieveHmac)
                 {
-                    hamcV2 = HmacHelper.ProcessHmacTokenRequest("com.ws1.windows-tunnel").Result;
-                    bresult = storage.StoreHmac(hamcV2);
-                    helper.StoreHmac(hamcV2);
+                    hmacV2 = HmacHelper.ProcessHmacTokenRequest("com.ws1.windows-tunnel").Result;
+                    bresult = storage.StoreHmac(hmacV2);
+                    helper.StoreHmac(hmacV2);
                     return bresult;
                 }
 
                 if (config.UseLiteDb())
                 {
-                    hamcV2 = helper.GetHmac();
+                    hmacV2 = helper.GetHmac();
                 }
                 else
                 {
-                    hamcV2 = storage.GetHmacV2()?.Trim();
+                    hmacV2 = storage.GetHmacV2()?.Trim();
                 }
 
-                if (string.IsNullOrEmpty(hamcV2))
+                if (string.IsNullOrEmpty(hmacV2))
                 {
-                    hamcV2 = HmacHelper.ProcessHmacTokenRequest("com.ws1.windows-tunnel").Result;
-                    bresult = storage.StoreHmac(hamcV2);
-                    helper.StoreHmac(hamcV2);
+                    hmacV2 = HmacHelper.ProcessHmacTokenRequest("com.ws1.windows-tunnel").Result;
+                    bresult = storage.StoreHmac(hmacV2);
+                    helper.StoreHmac(hmacV2);
                 }
                 else
                 {
                     Log.DebugLog("Got hmac token.");
-                    helper.StoreHmac(hamcV2);
+                    helper.StoreHmac(hmacV2);
                     return true;
                 }
             }
@@ -557,18 +557,18 @@ namespace TunnelClient.WebApi
                     return bresult;
                 }
 
-                var responseString = task.Result;
-                content = responseString.Response;
-                bresult = responseString.Success;
+                var apiResponse = task.Result;
+                content = apiResponse.Response;
+                bresult = apiResponse.Success;
 
                 Log.DebugLog("DiscoverTunnelEndpoint::Server: {0} Response {1} success: {2}", url, content, bresult);
-                if (responseString.Response.Equals("Unauthorized", StringComparison.OrdinalIgnoreCase))
+                if (apiResponse.Response.Equals("Unauthorized", StringComparison.OrdinalIgnoreCase))
                 {
                     Log.DebugLog("Handling 401 from the server.");
                     content = "Unauthorized";
                     return bresult;
                 }
-                else if (responseString.Response.Equals("Forbidden", StringComparison.OrdinalIgnoreCase))
+                else if (apiResponse.Response.Equals("Forbidden", StringComparison.OrdinalIgnoreCase))
                 {
                     Log.DebugLog("Returning with Forbidden Error.");
                     content = "Unauthorized";
@@ -788,12 +788,12 @@ namespace TunnelClient.WebApi
                                     var tunnelConfigSyncUrl = Util.FetchConfigurationFromRegistry($"SOFTWARE\\Workspace ONE Tunnel\\Tunnel\\{profileuuid}", "TunnelConfigurationSyncEndpointUrl", null, typeof(string), false);
                                     if (tunnelConfigSyncUrl != null)
                                     {
-                                        var isDefaylt = Util.FetchConfigurationFromRegistry($"SOFTWARE\\Workspace ONE Tunnel\\Tunnel\\{profileuuid}", "IsDefaultTunnelProfile", null, typeof(string), false);
+                                        var isDefault = Util.FetchConfigurationFromRegistry($"SOFTWARE\\Workspace ONE Tunnel\\Tunnel\\{profileuuid}", "IsDefaultTunnelProfile", null, typeof(string), false);
                                         var friendlyName = Util.FetchConfigurationFromRegistry($"SOFTWARE\\Workspace ONE Tunnel\\Tunnel\\{profileuuid}", "FriendlyName", null, typeof(string), false);
                                         ProfileEndpointDetailModel profileEndpointDetailModel = new ProfileEndpointDetailModel();
                                         profileEndpointDetailModel.FriendlyName = friendlyName as string;
                                         profileEndpointDetailModel.TunnelConfigurationSyncEndpointUrl = tunnelConfigSyncUrl as string;
-                                        profileEndpointDetailModel.IsDefaultTunnelProfile = Convert.ToBoolean(isDefaylt);
+                                        profileEndpointDetailModel.IsDefaultTunnelProfile = Convert.ToBoolean(isDefault);
                                         profileEndpointDetailModel.ProfileUuid = profileuuid;
                                         profileEndpointDetailModels.Add(profileEndpointDetailModel);
                                     }
@@ -816,12 +816,9 @@ namespace TunnelClient.WebApi
             bool bresult = false;
             content = string.Empty;
             etagHeader = string.Empty;
-            string eTagValue = etagValue;
             try
             {
                 Log.DebugLog("GetTunnelConfigForMdm");
-                var responseJson = string.Empty;
-                responseJson = syncUrl;
 
                 if (string.IsNullOrEmpty(hmac))
                 {
@@ -829,7 +826,7 @@ namespace TunnelClient.WebApi
                     return bresult;
                 }
 
-                var task = apiWrapper.HmacGet(responseJson, deviceUdId, hmac, "com.ws1.windows-tunnel", string.Empty, true, true, false, true, eTagValue);
+                var task = apiWrapper.HmacGet(syncUrl, deviceUdId, hmac, "com.ws1.windows-tunnel", string.Empty, true, true, false, true, etagValue);
                 if (task.Result == null)
                 {
                     Log.DebugLog("Null response from server");
@@ -1185,7 +1182,6 @@ namespace TunnelClient.WebApi
 
         public HttpWebResponse GetScepCADetailsCert(string url)
         {
-            var responseStr = string.Empty;
             try
             {
                 IStorage storage = DatabaseHelper.Instance;
@@ -1590,9 +1586,9 @@ namespace TunnelClient.WebApi
                     return true;
                 }
 
-                string pDTRUuid = tunnelPayload.meta.device_traffic_rule_set.version;
-                string pConfigUuid = tunnelPayload.meta.configuration.version;
-                string pGatewayUuid = tunnelPayload.meta.gateway.version;
+                string payloadDTRVersion = tunnelPayload.meta.device_traffic_rule_set.version;
+                string payloadConfigVersion = tunnelPayload.meta.configuration.version;
+                string payloadGatewayVersion = tunnelPayload.meta.gateway.version;
 
                 UuidVersion payloadGatewayUuidVersion = new UuidVersion();
                 payloadGatewayUuidVersion.Uuid = tunnelPayload.gateway.uuid;
@@ -1619,8 +1615,8 @@ namespace TunnelClient.WebApi
                     "ConfigPayloadUuid: {5} ConfigDBUuid: {6} ConfigDBVersion:{7} ConfigPayloadVersion:{8} " +
                     "GatewayPayloadUuid: {9} GatewayDBUuid: {10} GatewayPayloadVersion:{11} GatewayDBVersion:{12} ",
                     tunnelPayload.meta.gateway.og_uuid, tunnelPayload.meta.device_traffic_rule_set.uuid, dbUuidVersionDTRset.Uuid, tunnelPayload.meta.device_traffic_rule_set.version, dbUuidVersionDTRset.Version,
-                    tunnelPayload.meta.configuration.uuid, dbUuidVersionConfiguration.Uuid, pConfigUuid, dbUuidVersionConfiguration.Version,
-                    tunnelPayload.meta.gateway.uuid, dbUuidVersionGateway.Uuid, pGatewayUuid, dbUuidVersionGateway.Version
+                    tunnelPayload.meta.configuration.uuid, dbUuidVersionConfiguration.Uuid, payloadConfigVersion, dbUuidVersionConfiguration.Version,
+                    tunnelPayload.meta.gateway.uuid, dbUuidVersionGateway.Uuid, payloadGatewayVersion, dbUuidVersionGateway.Version
                     );
 
                 if (IsVersionChanged(payloadGatewayUuidVersion, dbUuidVersionGateway))

@@ -29,7 +29,7 @@ namespace TunnelClient.WebApi
         /// A flag to track if the call has been made to handle forbidden response; it holds only
         /// for the retry of the request that set it
         /// </summary>
-        private static readonly AsyncLocal<bool> forBiddenCalled = new AsyncLocal<bool>();
+        private static readonly AsyncLocal<bool> forbiddenCalled = new AsyncLocal<bool>();
 
         /// <summary>
         /// Sends an HMAC get request
@@ -279,17 +279,17 @@ namespace TunnelClient.WebApi
 
                 // The constructor signs the request, so the date, body and headers must all be
                 // final here; changing any of them afterwards would invalidate the signature.
-                var heads = new TunnelWebClient(new Uri(url), method.ToString(), udid, bytehmac, "application/json", contentBytes, bundleId, serverDateTime, bUseDeviceServiceHeaders, lanvaRenAuthToken, canAddRequestBodyToSignature, useIfNoneMatchHeader, ifNoneMatchHeader);
-                heads.MWebRequest.Method = method.ToString();
+                var webClient = new TunnelWebClient(new Uri(url), method.ToString(), udid, bytehmac, "application/json", contentBytes, bundleId, serverDateTime, bUseDeviceServiceHeaders, lanvaRenAuthToken, canAddRequestBodyToSignature, useIfNoneMatchHeader, ifNoneMatchHeader);
+                webClient.MWebRequest.Method = method.ToString();
                 // Device-services calls sign a fixed JSON content type, so the header is set to
                 // match; the other path declares JSON only through Accept.
                 if (bUseDeviceServiceHeaders)
                 {
-                    heads.MWebRequest.ContentType = "application/json";
+                    webClient.MWebRequest.ContentType = "application/json";
                 }
                 else
                 {
-                    heads.MWebRequest.Accept = "application/json";
+                    webClient.MWebRequest.Accept = "application/json";
                 }
 
                 // Only add the body contents to the request if we're issuing a POST
@@ -297,7 +297,7 @@ namespace TunnelClient.WebApi
                 {
                     // Writing the body must come after signing, since TunnelWebClient has already
                     // hashed contentBytes into the Authorization header.
-                    using (var stream = heads.MWebRequest.GetRequestStream())
+                    using (var stream = webClient.MWebRequest.GetRequestStream())
                     {
                         stream.Write(contentBytes, 0, contentBytes.Length);
                     }
@@ -305,7 +305,7 @@ namespace TunnelClient.WebApi
 
                 // Request has been sent to the server
                 result = string.Empty;
-                using (var response = heads.MWebRequest.GetResponse() as HttpWebResponse)
+                using (var response = webClient.MWebRequest.GetResponse() as HttpWebResponse)
                 {
                     // Handle unauthorized requests
                     if (response?.StatusCode == HttpStatusCode.Unauthorized)
@@ -373,19 +373,19 @@ namespace TunnelClient.WebApi
                             break;
                         case HttpStatusCode.Unauthorized:
                             Log.ErrorLog("HTTP call failed with 401 Unauthorized.");
-                            errorMessage = "Unauthorized".ToString();
+                            errorMessage = "Unauthorized";
                             break;
                         case HttpStatusCode.InternalServerError:
                             Log.ErrorLog("HTTP call failed with 500 InternalServerError.");
-                            errorMessage = "InternalServerError".ToString();
+                            errorMessage = "InternalServerError";
                             break;
                         case HttpStatusCode.NotFound:
                             Log.ErrorLog("HTTP call failed with 404 Not Found.");
-                            errorMessage = "NotFound".ToString();
+                            errorMessage = "NotFound";
                             break;
                         case HttpStatusCode.NotModified:
                             Log.DebugLog("HTTP call returned with 304 Not Found.");
-                            errorMessage = "NotModified".ToString();
+                            errorMessage = "NotModified";
                             break;
                         // 429 also arrives here, not on the success path above; callers back off on it.
                         case (HttpStatusCode)429:
@@ -393,7 +393,7 @@ namespace TunnelClient.WebApi
                             break;
                         default:
                             Log.LogException(webException);
-                            errorMessage = "HttpError".ToString();
+                            errorMessage = "HttpError";
                             break;
                     }
 
@@ -433,7 +433,7 @@ namespace TunnelClient.WebApi
                 // Any other error, including JSON parse failures and a bad URL, comes back as a
                 // generic "HttpError" failure instead of throwing.
                 Log.LogException(e, "HmacHttpCall");
-                return new HmacResponse("HttpError".ToString(), false);
+                return new HmacResponse("HttpError", false);
             }
         }
 
@@ -470,21 +470,21 @@ namespace TunnelClient.WebApi
             {
                 byte[] bytehmac = Encoding.UTF8.GetBytes(hmac);
 
-                var heads = new TunnelWebClient(new Uri(url), method.ToString(), udid, bytehmac, "application/json", contentBytes, bundleId, serverDateTime, bUseDeviceServiceHeaders, lanvaRenAuthToken, canAddRequestBodyToSignature);
-                heads.MWebRequest.Method = method.ToString();
+                var webClient = new TunnelWebClient(new Uri(url), method.ToString(), udid, bytehmac, "application/json", contentBytes, bundleId, serverDateTime, bUseDeviceServiceHeaders, lanvaRenAuthToken, canAddRequestBodyToSignature);
+                webClient.MWebRequest.Method = method.ToString();
                 if (bUseDeviceServiceHeaders)
                 {
-                    heads.MWebRequest.ContentType = "application/json";
+                    webClient.MWebRequest.ContentType = "application/json";
                 }
                 else
                 {
-                    heads.MWebRequest.Accept = "application/json";
+                    webClient.MWebRequest.Accept = "application/json";
                 }
 
                 // Only add the body contents to the request if we're issuing a POST
                 if (method != HttpMethod.Get)
                 {
-                    using (var stream = heads.MWebRequest.GetRequestStream())
+                    using (var stream = webClient.MWebRequest.GetRequestStream())
                     {
                         stream.Write(contentBytes, 0, contentBytes.Length);
                     }
@@ -492,7 +492,7 @@ namespace TunnelClient.WebApi
 
                 // Stays null on any exception, including HTTP error statuses, since both catch
                 // blocks only log.
-                response = heads.MWebRequest.GetResponse() as HttpWebResponse;
+                response = webClient.MWebRequest.GetResponse() as HttpWebResponse;
             }
             catch (WebException webException)
             {
@@ -546,11 +546,11 @@ namespace TunnelClient.WebApi
             var date = response.Headers.Get("Date");
 
             // Flag keeps the recursive call from going into an infinite loop
-            if (forBiddenCalled.Value)
+            if (forbiddenCalled.Value)
             {
                 // The flag flows only into the retry below, so a second 403 in a row gives up
                 // while other requests, and later ones, keep their own retry.
-                forBiddenCalled.Value = false;
+                forbiddenCalled.Value = false;
                 return new HmacResponse("Forbidden::" + date, false);
             }
 
@@ -588,7 +588,7 @@ namespace TunnelClient.WebApi
 
                     // The flag must be set before the recursive call so that a second 403 from the
                     // retry stops instead of retrying again.
-                    forBiddenCalled.Value = true;
+                    forbiddenCalled.Value = true;
                     return await HmacHttpCall(method, postUrl, udid, contentBytes, hmac, bundleId, serverDateTime, lanvaRenAuthToken, canAddRequestBodyToSignature, popNotificationForForbiddenResponse, bUseDeviceServicesHeaders, useIfNoneMatchHeader, ifNoneMatchHeader);
                 }
             }

@@ -314,9 +314,9 @@ namespace TunnelClient.WebApi
 
             using (HMAC hmac = new HMACSHA256(this.hmacKeyBytes))
             {
-                string str = this.GenerateSignature();
-                byte[] abcbtye = Encoding.UTF8.GetBytes(str);
-                return Convert.ToBase64String(hmac.ComputeHash(abcbtye));
+                string stringToSign = this.GenerateSignature();
+                byte[] stringToSignBytes = Encoding.UTF8.GetBytes(stringToSign);
+                return Convert.ToBase64String(hmac.ComputeHash(stringToSignBytes));
             }
         }
 
@@ -447,7 +447,6 @@ namespace TunnelClient.WebApi
         /// <returns>The UTC Formatted Date</returns>
         private string HmacDate(DateTime serverDateTime)
         {
-            string strUniversalTime = string.Empty;
             // MinValue means "no server time given", so the current UTC time is used instead.
             if (serverDateTime == DateTime.MinValue)
             {
@@ -456,11 +455,11 @@ namespace TunnelClient.WebApi
 
             // The format is fixed to "MM/dd/yyyy HH:mm:ss" in any culture. For example, 5 March
             // 2024 14:07:09 becomes "03/05/2024 14:07:09". The server must parse this same format.
-            string UTCDateString = Convert.ToDateTime(serverDateTime).ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+            string utcDateString = serverDateTime.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
 
             Log.DebugLog("DateTime being used : " + serverDateTime.ToString());
 
-            return UTCDateString;
+            return utcDateString;
         }
 
         /// <summary>
