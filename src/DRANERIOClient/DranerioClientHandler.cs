@@ -128,7 +128,7 @@ namespace TunnelClient.DRANERIOClient
                         continue;
                     }
 
-                    response = await this.PostRequestSynchornusAsync().ConfigureAwait(false);
+                    response = await this.PostRequestAsync().ConfigureAwait(false);
 
                     // An empty string is a failed poll and counts as a retry.
                     if (string.IsNullOrEmpty(response))
@@ -148,9 +148,8 @@ namespace TunnelClient.DRANERIOClient
                         continue;
                     }
 
-                    // Runs synchronously despite its name; the configuration fetch happens before
-                    // the next poll.
-                    this.HandlePayloadAsync(parsedResponse.Messages[0].Payload.Command);
+                    // Runs synchronously; the configuration fetch happens before the next poll.
+                    this.HandlePayload(parsedResponse.Messages[0].Payload.Command);
                     Logger.DebugLog("Dranerio Service Response: {0}", response);
                     stopwatch.Stop();
                 }
@@ -180,7 +179,7 @@ namespace TunnelClient.DRANERIOClient
         /// Returns the response body, or an empty string on missing device id, missing settings or
         /// a non-success status; the caller counts an empty string as a retry.
         /// </summary>
-        public async Task<string> PostRequestSynchornusAsync()
+        public async Task<string> PostRequestAsync()
         {
             try
             {
@@ -196,7 +195,7 @@ namespace TunnelClient.DRANERIOClient
                 // so it stays the same across restarts of the same device.
                 var calculatedHashValue = this.CalculateSha1Hash(deviceUid.Trim().ToUpperInvariant() + "SESSION_SALT_PLACEHOLDER".ToUpperInvariant());
 
-                var settings = this.GetDranerioSettingsAsync();
+                var settings = this.GetDranerioSettings();
 
                 if (settings == null)
                 {
@@ -413,10 +412,10 @@ namespace TunnelClient.DRANERIOClient
             GC.SuppressFinalize(this);
         }
 
-        private DranerioSettings GetDranerioSettingsAsync()
+        private DranerioSettings GetDranerioSettings()
         {
             // read the DRANERIO server url and port from DB
-            var settings = this.GetDranerioSettingsFromDBAsync();
+            var settings = this.GetDranerioSettingsFromDB();
 
             return settings;
         }
@@ -465,7 +464,7 @@ namespace TunnelClient.DRANERIOClient
             }
         }
 
-        private void HandlePayloadAsync(string payloadCommand)
+        private void HandlePayload(string payloadCommand)
         {
             if (payloadCommand == "SYNCTUNNEL")
             {
@@ -514,7 +513,7 @@ namespace TunnelClient.DRANERIOClient
         /// Returns null if the port is not a number; SSL is always on, so the URL always uses
         /// https.
         /// </summary>
-        private DranerioSettings GetDranerioSettingsFromDBAsync()
+        private DranerioSettings GetDranerioSettingsFromDB()
         {
             try
             {

@@ -13,10 +13,10 @@ namespace TunnelClient.DRANERIOClient {
         void Init();
 
         /// <summary>
-        /// Gets the post request Synchornusly.
+        /// Sends the post request.
         /// </summary>
         /// <returns>Return blocked logs from blocked list and formats them into JSON based on server types.</returns>
-        Task<string> PostRequestSynchornusAsync();
+        Task<string> PostRequestAsync();
 
         /// <summary>
         /// Releases all the resources used by the blocklist.
