@@ -303,7 +303,7 @@ namespace TunnelClient
                     syncInterval = db.GetSyncInterval(gConfigurationInstance.GetDeviceUdid());
                     // A non-numeric or non-positive database value falls back to the device
                     // profile registry setting.
-                    if (!int.TryParse(syncInterval, out int abc) || abc <= 0)
+                    if (!int.TryParse(syncInterval, out int storedSyncInterval) || storedSyncInterval <= 0)
                     {
                         syncInterval = Util.FetchConfigurationFromDeviceProfileRegistry("TunnelConfigurationSyncInterval",
                                                                            string.Empty,

@@ -71,7 +71,7 @@ namespace TunnelClient
         static WinScepAdapter()
         {
             WinScepAdapter.logHandler = new WinScepAdapter.LogCallback(WinScepAdapter.LogCallbackHandler);
-            SetLogCallback((LogCallback)WinScepAdapter.logHandler);
+            SetLogCallback(WinScepAdapter.logHandler);
             SetScepDataRequestCallback(ScepDataRequestCallbackHandler);
         }
 
@@ -94,7 +94,7 @@ namespace TunnelClient
 
         public static void InstallCertAtStoreLocation(byte[] bytesData, bool userLoggedIn, string password = "")
         {
-            string _ = string.Empty;
+            string exceptionText = string.Empty;
             X509Store certificateStore = null;
             X509Certificate2Collection certColl = null;
             ImpersonationHelper helper = new ImpersonationHelper();
@@ -177,15 +177,15 @@ namespace TunnelClient
             catch (Exception ex)
             {
                 Log.LogException(ex, "Installation of certificate failed.");
-                _ += ex;
+                exceptionText += ex;
                 throw;
             }
             finally
             {
                 // A throw after the impersonation began must not leave the thread as the user.
                 helper.RevertImpersonation();
-                if (!string.IsNullOrEmpty(_))
-                    Log.DebugLog(_);
+                if (!string.IsNullOrEmpty(exceptionText))
+                    Log.DebugLog(exceptionText);
                 certColl?.Clear();
                 certificateStore?.Close();
             }
@@ -217,7 +217,7 @@ namespace TunnelClient
                     Byte[] respData = GetByteFromStream(httpResp.GetResponseStream());
                     resp.ContentType = httpResp.ContentType;
                     resp.ContentTypeLength = resp.ContentType.Length;
-                    resp.StatusCode = 200;
+                    resp.StatusCode = (int)HttpStatusCode.OK;
                     resp.ContentEncoding = httpResp.ContentEncoding;
                     resp.ContentEncodingLength = resp.ContentEncoding.Length;
                     resp.ErrorDescription = string.Empty;

@@ -40,12 +40,12 @@ namespace TunnelClient.Beacon
 
         public static byte[] Serialize<T>(T obj)
         {
-            using (System.IO.MemoryStream menStr = new System.IO.MemoryStream())
+            using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
             {
-                Serialize(obj, menStr);
+                Serialize(obj, memoryStream);
                 // ToArray copies the data before the stream is disposed, so the returned bytes
                 // stay valid.
-                return menStr.ToArray();
+                return memoryStream.ToArray();
             }
         }
 
@@ -58,9 +58,9 @@ namespace TunnelClient.Beacon
 
         public static T Deserialize<T>(byte[] json)
         {
-            using (System.IO.MemoryStream menStr = new System.IO.MemoryStream(json))
+            using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(json))
             {
-                return Deserialize<T>(menStr);
+                return Deserialize<T>(memoryStream);
             }
         }
     }
