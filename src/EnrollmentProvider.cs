@@ -93,21 +93,21 @@ namespace TunnelClient
         /// <returns>The key as a base64 string, or an empty string</returns>
         public string GetDecryptedKey(bool existing)
         {
-            string outputS = string.Empty;
-            byte[] outputB = null;
+            string keyString = string.Empty;
+            byte[] keyBytes = null;
 
             try
             {
                 // A new key is generated and kept for later requests.
                 if (!existing)
                 {
-                    outputB = ProtectionHelper.GenerateKey();
-                    decryptedKey = new byte[outputB.Length];
-                    outputB.CopyTo(decryptedKey, 0);
+                    keyBytes = ProtectionHelper.GenerateKey();
+                    decryptedKey = new byte[keyBytes.Length];
+                    keyBytes.CopyTo(decryptedKey, 0);
                 }
                 else
                 {
-                    outputB = decryptedKey;
+                    keyBytes = decryptedKey;
                 }
 
                 // Only a caller running as SYSTEM gets the key back. Any other identity gets an
@@ -118,19 +118,19 @@ namespace TunnelClient
                     Log.DebugLog("System Process is accessing key.");
                     // API expects a string - to use this, we convert the byte
                     // array to a base64 string and send it back
-                    outputS = Convert.ToBase64String(outputB, 0, outputB.Length);
+                    keyString = Convert.ToBase64String(keyBytes, 0, keyBytes.Length);
                 }
                 else
                 {
                     Log.DebugLog("User Process is accessing key.");
                 }
 
-                return outputS;
+                return keyString;
             }
             catch (Exception e)
             {
                 Log.LogException(e, "Failed to Decrypt Key.");
-                return outputS;
+                return keyString;
             }
         }
 
