@@ -9,20 +9,20 @@ namespace TunnelClient
     {
 
         //Member variable to store port ranges.
-        private UInt16 mlow;
+        private UInt16 lowPort;
         /// <summary>
         /// Both bounds are inclusive. The constructors and setters do not enforce low &lt;= high.
         /// </summary>
-        private UInt16 mhigh;
+        private UInt16 highPort;
 
         /// <summary>
         /// Default Constructor.
         /// </summary>
         public PortRange()
         {
-            mlow = 0;
+            lowPort = 0;
             // The default covers the full 16-bit port space, 0-65535.
-            mhigh = 65535;
+            highPort = ushort.MaxValue;
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace TunnelClient
         /// <param name="high">Maximum port number</param>
         public PortRange(UInt16 low, UInt16 high)
         {
-            mlow = low;
-            mhigh = high;
+            lowPort = low;
+            highPort = high;
         }
 
         /// <summary>
@@ -41,8 +41,8 @@ namespace TunnelClient
         /// </summary>
         public UInt16 LowPort
         {
-            get { return mlow; }
-            set { mlow = value; }
+            get { return lowPort; }
+            set { lowPort = value; }
         }
 
         /// <summary>
@@ -50,38 +50,38 @@ namespace TunnelClient
         /// </summary>
         public UInt16 HighPort
         {
-            get { return mhigh; }
-            set { mhigh = value; }
+            get { return highPort; }
+            set { highPort = value; }
         }
 
         /// <summary>
         /// Comparison operator
         /// </summary>
-        /// <param name="obj1">PortRange type</param>
-        /// <param name="obj2">PortRange type</param>
+        /// <param name="left">PortRange type</param>
+        /// <param name="right">PortRange type</param>
         /// <returns>true if equal, otherwise false.</returns>
-        public static bool operator ==(PortRange obj1, PortRange obj2)
+        public static bool operator ==(PortRange left, PortRange right)
         {
             // A null on either side makes == return false, so two null references are also unequal
             // here.
-            if (((object)obj2) == null || ((object)obj1) == null)
+            if (((object)right) == null || ((object)left) == null)
                 return false;
 
             // Ranges are equal when both bounds match; it is value equality, not reference
             // equality.
-            return ((obj1.mlow == obj2.mlow) && (obj1.mhigh == obj2.mhigh));
+            return ((left.lowPort == right.lowPort) && (left.highPort == right.highPort));
         }
 
         /// <summary>
         /// Non-equality operator
         /// </summary>
-        /// <param name="obj1">PortRange type</param>
-        /// <param name="obj2">PortRange type</param>
+        /// <param name="left">PortRange type</param>
+        /// <param name="right">PortRange type</param>
         /// <returns>true if not equal, otherwise false</returns>
-        public static bool operator !=(PortRange obj1, PortRange obj2)
+        public static bool operator !=(PortRange left, PortRange right)
         {
             // Defined as the negation of ==, so a null operand makes != return true.
-            return !(obj1 == obj2);
+            return !(left == right);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace TunnelClient
         public override string ToString()
         {
             // Formatted as "low-high", for example "80-443".
-            return (mlow.ToString() + "-" + mhigh.ToString());
+            return (lowPort.ToString() + "-" + highPort.ToString());
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace TunnelClient
         {
             // Equal ranges give equal hashes. Swapped bounds such as 80-443 and 443-80 hash the
             // same, but they are not equal.
-            return mlow.GetHashCode() ^ mhigh.GetHashCode();
+            return lowPort.GetHashCode() ^ highPort.GetHashCode();
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace TunnelClient
         {
             // Inclusive on both ends: 0-65535 contains 80-443, and a range contains itself. A null
             // argument throws.
-            return ((mlow <= other.mlow) && (mhigh >= other.mhigh));
+            return ((lowPort <= other.lowPort) && (highPort >= other.highPort));
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace TunnelClient
         {
             // The port is an int, so values outside 0-65535 are accepted and simply fall outside
             // the range. For example, 100-200 contains 100 and 200 but not 201.
-            return ((mlow <= port) && (mhigh >= port));
+            return ((lowPort <= port) && (highPort >= port));
         }
 
     }
