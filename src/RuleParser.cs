@@ -20,14 +20,14 @@ namespace TunnelClient
             string[] ipNums = ipAddress.Split(dot);
             if (4 == ipNums.Length)
             {
-                short maxPort = 255;
+                short maxOctet = 255;
                 foreach (string ipNum in ipNums)
                 {
-                    int num = 0;
+                    int octet = 0;
                     // Trim returns a new string and its result is not used, so each part is
                     // checked untrimmed.
                     ipNum.Trim();
-                    if (ipNum.Length > 3 || !int.TryParse(ipNum, out num) || num > maxPort)
+                    if (ipNum.Length > 3 || !int.TryParse(ipNum, out octet) || octet > maxOctet)
                     {
                         // Stops at the first bad part, which fails the whole address.
                         ret = false;
@@ -62,10 +62,10 @@ namespace TunnelClient
             {
                 var first = firstPart.Split(':');
                 var second = secondPart.Split(':');
-                var list1 = first.ToList();
-                var list2 = second.ToList();
-                list1.AddRange(list2);
-                ipNums = list1.ToArray();
+                var groups = first.ToList();
+                var secondGroups = second.ToList();
+                groups.AddRange(secondGroups);
+                ipNums = groups.ToArray();
             }
             else
             {
@@ -74,10 +74,10 @@ namespace TunnelClient
 
             if (8 > ipNums.Length)
             {
-                int nocIndexOf = ipAddress.IndexOf("::");
-                // Searching from nocIndexOf+1 also finds an overlapping ":::", which is treated as
+                int doubleColonIndex = ipAddress.IndexOf("::");
+                // Searching from doubleColonIndex+1 also finds an overlapping ":::", which is treated as
                 // a second "::".
-                if (nocIndexOf != -1 && ipAddress.IndexOf("::", nocIndexOf+1) == -1)
+                if (doubleColonIndex != -1 && ipAddress.IndexOf("::", doubleColonIndex+1) == -1)
                 {
                     //Source 2002:0DC0:20B9:0002:0000::0000:0000/24
                     //this is normal pattern 
@@ -89,12 +89,12 @@ namespace TunnelClient
                 }
             }
 
-            int maxPort = 65535;
+            int maxGroupValue = 65535;
             foreach (string ipNum in ipNums)
             {
-                long num = 0;
+                long groupValue = 0;
                 ipNum.Trim();
-                if (ipNum.Length > 4 || (ipNum.Length > 0 && !long.TryParse(ipNum, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out num)) || num > maxPort)
+                if (ipNum.Length > 4 || (ipNum.Length > 0 && !long.TryParse(ipNum, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out groupValue)) || groupValue > maxGroupValue)
                 {
                     ret = false;
                     break;
@@ -114,37 +114,36 @@ namespace TunnelClient
         {
             bool ret = false;
 
-            int loc = -1;
+            int openBracket = -1;
 
-            loc = source.IndexOf('[');
-            if (loc == 0)
+            openBracket = source.IndexOf('[');
+            if (openBracket == 0)
             {
                 Log.DebugLog("IP format is of IPv6 Address");
-                int loc1 = source.IndexOf('[', loc + 1);
-                if (loc1 > -1)
+                int portListStart = source.IndexOf('[', openBracket + 1);
+                if (portListStart > -1)
                 {
-                    int loc2 = source.IndexOf(']');
-                    string substr2 = source.Substring(loc, loc2 + 1);
-                    string substr3 = source.Substring(loc1, source.Length - loc1);
-                    ParseDomainIPPortStrings(substr2, substr3, outIpList, outDomainList);
+                    int closeBracket = source.IndexOf(']');
+                    string address = source.Substring(openBracket, closeBracket + 1);
+                    string portList = source.Substring(portListStart, source.Length - portListStart);
+                    ParseDomainIPPortStrings(address, portList, outIpList, outDomainList);
                     ret = true;
                 }
                 else
                 {
-                    int loc3 = source.IndexOf(']');
-                    int loc4 = source.IndexOf(':', loc3 + 1);
-                    if (loc4 > -1)
+                    int closeBracket = source.IndexOf(']');
+                    int portColon = source.IndexOf(':', closeBracket + 1);
+                    if (portColon > -1)
                     {
-                        string substr5 = source.Substring(loc, loc3 + 1);
-                        string substr6 = source.Substring(loc4 + 1, source.Length - loc4 - 1);
-                        ParseDomainIPPortStrings(substr5, substr6, outIpList, outDomainList);
+                        string address = source.Substring(openBracket, closeBracket + 1);
+                        string portList = source.Substring(portColon + 1, source.Length - portColon - 1);
+                        ParseDomainIPPortStrings(address, portList, outIpList, outDomainList);
 
                         ret = true;
                     }
                     else
                     {
-                        string tempstr = string.Empty;
-                        ParseDomainIPPortStrings(source, tempstr, outIpList, outDomainList);
+                        ParseDomainIPPortStrings(source, string.Empty, outIpList, outDomainList);
                         ret = true;
                     }
                 }
@@ -175,19 +174,16 @@ namespace TunnelClient
                 else if(-1 == source.IndexOf(':'))
                 {
                     int bracket = source.IndexOf('[');
-                    string tempstr = string.Empty;
                     if (bracket > -1)
                     {
-                        string[] temp = { };
-                        temp = source.Split('[');
+                        string[] parts = source.Split('[');
                         // Only the text before the first '[' and the text after it are used.
                         // Anything after a later '[' is dropped.
-                        ParseDomainIPPortStrings(temp[0], "[" + temp[1], outIpList, outDomainList);
+                        ParseDomainIPPortStrings(parts[0], "[" + parts[1], outIpList, outDomainList);
                     }
                     else
                     {
-                        tempstr = string.Empty;
-                        ParseDomainIPPortStrings(source, tempstr, outIpList, outDomainList);
+                        ParseDomainIPPortStrings(source, string.Empty, outIpList, outDomainList);
                     }
                 }
                 else do
@@ -200,9 +196,9 @@ namespace TunnelClient
                                 // from the previous split point.
                                 if (0 == bracketCount && currentPtr > -1 && currentPtr <= source.Length)
                                 {
-                                    string desttemp = source.Substring(lastPartPtr, currentPtr - lastPartPtr);
+                                    string destination = source.Substring(lastPartPtr, currentPtr - lastPartPtr);
                                     string port = source.Substring(currentPtr + 1, source.Length - currentPtr - 1);
-                                    ParseDomainIPPortStrings(desttemp, port, outIpList, outDomainList);
+                                    ParseDomainIPPortStrings(destination, port, outIpList, outDomainList);
                                     ret = true;
                                     lastPartPtr = currentPtr + 1;
                                 }
@@ -436,7 +432,6 @@ namespace TunnelClient
                 return isSuccess;
             }
             strPortString.Trim();
-            string substrPortRanges = string.Empty;
             string str = strPortString;
 
             portRangeList = new List<PortRange>();
@@ -459,10 +454,10 @@ namespace TunnelClient
                     }
                     else
                     {
-                        int port1 = 0;
-                        if (int.TryParse(portrange, out port1) && port1 >= 0 && port1 <= ushort.MaxValue)
+                        int singlePort = 0;
+                        if (int.TryParse(portrange, out singlePort) && singlePort >= 0 && singlePort <= ushort.MaxValue)
                         {
-                            var p = new PortRange((ushort)port1, (ushort)port1);
+                            var p = new PortRange((ushort)singlePort, (ushort)singlePort);
                             portRangeList.Add(p);
                             isSuccess = true;
                         }
@@ -514,12 +509,12 @@ namespace TunnelClient
             try
             {
                 portrangestr.Trim();
-                var myArray = portrangestr.Split('-');
-                if (2 == myArray.Length)
+                var bounds = portrangestr.Split('-');
+                if (2 == bounds.Length)
                 {
                     int minport = 0;
                     int maxport = 0;
-                    if (int.TryParse(myArray[0], out minport) && int.TryParse(myArray[1], out maxport) && maxport > minport && minport >= 0 && maxport <= ushort.MaxValue)
+                    if (int.TryParse(bounds[0], out minport) && int.TryParse(bounds[1], out maxport) && maxport > minport && minport >= 0 && maxport <= ushort.MaxValue)
                     {
                         portrange = new PortRange((ushort)minport, (ushort)maxport);
                         isSuccess = true;
