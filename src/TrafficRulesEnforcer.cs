@@ -457,7 +457,6 @@ namespace TunnelClient
 
         public bool ImportRulesFromProfileConfiguration(ProfileConfiguration pc)
         {
-            var logger = Log4Net.GetLogger();
             var cRules = new List<RuleInformation>();
             var cTunnelDomainResolution = new List<string>();
             VPN_ACTION cDefaultAction = VPN_ACTION.UNASSIGNED;
@@ -568,8 +567,8 @@ namespace TunnelClient
                         filePath[j] = whitelistedAppLocations[j].Uid;
                     }
 
-                    var flow = !bUseNrpt && !IsRuleContainsSvcHost(filePath);
-                    bRes = WfpInterfaceAdapter.RegisterAppFilters(filePath, filePath.Length, flow) == 0;
+                    var dnsOnlyMode = !bUseNrpt && !IsRuleContainsSvcHost(filePath);
+                    bRes = WfpInterfaceAdapter.RegisterAppFilters(filePath, filePath.Length, dnsOnlyMode) == 0;
                 }
                 else
                 {
@@ -595,8 +594,8 @@ namespace TunnelClient
             {
                 rwLock.EnterReadLock();
 
-                var flow = !bUseNrpt && !IsRuleContainsSvcHost(whitelistedAppLocations);
-                bRes = WfpInterfaceAdapter.RegisterAppFilters(whitelistedAppLocations, whitelistedAppLocations.Length, flow) == 0;
+                var dnsOnlyMode = !bUseNrpt && !IsRuleContainsSvcHost(whitelistedAppLocations);
+                bRes = WfpInterfaceAdapter.RegisterAppFilters(whitelistedAppLocations, whitelistedAppLocations.Length, dnsOnlyMode) == 0;
             }
             catch (Exception ex)
             {
@@ -673,12 +672,12 @@ namespace TunnelClient
             var svchostFlag = 0;
             try
             {
-                var flow = !bUseNrpt;
+                var useDriverDns = !bUseNrpt;
                 switch (tunnelMode)
                 {
                     case TUNNEL_MODE.FULL_DEVICE:
                         {
-                            if (flow)
+                            if (useDriverDns)
                             {
                                 svchostFlag = 0xFF0000;
                             }
@@ -690,11 +689,11 @@ namespace TunnelClient
                         break;
                     case TUNNEL_MODE.PER_APP_MODE:
                         {
-                            if (IsRuleContainsSvcHost() && flow)
+                            if (IsRuleContainsSvcHost() && useDriverDns)
                             {
                                 svchostFlag = 0xFF0000;
                             }
-                            else if (flow)
+                            else if (useDriverDns)
                             {
                                 svchostFlag = 0xFF;
                             }
@@ -808,8 +807,7 @@ namespace TunnelClient
             var lstAppInfo = new List<AppInfo>();
             foreach (var path in paths)
             {
-                var destString = " ";
-                destString = Environment.ExpandEnvironmentVariables(path.Uid);
+                var destString = Environment.ExpandEnvironmentVariables(path.Uid);
                 var appInfo = new AppInfo();
                 appInfo.Uid = destString.Trim();
                 appInfo.Type = path.Type;
@@ -839,9 +837,9 @@ namespace TunnelClient
             validateApplicationIntegrityCompleted = false;
             try
             {
-                var acfg = Configuration.GetInstance()["application_integrity_check_enabled"];
+                var integrityCheckSetting = Configuration.GetInstance()["application_integrity_check_enabled"];
                 var isEnabled = false;
-                if (bool.TryParse(acfg, out isEnabled) && isEnabled)
+                if (bool.TryParse(integrityCheckSetting, out isEnabled) && isEnabled)
                 {
                     Log.DebugLog("ValidateApplicationIntegrity. FriendlyName {0} SubjectName {1}", friendlyName, subjectName);
 
