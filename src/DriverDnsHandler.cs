@@ -71,15 +71,15 @@ namespace TunnelClient
 
             // Port 0 lets the OS choose a free loopback port. The chosen port is returned through
             // dnsPort.
-            IPEndPoint localEndPoint1 = new IPEndPoint(IPAddress.Loopback, 0);
-            this.DnsListener.Init(localEndPoint1, null, false);
+            IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+            this.DnsListener.Init(localEndPoint, null, false);
             dnsPort = this.DnsListener.GetPort();
-            Log.DebugLog("DNS Listener Server started at Local Endpoint {0}:{1}", localEndPoint1.ToString(), dnsPort);
+            Log.DebugLog("DNS Listener Server started at Local Endpoint {0}:{1}", localEndPoint.ToString(), dnsPort);
 
-            IPEndPoint localEndPoint2 = new IPEndPoint(IPAddress.Loopback, 0);
-            this.localDnsInboundListener.Init(localEndPoint2, null, false);
+            IPEndPoint localInboundEndPoint = new IPEndPoint(IPAddress.Loopback, 0);
+            this.localDnsInboundListener.Init(localInboundEndPoint, null, false);
             Log.DebugLog("DNS Inbound Listner Server started at Local Endpoint {0}:{1}", 
-                localEndPoint2.ToString(), this.localDnsInboundListener.GetPort());
+                localInboundEndPoint.ToString(), this.localDnsInboundListener.GetPort());
 
             // The IPv6 listener is set up the same way, and its port is returned through
             // dnsIPv6Port.
@@ -88,8 +88,8 @@ namespace TunnelClient
             dnsIPv6Port = this.IPv6DnsListener.GetPort();
             Log.DebugLog("IPv6 DNS Listener Server started at Local Endpoint {0}:{1}", localEndPointV6.ToString(), dnsIPv6Port);
 
-            IPEndPoint localIPv6EndPoint2 = new IPEndPoint(IPAddress.IPv6Loopback, 0);
-            this.localIPv6DnsInboundListener.Init(localIPv6EndPoint2, null, false);
+            IPEndPoint localIPv6InboundEndPoint = new IPEndPoint(IPAddress.IPv6Loopback, 0);
+            this.localIPv6DnsInboundListener.Init(localIPv6InboundEndPoint, null, false);
             Log.DebugLog("IPv6 DNS Inbound Listner Server started at Local Endpoint {0}:{1}",
                 localEndPointV6.ToString(), this.localIPv6DnsInboundListener.GetPort());
             this.InitDNSQueryTimer();
@@ -200,7 +200,7 @@ namespace TunnelClient
                 return;
             }
 
-            bool flag = true;
+            bool canTryConnect = true;
 
             if (this.tunnelClient.TunnelBlocked)
             {
@@ -210,11 +210,11 @@ namespace TunnelClient
                 if ((DateTime.Now - this.tunnelClient.LastTryConnectTime).TotalSeconds < this.tunnelClient.NextTryInterval)
                 {
                     // do not try to connect yet
-                    flag = false;
+                    canTryConnect = false;
                 }
             }
 
-            if ((!this.TunnelClientInstance.Connected && !this.TunnelClientInstance.Connecting) && flag && !this.TunnelClientInstance.CertRevoked)
+            if ((!this.TunnelClientInstance.Connected && !this.TunnelClientInstance.Connecting) && canTryConnect && !this.TunnelClientInstance.CertRevoked)
             {
                 Log.DebugLog("DNSHandler::DnsCallback Tunnel Not Connected, dial Tunnel Connection");
                 tunnelClient.StartRunClient();
@@ -427,7 +427,7 @@ namespace TunnelClient
                 return;
             }
 
-            bool flag = true;
+            bool canTryConnect = true;
 
             if (this.tunnelClient.TunnelBlocked)
             {
@@ -435,11 +435,11 @@ namespace TunnelClient
                 if ((DateTime.Now - this.tunnelClient.LastTryConnectTime).TotalSeconds < this.tunnelClient.NextTryInterval)
                 {
                     // do not try to connect yet
-                    flag = false;
+                    canTryConnect = false;
                 }
             }
 
-            if ((!this.TunnelClientInstance.Connected && !this.TunnelClientInstance.Connecting) && flag && !this.TunnelClientInstance.CertRevoked)
+            if ((!this.TunnelClientInstance.Connected && !this.TunnelClientInstance.Connecting) && canTryConnect && !this.TunnelClientInstance.CertRevoked)
             {
                 Log.DebugLog("DNSHandler::DnsCallback Tunnel Not Connected, dial Tunnel Connection");
                 tunnelClient.StartRunClient();
@@ -918,7 +918,7 @@ namespace TunnelClient
                 uIndex += 2;
 
                 //Answer TTL 
-                Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int) 0)), 0, buf, (int)uIndex, 4);
+                Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(0)), 0, buf, (int)uIndex, 4);
                 uIndex += 4;
 
                 //Answer IP address length  & answer Ipaddr
@@ -1125,7 +1125,7 @@ namespace TunnelClient
                 uIndex += 2;
 
                 //Answer TTL 
-                Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int) 0)), 0, buf, (int)uIndex, 4);
+                Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(0)), 0, buf, (int)uIndex, 4);
                 uIndex += 4;
 
                 //Answer IP address length  & answer Ipaddr
