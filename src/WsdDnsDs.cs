@@ -211,7 +211,7 @@ namespace TunnelClient
         {
             Configuration config = Configuration.GetInstance();
             
-            bool bInternalPreferenceEnabled = bool.Parse(config["dns_preference_external"].ToLower());
+            bool bExternalPreferenceEnabled = bool.Parse(config["dns_preference_external"].ToLower());
 
             //Give preference to External even for Terminated tunnel.
             if (bool.Parse(config["dns_preference_internal"].ToLower()))
@@ -228,7 +228,7 @@ namespace TunnelClient
                 Log.DebugLog("GetPreferredExternalEntry:: Internal cache entry {0}", retexternalEntry.ToString());
 
                 //return null if cache entry doesnt have external ip. to quit the DNS query.
-                if (bInternalPreferenceEnabled)
+                if (bExternalPreferenceEnabled)
                 {
                     retexternalEntry = null;
                 }
@@ -345,9 +345,9 @@ namespace TunnelClient
                 {
                     foreach (var cacheEntry in cacheListEntry)
                     {
-                        foreach (var IPaddress in cacheEntry.Addresses)
+                        foreach (var cachedAddress in cacheEntry.Addresses)
                         {
-                            if (IPaddress.ToString().ToUpper().CompareTo(ipAddress.ToUpper()) == 0)
+                            if (cachedAddress.ToString().ToUpper().CompareTo(ipAddress.ToUpper()) == 0)
                             {
                                 Log.DebugLog("{0} Match", cacheEntry.Host, cacheEntry.ToString());
                                 domain = cacheEntry.Host;
