@@ -434,23 +434,23 @@ namespace TunnelClient
                 changed = true;
             }
 
-            IPInterfaceProperties ipProperties1 = oldInterface.GetIPProperties();
-            IPInterfaceProperties ipProperties2 = newInterface.GetIPProperties();
+            IPInterfaceProperties oldIpProperties = oldInterface.GetIPProperties();
+            IPInterfaceProperties newIpProperties = newInterface.GetIPProperties();
 
             // Check DNS Suffix
-            if (!ipProperties1.DnsSuffix.Equals(ipProperties2.DnsSuffix))
+            if (!oldIpProperties.DnsSuffix.Equals(newIpProperties.DnsSuffix))
             {
                 Log.InfoLog("Interface \"{0}\" ,{1} DNS suffix changed from {2} to {3}", name, des,
-                    ipProperties1.DnsSuffix.Length == 0 ? "EMPTY" : ipProperties1.DnsSuffix,
-                    ipProperties2.DnsSuffix.Length == 0 ? "EMPTY" : ipProperties2.DnsSuffix);
+                    oldIpProperties.DnsSuffix.Length == 0 ? "EMPTY" : oldIpProperties.DnsSuffix,
+                    newIpProperties.DnsSuffix.Length == 0 ? "EMPTY" : newIpProperties.DnsSuffix);
                 changed = true;
             }
 
             // Check for Removal of DNS Address
-            foreach (var dns_server in ipProperties1.DnsAddresses)
+            foreach (var dns_server in oldIpProperties.DnsAddresses)
             {
                 // If the IP is not present in the new list, then it has been removed.
-                if (!ipProperties2.DnsAddresses.Any(ip => ip.Equals(dns_server)))
+                if (!newIpProperties.DnsAddresses.Any(ip => ip.Equals(dns_server)))
                 {
                     Log.InfoLog("Interface \"{0}\" {1} DNS Server {2} removed", name, des, dns_server.ToString());
                     changed = true;
@@ -458,10 +458,10 @@ namespace TunnelClient
             }
 
             // Check for addition of DNS Address
-            foreach (var dns_server in ipProperties2.DnsAddresses)
+            foreach (var dns_server in newIpProperties.DnsAddresses)
             {
                 // If the IP is not present in the old list, then it has been added.
-                if (!ipProperties1.DnsAddresses.Any(ip => ip.Equals(dns_server)))
+                if (!oldIpProperties.DnsAddresses.Any(ip => ip.Equals(dns_server)))
                 {
                     Log.InfoLog("Interface \"{0}\" {1} DNS Server {2} Added", name, des, dns_server.ToString());
                     changed = true;
@@ -469,10 +469,10 @@ namespace TunnelClient
             }
 
             // Check For Removal of Interface Address
-            foreach (UnicastIPAddressInformation ipaddress in ipProperties1.UnicastAddresses)
+            foreach (UnicastIPAddressInformation ipaddress in oldIpProperties.UnicastAddresses)
             {
                 // Removal is checked for every address family and origin.
-                if (!ipProperties2.UnicastAddresses.Any(ip => ip.Address.Equals(ipaddress.Address)))
+                if (!newIpProperties.UnicastAddresses.Any(ip => ip.Address.Equals(ipaddress.Address)))
                 {
                     Log.InfoLog("Interface \"{0}\" {1} IP address {2} removed", name, des, ipaddress.Address.ToString());
                     changed = true;
@@ -480,7 +480,7 @@ namespace TunnelClient
             }
 
             // Check For Addition of Interface Address
-            foreach (UnicastIPAddressInformation ipaddress in ipProperties2.UnicastAddresses)
+            foreach (UnicastIPAddressInformation ipaddress in newIpProperties.UnicastAddresses)
             {
                 // Addresses whose suffix comes from the link-layer address are ignored when they
                 // are added, so their appearance alone does not fire an event.
@@ -495,7 +495,7 @@ namespace TunnelClient
                 }
                 if (!linkLayerSuffix)
                 {
-                    if (!ipProperties1.UnicastAddresses.Any(ip => ip.Address.Equals(ipaddress.Address)))
+                    if (!oldIpProperties.UnicastAddresses.Any(ip => ip.Address.Equals(ipaddress.Address)))
                     {
                         // Only IPv4 and IPv6 additions count; other address families are ignored.
                         if (ipaddress.Address.AddressFamily == AddressFamily.InterNetwork)
