@@ -98,7 +98,7 @@ namespace TunnelClient
 
             // The prefix comes from the string after the fallback, so a host address gets /128 for
             // IPv6 or /32 for IPv4. A bracketed string that does not parse gets 32.
-            if(this.IPv6Address(ipstring))
+            if(this.IsIPv6Address(ipstring))
             {
                 this.prefix = 128;
             }
@@ -270,7 +270,7 @@ namespace TunnelClient
             return DestinationAddr.GetHashCode() + prefix.GetHashCode() + base.GetHashCode();
         }
 
-        private bool IPv6Address(string ipstring)
+        private bool IsIPv6Address(string ipstring)
         {
             IPAddress ip;
             if(IPAddress.TryParse(ipstring, out ip) &&
