@@ -48,14 +48,14 @@ namespace TunnelClient
             if (pc.CustomConfiguration?.DnsSearchDomain != null)
             {
                 // Comma-separated list; each entry is trimmed so that "a, b" matches "a,b".
-                List<string> NewDnsSearchDomain = pc.CustomConfiguration.DnsSearchDomain.Split(',').ToList();
+                List<string> newDnsSearchDomains = pc.CustomConfiguration.DnsSearchDomain.Split(',').ToList();
 
                 // Apply trim via LINQ to data sets
-                NewDnsSearchDomain = NewDnsSearchDomain.Select(item => item.Trim()).ToList();
+                newDnsSearchDomains = newDnsSearchDomains.Select(item => item.Trim()).ToList();
 
                 // Same count and no new entry counts as unchanged. With duplicates this can differ
                 // from true set equality: {a,a} matches {a,b}.
-                if (NewDnsSearchDomain.Count == dnsSearchDomains.Count && !NewDnsSearchDomain.Except(dnsSearchDomains).Any())
+                if (newDnsSearchDomains.Count == dnsSearchDomains.Count && !newDnsSearchDomains.Except(dnsSearchDomains).Any())
                 {
                     Log.DebugLog("DNSSearch not changed");
                     return;
@@ -65,7 +65,7 @@ namespace TunnelClient
                 Util.UpdateDNSSearchDomain(dnsSearchDomains, false);
 
                 dnsSearchDomains.Clear();
-                dnsSearchDomains.AddRange(NewDnsSearchDomain);
+                dnsSearchDomains.AddRange(newDnsSearchDomains);
                 Util.UpdateDNSSearchDomain(dnsSearchDomains, true);
                 Log.DebugLog("DNS-Search domain updated");
                 return;
