@@ -52,12 +52,12 @@ namespace TunnelClient
                 str += " " + a.ToString();
             }
 
-            string prefix = " External";
+            string origin = " External";
             if (this.IsInternal)
             {
-                prefix = " Internal";
+                origin = " Internal";
             }
-            str += " EntryTime:" +this.EntryTime.ToString()+" TimetoLive:"+ this.TimeToLive.ToString() + prefix;
+            str += " EntryTime:" +this.EntryTime.ToString()+" TimetoLive:"+ this.TimeToLive.ToString() + origin;
             return str;
         }
     }
