@@ -708,13 +708,13 @@ namespace TunnelClient
             int index = 0;
 
             // Fix-up UDP Header
-            List<uint> ipList = new List<uint> { header.DstAddress,
-                (uint)VPNCommon.Util.ReverseBytes((ushort)header.DestPort),
+            List<uint> headerItems = new List<uint> { header.DstAddress,
+                VPNCommon.Util.ReverseBytes((ushort)header.DestPort),
                 header.SrcAddress,
                 header.ProcessId,
-                (uint)VPNCommon.Util.ReverseBytes((ushort)header.SrcPort) };
+                VPNCommon.Util.ReverseBytes((ushort)header.SrcPort) };
 
-            ipList.ForEach(
+            headerItems.ForEach(
                 item =>
                 {
                     Array.Copy(BitConverter.GetBytes(item), 0, wsoheader, index, 4);
