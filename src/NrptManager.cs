@@ -120,7 +120,6 @@ namespace TunnelClient
         /// <param name="serverAddress">The server address to be excluded from NRPT</param>
         private void ExcludeServerDNSNRPT(string serverAddress)
         {
-            var domains = whiteListedDomains;
             bool serverHasCollision = false;
 
             // The empty check happens before any domain comparison, so a missing address never
@@ -131,7 +130,7 @@ namespace TunnelClient
                 return;
             }
 
-            foreach (var domain in domains)
+            foreach (var domain in whiteListedDomains)
             {
                 // Substring match, so "vpn.corp.com" collides with the domain "corp.com". Only a
                 // server inside a tunneled domain needs its own rule.
