@@ -9,7 +9,6 @@ using System.Linq;
 
 namespace TunnelClient
 {
-    using Flow;
     using System.Threading.Tasks;
 
     /// <summary>
@@ -652,9 +651,4 @@ namespace TunnelClient
 
 
     }
-}
-
-// The flow classes live in namespace TunnelClient; this keeps the `using Flow;` above resolvable.
-namespace TunnelClient.Flow
-{
 }
