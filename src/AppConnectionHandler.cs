@@ -29,11 +29,11 @@ namespace TunnelClient
         /// The six UDP servers are only used on the managed path; on the native path only the port
         /// numbers are set.
         /// </summary>
-        private IUDPServer localUdpServerI; // This is used to provide local endpoint to push connector for binding
+        private IUDPServer localInterfaceUdpServer; // This is used to provide local endpoint to push connector for binding
         private IUDPServer localUdpInboundListener; // local udp outbound proxy
         private IUDPServer localTunnelUdpServer;    // local udp proxy port used by driver
 
-        private IUDPServer localIPv6UdpServerI; 
+        private IUDPServer localIPv6InterfaceUdpServer; 
         private IUDPServer localIPv6UdpInboundListener;
         private IUDPServer localIPv6TunnelUdpServer;
         private int localTunnelUdpPort;
@@ -48,10 +48,10 @@ namespace TunnelClient
         {
             this.flowManager = flowmanager;
             this.localTunnelUdpServer = new UDPServer();
-            this.localUdpServerI = new UDPServer();;
+            this.localInterfaceUdpServer = new UDPServer();
             this.localUdpInboundListener = new UDPServer();
             this.localIPv6TunnelUdpServer = new UDPServer();
-            this.localIPv6UdpServerI = new UDPServer();;
+            this.localIPv6InterfaceUdpServer = new UDPServer();
             this.localIPv6UdpInboundListener = new UDPServer();
             this.blockTcpServer = ConnectionFactory.GeTcpServer();
             this.redirectTcpServer = ConnectionFactory.GeTcpServer();
@@ -143,10 +143,10 @@ namespace TunnelClient
                 this.StopLocalTCPServerCSharp();
 
                 this.localTunnelUdpServer.Quit();
-                this.localUdpServerI.Quit();
+                this.localInterfaceUdpServer.Quit();
                 this.localUdpInboundListener.Quit();
                 this.localIPv6TunnelUdpServer.Quit();
-                this.localIPv6UdpServerI.Quit();
+                this.localIPv6InterfaceUdpServer.Quit();
                 this.localIPv6UdpInboundListener.Quit();
             }
         }
@@ -450,16 +450,16 @@ namespace TunnelClient
             EndPoint localEP;
             if (Util.GetLocalIPEndpoint(out localEP))
             {
-                IPEndPoint remoteEP = (IPEndPoint)localEP;
-                Log.DebugLog("Local Endpoint {0}", remoteEP.ToString());
+                IPEndPoint localIPEndPoint = (IPEndPoint)localEP;
+                Log.DebugLog("Local Endpoint {0}", localIPEndPoint.ToString());
                 // Binds a second socket on the local interface address using the same port number
                 // as the proxy.
-                IPEndPoint localEP1 = new IPEndPoint(remoteEP.Address, this.localTunnelUdpPort);
+                IPEndPoint interfaceEndPoint = new IPEndPoint(localIPEndPoint.Address, this.localTunnelUdpPort);
 
-                this.localUdpServerI.Init(localEP1, null, false);
+                this.localInterfaceUdpServer.Init(interfaceEndPoint, null, false);
 
 
-                Log.DebugLog("UDP Server started at Local Endpoint {0}", localEP1.ToString());
+                Log.DebugLog("UDP Server started at Local Endpoint {0}", interfaceEndPoint.ToString());
             }
 
             //Inbound UDP server (Flow between driver and tunnel process)
@@ -479,14 +479,14 @@ namespace TunnelClient
             EndPoint localEP;
             if (Util.GetLocalIPv6Endpoint(out localEP))
             {
-                IPEndPoint remoteEP = (IPEndPoint)localEP;
-                Log.DebugLog("Local IPV6 Endpoint {0}", remoteEP.ToString());
-                IPEndPoint localEP1 = new IPEndPoint(remoteEP.Address, this.localTunnelIPv6UdpPort);
+                IPEndPoint localIPEndPoint = (IPEndPoint)localEP;
+                Log.DebugLog("Local IPV6 Endpoint {0}", localIPEndPoint.ToString());
+                IPEndPoint interfaceEndPoint = new IPEndPoint(localIPEndPoint.Address, this.localTunnelIPv6UdpPort);
 
-                this.localIPv6UdpServerI.Init(localEP1, null, false);
+                this.localIPv6InterfaceUdpServer.Init(interfaceEndPoint, null, false);
 
 
-                Log.DebugLog("IPv6 UDP Server started at Local Endpoint {0}", localEP1.ToString());
+                Log.DebugLog("IPv6 UDP Server started at Local Endpoint {0}", interfaceEndPoint.ToString());
             }
 
             //Inbound UDP server (Flow between driver and tunnel process)
