@@ -26,7 +26,7 @@ namespace TunnelClient
 
         void OnTunnelDisconnected();
 
-        void SendUdpToApp(byte[] data, bool bisipv6);
+        void SendUdpToApp(byte[] data, bool isIpv6);
 
         void ReceiveCallback(byte[] data, IPEndPoint source);
 
