@@ -12,7 +12,7 @@ namespace TunnelClient
     {
         static readonly Log4Net Log = Log4Net.GetLogger();
         readonly ITcpConnection connection;
-        readonly object readLock = new object();
+        readonly object sendLock = new object();
         ConcurrentQueue<byte[]> inBoundDataQueue = new ConcurrentQueue<byte[]>();
 
         public Action<byte[]> OnRead { get; set; }
@@ -39,7 +39,7 @@ namespace TunnelClient
                  * After letting go the queue is checked again, as a packet
                  * may have come while another thread failed TryEnter.
                  */ 
-                   while (!inBoundDataQueue.IsEmpty && System.Threading.Monitor.TryEnter(readLock, 0))
+                   while (!inBoundDataQueue.IsEmpty && System.Threading.Monitor.TryEnter(sendLock, 0))
                 {
                     /* Drain queue till no item remains*/
                     while (!inBoundDataQueue.IsEmpty)
@@ -61,7 +61,7 @@ namespace TunnelClient
                             throw exp;
                         }
                     }
-                    System.Threading.Monitor.Exit(readLock);
+                    System.Threading.Monitor.Exit(sendLock);
                 }
             }
             catch (Exception e)
@@ -73,9 +73,9 @@ namespace TunnelClient
                 Log.DebugLog("SendToApp release lock");
 
                 // Only the thread that won TryEnter holds the lock, so only that thread exits it.
-                if (System.Threading.Monitor.IsEntered(readLock))
+                if (System.Threading.Monitor.IsEntered(sendLock))
                 {
-                    System.Threading.Monitor.Exit(readLock);
+                    System.Threading.Monitor.Exit(sendLock);
                 }
 
             }
