@@ -54,10 +54,9 @@ namespace TunnelClient
 
             // Allocate maximum possible bytes.
             var ipPacket = new byte[256];
-            const byte connectionLessOpCode = (byte)VPN_OP_CODE.CONFIG_PROPERTIES;
             int pos = 0;
 
-            ipPacket[pos++] = Convert.ToByte((int)connectionLessOpCode << 2);         // opcode=32 flow=0 index=0
+            ipPacket[pos++] = Convert.ToByte((int)VPN_OP_CODE.CONFIG_PROPERTIES << 2);         // opcode=32 flow=0 index=0
             ipPacket[pos++] = Convert.ToByte(0);    // unused.
             ipPacket[pos++] = Convert.ToByte(0);    // packet size following header.
             ipPacket[pos++] = Convert.ToByte(0);    // packet size following header.
@@ -88,10 +87,10 @@ namespace TunnelClient
             ipPacket[2] = Convert.ToByte((pos >> 8) & 0xff);
             ipPacket[3] = Convert.ToByte(pos & 0xff);
 
-            var actuallpacket = new byte[pos + 4];
-            Buffer.BlockCopy(ipPacket, 0, actuallpacket, 0, pos + 4);
+            var actualPacket = new byte[pos + 4];
+            Buffer.BlockCopy(ipPacket, 0, actualPacket, 0, pos + 4);
 
-            return actuallpacket;
+            return actualPacket;
         }
 
         /// <summary>
@@ -186,7 +185,7 @@ namespace TunnelClient
         /// </summary>
         public static byte[] CreateSocks5Authenticate(string appId)
         {
-            var socks5Authmessage = new byte[3 + appId.ToString().Length];
+            var socks5Authmessage = new byte[3 + appId.Length];
             int pos = 0;
 
             socks5Authmessage[pos++] = Convert.ToByte((byte)Socks5.SOCKS5_VERSION);
@@ -206,9 +205,8 @@ namespace TunnelClient
         public static byte[] AddSocks5VpnHeader(byte[] socks5packet, VPN_OP_CODE opcode,
             int flowId, int fragmentIndex)
         {
-            var appIdLength = socks5packet.Length;
             /* 32 bits opcode/index/length */
-            int packetLength = appIdLength + sizeof(long);
+            int packetLength = socks5packet.Length + sizeof(long);
             packetLength += 4;
 
             var subheader = new byte[sizeof(long)];
@@ -239,15 +237,15 @@ namespace TunnelClient
             var length = multiauthpacket.Length;
             int packetLength = multiauthpacket.Length + sizeof(byte) + 4;
             //Stage message length, (1 + 2 if token is requested, otherwise only message size).
-            int activityLength = 1; //single byte command
+            int commandLength = 1; //single byte command
 
             if (length != 0)
             {
                 packetLength += 2;
-                activityLength += 2;    //Added extra 2 bytes to indicate lenght of packet
+                commandLength += 2;    //Added extra 2 bytes to indicate lenght of packet
             }
 
-            byte[] command = new byte[activityLength];
+            byte[] command = new byte[commandLength];
 
             byte[] header = CreateHeader(opcode, 0, packetLength - 4);
 
@@ -265,12 +263,12 @@ namespace TunnelClient
                     command[2] = Convert.ToByte(length & 0xFF);
                 }
 
-                Buffer.BlockCopy(command, 0, payload, 4, activityLength);
+                Buffer.BlockCopy(command, 0, payload, 4, commandLength);
 
                 /* SAML packet */
                 if (length != 0)
                 {
-                    Buffer.BlockCopy(multiauthpacket, 0, payload, 4 + activityLength, multiauthpacket.Length);
+                    Buffer.BlockCopy(multiauthpacket, 0, payload, 4 + commandLength, multiauthpacket.Length);
                 }
             }
             catch (Exception ex)
@@ -318,7 +316,7 @@ namespace TunnelClient
         public static byte[] AddConnectionLessHeader(byte[] socks5packet, uint dstAddr, ushort dstPort,
             int fragmentIndex)
         {
-            byte[] newSocks5packet = new byte[socks5packet.Length + 10];
+            byte[] newSocks5packet = new byte[socks5packet.Length + (int)Socks5.SOCKS5_IPV4_CONNECTIONLESS_HEADER_SIZE];
             int pos = 0;
             newSocks5packet[pos++] = Convert.ToByte(0);    //RSV = 0x00 (2 bytes)
             newSocks5packet[pos++] = Convert.ToByte(0);    //RSV = 0x00
@@ -330,7 +328,7 @@ namespace TunnelClient
             Array.Copy(BitConverter.GetBytes(dstAddr), 0, newSocks5packet, pos, 4); pos += 4;  //IP Address
             newSocks5packet[pos++] = Convert.ToByte(((dstPort >> 8) & 0xff));
             newSocks5packet[pos++] = Convert.ToByte((dstPort) & 0xff);
-            Buffer.BlockCopy(socks5packet, 0, newSocks5packet, 10, socks5packet.Length);
+            Buffer.BlockCopy(socks5packet, 0, newSocks5packet, (int)Socks5.SOCKS5_IPV4_CONNECTIONLESS_HEADER_SIZE, socks5packet.Length);
 
             return newSocks5packet;
         }
