@@ -312,7 +312,7 @@ namespace TunnelClient
         {
             // The count holds only servers whose flow is connected and accepted the send, so 0
             // means no DNS server got the request.
-            int noOfDnsResponse = 0;
+            int noOfDnsRequestsSent = 0;
 
             Log.DebugLog("FlowManager: SendInternalDns");
             foreach (KeyValuePair<int, IFlow> keyPair in this.dnsFlowMap)
@@ -323,7 +323,7 @@ namespace TunnelClient
                         keyPair.Value.SendDataToServer(request.ToArray(), true) == VPNCommon.VPN_RESULT.RESULT_OK)
                 {
                     Log.DebugLog("FLOW#{0}*{1} DNS request sent", keyPair.Value.Id, request.Id);
-                    noOfDnsResponse++;
+                    noOfDnsRequestsSent++;
                 }
                 else
                 {
@@ -331,7 +331,7 @@ namespace TunnelClient
                 }
             }
 
-            return noOfDnsResponse;
+            return noOfDnsRequestsSent;
         }
 
         /// <summary>
@@ -822,16 +822,16 @@ namespace TunnelClient
                 // Remove flowId from dns flow map
                 if (flow.GetType().Name == "DNSFlow")
                 {
-                    this.dnsFlowMap.TryRemove(flow.Id, out var nullFlow);
+                    this.dnsFlowMap.TryRemove(flow.Id, out _);
                     return;
                 }
 
-                this.flowMap.TryRemove(flow.Id, out var flow2);
+                this.flowMap.TryRemove(flow.Id, out _);
 
                 // Remove flowkey from localFlowMap
                 string flowkey = flow.FlowKey;
                 Log.DebugLog("closeFlow#{0}: Remove the flow for Key {1} ", flow.Id, flowkey);
-                this.localFlowMap.TryRemove(flowkey, out var temp);
+                this.localFlowMap.TryRemove(flowkey, out _);
             }
             catch (Exception ex)
             {
