@@ -260,8 +260,8 @@ namespace TunnelClient
 
                 flowDownStreamReady = false;
 
-                byte[] header = BitConverter.GetBytes((int)Socks5_Vpn_VERSION_HEAD_LEN.CLIENT_SOCKS5_BYPASS_TUNNEL_PAUSE);
-                byte[] outBuff = VpnFormat.AddSocks5VpnHeader(header, VPN_OP_CODE.OP_SOCK_5_Vpn, Id, 0);
+                byte[] command = BitConverter.GetBytes((int)Socks5_Vpn_VERSION_HEAD_LEN.CLIENT_SOCKS5_BYPASS_TUNNEL_PAUSE);
+                byte[] outBuff = VpnFormat.AddSocks5VpnHeader(command, VPN_OP_CODE.OP_SOCK_5_Vpn, Id, 0);
                 TunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_SOCK_5_Vpn, outBuff, this, false);
             }
         }
@@ -275,8 +275,8 @@ namespace TunnelClient
             // The resume message is sent only if a pause was actually sent before.
             if (!flowDownStreamReady)
             {
-                byte[] header = BitConverter.GetBytes((int)Socks5_Vpn_VERSION_HEAD_LEN.CLIENT_SOCKS5_UNBYPASS_TUNNEL_RESUME);
-                byte[] outBuff = VpnFormat.AddSocks5VpnHeader(header, VPN_OP_CODE.OP_SOCK_5_Vpn, Id, 0);
+                byte[] command = BitConverter.GetBytes((int)Socks5_Vpn_VERSION_HEAD_LEN.CLIENT_SOCKS5_UNBYPASS_TUNNEL_RESUME);
+                byte[] outBuff = VpnFormat.AddSocks5VpnHeader(command, VPN_OP_CODE.OP_SOCK_5_Vpn, Id, 0);
                 TunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_SOCK_5_Vpn, outBuff, this, false);
                 Log.WarnLog("FLOW#{0} downstream resumed", Id);
                 flowDownStreamReady = true;
@@ -336,8 +336,8 @@ namespace TunnelClient
                 byte[] fragmentSizedData = new byte[currentFragmentSize];
                 Array.Copy(data, index * maxFragmentSize, fragmentSizedData, 0, currentFragmentSize);
 
-                byte[] header = VpnFormat.AddSocks5VpnHeader(fragmentSizedData, VPN_OP_CODE.OP_Sock5_Data, id, socks5DataSequenceNumber++);
-                tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Data, header, this, highPriority);
+                byte[] packet = VpnFormat.AddSocks5VpnHeader(fragmentSizedData, VPN_OP_CODE.OP_Sock5_Data, id, socks5DataSequenceNumber++);
+                tunnelUpStream.ProcessUpstreamPacket(VPN_OP_CODE.OP_Sock5_Data, packet, this, highPriority);
                 
                 logData?.Invoke(true, currentFragmentSize);
             }
