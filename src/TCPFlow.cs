@@ -212,8 +212,6 @@ namespace TunnelClient
             this.isReadScheduled = false;
             if (data != null && data.Length > 0)
             {
-                Configuration config = Configuration.GetInstance();
-
                 this.SendDataToServer(data);
 
                 if (this.FlowAppStreamReady)
