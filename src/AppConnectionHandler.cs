@@ -54,9 +54,9 @@ namespace TunnelClient
             this.localIPv6TunnelUdpServer = new UDPServer();
             this.localIPv6UdpServerI = new UDPServer();;
             this.localIPv6UdpInboundListener = new UDPServer();
-            this.blockTcpServer = ConnectionFactory.GeTcpServer();
-            this.redirectTcpServer = ConnectionFactory.GeTcpServer();
-            this.redirectIPv6TcpServer = ConnectionFactory.GeTcpServer();
+            this.blockTcpServer = ConnectionFactory.GetTcpServer();
+            this.redirectTcpServer = ConnectionFactory.GetTcpServer();
+            this.redirectIPv6TcpServer = ConnectionFactory.GetTcpServer();
         }
 
         public int LocalTunnelUdpPort { get { return this.localTunnelUdpPort;} }

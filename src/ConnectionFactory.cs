@@ -12,7 +12,7 @@ namespace TunnelClient
             return new TcpAppConnection(client);
         }
 
-        public static ITcpConnection GeTcpConnection(System.Net.Sockets.TcpClient client)
+        public static ITcpConnection GetTcpConnection(System.Net.Sockets.TcpClient client)
         {
             return new TcpConnection(client);
         }
@@ -25,7 +25,7 @@ namespace TunnelClient
             return new SslConnection(certCallback);
         }
 
-        public static ITcpServer GeTcpServer()
+        public static ITcpServer GetTcpServer()
         {
             return new TcpServer();
         }

@@ -9,8 +9,8 @@ namespace TunnelClient
     {
         IAppConnection GetAppConnection(ITcpConnection client);
 
-        ITcpConnection GeTcpConnection(TcpClient client);
+        ITcpConnection GetTcpConnection(TcpClient client);
 
-        ITcpServer GeTcpServer();
+        ITcpServer GetTcpServer();
     }
 }

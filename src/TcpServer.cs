@@ -57,7 +57,7 @@ namespace TunnelClient
                 TcpClient tcp = server?.EndAcceptTcpClient(ar);
                 // If the listener was stopped, tcp is null and the factory throws, which is logged
                 // here.
-                onAccept?.Invoke(ConnectionFactory.GeTcpConnection(tcp));
+                onAccept?.Invoke(ConnectionFactory.GetTcpConnection(tcp));
             }
             catch (Exception ex)
             {
