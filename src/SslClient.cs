@@ -112,7 +112,7 @@ namespace TunnelClient
             connectionTimer.Restart();
             ClearSslCache();
             sslConnection.ClientCertificates = clientAuthCerts;
-            ((ITcpConnection)sslConnection).ConnectAsync(serverName, port, this.OnConnected, onConnectFailureTcCallback);
+            sslConnection.ConnectAsync(serverName, port, this.OnConnected, onConnectFailureTcCallback);
         }
 
         // API: Start an asynchronous read operation on the SSL Stream
@@ -284,12 +284,11 @@ namespace TunnelClient
                 while (!shutdown)
                 {
                     bool isDataAvailable = false;
-                    WaitHandle[] eventArray = sendEvent;
                     // The 200 ms timeout makes the loop check shutdown regularly even when no
                     // event fires. The result is never negative: a timeout returns WaitTimeout,
                     // which is 258, so the check always passes and both queues are re-checked each
                     // time.
-                    if (WaitHandle.WaitAny(eventArray, TimeSpan.FromMilliseconds(200)) >= 0)
+                    if (WaitHandle.WaitAny(sendEvent, TimeSpan.FromMilliseconds(200)) >= 0)
                     {
                         isDataAvailable = false;
 
@@ -387,10 +386,8 @@ namespace TunnelClient
                 // Remove flow with no pending data to send and which is closed
                 if (flow.IsFlowClosed && outBoundDataPerFlow.IsEmpty)
                 {
-                    ConcurrentQueue<byte[]> value = null;
                     Log.DebugLog("FLOW#{0} Closed already, removing send queue", flow.Id);
-                    outBoundDataQueuesPerFlow.TryRemove(flow, out value);
-                    value = null;
+                    outBoundDataQueuesPerFlow.TryRemove(flow, out _);
                     continue;
                 }
 
@@ -437,9 +434,7 @@ namespace TunnelClient
                     Log.DebugLog("FLOW#{0} NoResponse from TS close, remove send queue", flow.Id);
                     flow.OnFlowTimeOut();
 
-                    ConcurrentQueue<byte[]> value = null;
-                    outBoundDataQueuesPerFlow.TryRemove(flow, out value);
-                    value = null;
+                    outBoundDataQueuesPerFlow.TryRemove(flow, out _);
                 }
             }
             catch (Exception e)
