@@ -26,13 +26,13 @@ namespace TunnelClient
         CERT_AUTH_TYPE certUsedForAuth;
 
         X509CertificateCollection clientCertificateCollection = null;
-        bool checkCertificationRevocation = false;
+        bool checkCertificateRevocation = false;
         SslProtocols sslProtocols;
 
         public SslConnection(RemoteCertificateValidationCallback certificateValidationCallback)
         {
             certificateValidationCheckCallBack = certificateValidationCallback;
-            checkCertificationRevocation = false;
+            checkCertificateRevocation = false;
             // Defaults to TLS 1.2 or 1.3; EnabledSslProtocols can change what AuthenticateAsync
             // offers.
             sslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13;
@@ -80,12 +80,12 @@ namespace TunnelClient
         {
             get
             {
-                return checkCertificationRevocation;
+                return checkCertificateRevocation;
             }
 
             set
             {
-                checkCertificationRevocation = value;
+                checkCertificateRevocation = value;
             }
         }
 
@@ -109,7 +109,7 @@ namespace TunnelClient
             this.onAuthenticationFailure = onAuthenticationFailure;
             // The success callback rides in AsyncState so OnAuthenticated can call it after
             // EndAuthenticateAsClient returns.
-            sslStream.BeginAuthenticateAsClient(server, clientCertificateCollection, sslProtocols, checkCertificationRevocation, OnAuthenticated, onAuthenticated);
+            sslStream.BeginAuthenticateAsClient(server, clientCertificateCollection, sslProtocols, checkCertificateRevocation, OnAuthenticated, onAuthenticated);
         }
         /// <summary>
         /// Blocking handshake. It runs under the logged-in user's identity when user profiles are
@@ -135,7 +135,7 @@ namespace TunnelClient
                 }
                 // Always offers TLS 1.2 or 1.3 here and ignores EnabledSslProtocols, unlike
                 // AuthenticateAsync.
-                sslStream.AuthenticateAsClient(server, clientCertificateCollection, SslProtocols.Tls12 | SslProtocols.Tls13, checkCertificationRevocation);
+                sslStream.AuthenticateAsClient(server, clientCertificateCollection, SslProtocols.Tls12 | SslProtocols.Tls13, checkCertificateRevocation);
             }
             catch (Exception ex)
             {               
