@@ -16,7 +16,7 @@ namespace TunnelClient
     {
         static readonly Log4Net Log = Log4Net.GetLogger();
 
-        readonly byte[] data = new byte[16384];
+        readonly byte[] readBuffer = new byte[16384];
         readonly TcpClient client;
         Stream tcpStream = null;
         Action onConnectFailure;
@@ -85,15 +85,15 @@ namespace TunnelClient
         public void ReadAsync(int len, Action<byte[]> onRead)
         {
             // The shared buffer holds at most 16384 bytes, so larger reads are refused.
-            if(len > data.Length)
+            if(len > readBuffer.Length)
             {
-                Log.ErrorLog("Read called with size {0}", data.Length);
+                Log.ErrorLog("Read called with size {0}", readBuffer.Length);
                 throw new Exception("Maximum allowed len 16k");
             }
 
             // With no stream (before connect or after Close) nothing is read and onRead is never
             // called.
-            tcpStream?.BeginRead(data, 0, len, OnAsyncRead, onRead);
+            tcpStream?.BeginRead(readBuffer, 0, len, OnAsyncRead, onRead);
         }
 
         public void WriteAsync(byte[] writeData, Action<int> onWrite)
@@ -178,7 +178,7 @@ namespace TunnelClient
                 }
                 // Copied out because the next BeginRead reuses the shared buffer.
                 byte[] result = new byte[bytesRead];
-                Buffer.BlockCopy(data, 0, result, 0, bytesRead);
+                Buffer.BlockCopy(readBuffer, 0, result, 0, bytesRead);
                 onRead?.Invoke(result);
             }
             catch (Exception ex)
