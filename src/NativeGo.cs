@@ -126,7 +126,7 @@ namespace TunnelClient
 
         // Allows getting Client Info from the service
         [DllImport("winclientlib.dll", EntryPoint = "SetClientInfoHandler", CallingConvention = CallingConvention.StdCall)]
-        private static extern void SetClientInfoHandlerkNative(
+        private static extern void SetClientInfoHandlerNative(
             [MarshalAs(UnmanagedType.FunctionPtr)] CB1Buf2Len cb);
 
         // Allows getting MFA Challenge from the service
@@ -188,7 +188,6 @@ namespace TunnelClient
         /// </summary>
         internal static bool StartSession(string addr, int port, CB0 onSslEstablished, CB0 onSSLAuthenticationFailure, RemoteCertificateValidationCallback certvalidateCb)
         {
-            Configuration cfg = Configuration.GetInstance();
             /* Storing the C# callback */
             certValidateCbCSharp = certvalidateCb;
 
@@ -262,7 +261,7 @@ namespace TunnelClient
         internal static void SetClientInfoHandler(CB1Buf2Len cb)
         {
             clientInfoCb = cb;
-            SetClientInfoHandlerkNative(clientInfoCb);
+            SetClientInfoHandlerNative(clientInfoCb);
         }
 
         internal static void SetMfaHandler(CB1Buf2Len cb)
