@@ -500,8 +500,8 @@ namespace TunnelClient
             }
 
 
-            bool bResult = false;
-            if (Boolean.TryParse(configuration["clear_bind_cache"], out bResult)) if (bResult) { Log.DebugLog("Clearing bind cache"); PurgeKlistBind(); }
+            bool clearBindCache = false;
+            if (Boolean.TryParse(configuration["clear_bind_cache"], out clearBindCache)) if (clearBindCache) { Log.DebugLog("Clearing bind cache"); PurgeKlistBind(); }
 
             ClientRunTimeAdapter.TriggerDomainNetwork();
         }
@@ -675,9 +675,9 @@ namespace TunnelClient
 
                     foreach (X509Certificate2 validCert in listOfValidServerCerts)
                     {
-                        X509Certificate2 httpCert = certificate as X509Certificate2;
+                        X509Certificate2 serverCert = certificate as X509Certificate2;
                         Log.InfoLog("Validating certificate with thumbprint {0} from the store against server cert {1}"
-                        , validCert.Thumbprint, httpCert.Thumbprint);
+                        , validCert.Thumbprint, serverCert.Thumbprint);
                         string storeCertPublicKeyString = validCert.GetPublicKeyString();
 
                         if (!string.IsNullOrEmpty(storeCertPublicKeyString) &&
@@ -732,20 +732,20 @@ namespace TunnelClient
                 impersonationHelper.ImpersonateLoggedInUser();
             }
 
-            bool resol = false;
+            bool certLoaded = false;
             // The store name must match the location chosen above, or the thumbprint lookup in
             // native code will miss.
             if (location == StoreLocation.LocalMachine)
             {
-                resol = NativeGo.LoadCertificateFromStore("machine", thumbprint);
+                certLoaded = NativeGo.LoadCertificateFromStore("machine", thumbprint);
             }
             else
             {
-                resol = NativeGo.LoadCertificateFromStore("user", thumbprint);
+                certLoaded = NativeGo.LoadCertificateFromStore("user", thumbprint);
             }
             impersonationHelper?.RevertImpersonation();
 
-            if (!resol)
+            if (!certLoaded)
             {
                 throw new Exception("loading cert from store in native failed");
             }
@@ -1548,12 +1548,12 @@ namespace TunnelClient
             try
             {
                 Log.ErrorLog("DeleteDeviceData: Deleting device data from registry and database");
-                IStorage table_impl = DatabaseHelper.Instance;
+                IStorage storage = DatabaseHelper.Instance;
                 LiteDbHelper litedbHelper = LiteDbHelper.Instance;
 
-                string serverName = table_impl.GetServerName();
-                string hmacKey = table_impl.GetHmac();
-                string deviceUdid = table_impl.GetDeviceUdId();
+                string serverName = storage.GetServerName();
+                string hmacKey = storage.GetHmac();
+                string deviceUdid = storage.GetDeviceUdId();
 
                 // Missing values are only logged. The deletion still goes ahead.
                 if (string.IsNullOrEmpty(serverName) || string.IsNullOrEmpty(hmacKey) || string.IsNullOrEmpty(deviceUdid))
@@ -1562,18 +1562,18 @@ namespace TunnelClient
                 }
 
                 //Delete Client Certificate
-                var clientCert = table_impl.GetClientCertificateEntity(table_impl.GetDeviceUdId(), string.Empty);
+                var clientCert = storage.GetClientCertificateEntity(storage.GetDeviceUdId(), string.Empty);
                 CertificateManager.RemoveClientCertificate(clientCert);
 
                 //Gateway Certificate
-                var serverCerts = table_impl.GetServerCertificateEntity(table_impl.GetDeviceUdId(), string.Empty);
+                var serverCerts = storage.GetServerCertificateEntity(storage.GetDeviceUdId(), string.Empty);
                 foreach (var cert in serverCerts)
                 {
                     CertificateManager.RemoveTunnelServerCertificate(cert);
                 }
 
                 //Removing enrollment data
-                table_impl.DeleteEnrollmentData();
+                storage.DeleteEnrollmentData();
 
                 //Clean up the all the data
                 litedbHelper.CleanupDBData();
