@@ -947,7 +947,7 @@ namespace TunnelClient
                 UpdateDisconnectReason(VPN_DISCONNECTED_REASON.USER_AUTHENTICATION_FAILED);
                 // Error code 11001 is a host lookup failure, so the disconnect reason is changed
                 // to GATEWAY_UNREACHABLE.
-                if (e is Win32Exception win32ex && win32ex.ErrorCode == 11001)
+                if (e is Win32Exception win32ex && win32ex.ErrorCode == (int)System.Net.Sockets.SocketError.HostNotFound)
                 {
                     Log.ErrorLog("RunClient: Exception: {0} - {1}", e.Message, configuration["tunnel_server_address"]);
                     UpdateDisconnectReason(VPN_DISCONNECTED_REASON.GATEWAY_UNREACHABLE);
