@@ -199,7 +199,7 @@ namespace TunnelClient.Tests
                 var api = new TunnelAPIHandler(DatabaseHelper.Instance, new ApiWrapper(), LiteDbHelper.Instance);
                 Assert.Equal(expected, api.GetTunnelEndpoint(out _));
                 if (expected)
-                    Assert.Equal("{}", TunnelHmacApiHelper.GetRequestSynchornus(server.Url + "/x", string.Empty));
+                    Assert.Equal("{}", TunnelHmacApiHelper.GetRequestSynchronous(server.Url + "/x", string.Empty));
             }
         }
 

@@ -187,7 +187,7 @@ namespace TunnelClient.DRANERIOClient
 
                 if (string.IsNullOrWhiteSpace(deviceUid) || string.IsNullOrEmpty(deviceUid))
                 {
-                    Logger.TraceLog("DRANERIO PostRequestSynchornusAsync:: DeviceUdid is empty");
+                    Logger.TraceLog("DRANERIO PostRequestAsync:: DeviceUdid is empty");
                     return string.Empty;
                 }
 

@@ -165,7 +165,7 @@ namespace TunnelClient.WebApi
         /// <param name="postUrl">the url to send the post request to</param>
         /// <param name="content">the objects in string which is to be passed in body of the request</param>
         /// <returns>string containing the response</returns>
-        public static string PostRequestSynchornus(string postUrl, string content)
+        public static string PostRequestSynchronous(string postUrl, string content)
         {
             // Stays empty only if the reply body is empty; every failure is rethrown, not returned
             // as an empty string.
@@ -196,7 +196,7 @@ namespace TunnelClient.WebApi
             }
             catch (Exception ex)
             {
-                Log.LogException(ex, "PostRequestSynchornus");
+                Log.LogException(ex, "PostRequestSynchronous");
                 // Rethrowing with "throw ex" resets the stack trace to this method; the full trace
                 // is only in the log written just above.
                 throw ex;
@@ -211,7 +211,7 @@ namespace TunnelClient.WebApi
         /// <param name="getUrl">the url to send the get request to</param>
         /// <param name="content">the objects in string which is to be passed in body of the request</param>
         /// <returns>string containing the response</returns>        
-        public static string GetRequestSynchornus(string getUrl, string content)
+        public static string GetRequestSynchronous(string getUrl, string content)
         {
             string responseData = string.Empty;
             try
@@ -230,7 +230,7 @@ namespace TunnelClient.WebApi
             }
             catch (Exception ex)
             {
-                Log.LogException(ex, "GetRequestSynchornus");
+                Log.LogException(ex, "GetRequestSynchronous");
                 throw ex;
             }
 
